@@ -1,0 +1,114 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using TellaDex.Contracts;
+
+namespace TellaDex.Platform;
+
+public sealed class RouteLatencyTester
+{
+    public const string TestUrl = "https://www.gstatic.com/generate_204";
+    public const int TimeoutMilliseconds = 5_000;
+    private readonly string _directory;
+    private readonly string _executable;
+    private readonly SystemProxyLease _runtime;
+    private readonly SemaphoreSlim _gate = new(1, 1);
+
+    public RouteLatencyTester(string dataDirectory, string executable)
+    {
+        _directory = Path.Combine(Path.GetFullPath(dataDirectory), "latency");
+        _executable = Path.GetFullPath(executable);
+        _runtime = new(_directory);
+    }
+
+    public async Task RecoverAsync(CancellationToken ct = default)
+    {
+        // The gate allows only one recovery at a time.
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try { await _runtime.RecoverAsync(_executable,
+            "04F8D7FC2B314771E1ECBF15951D59F0E1CB7914503C88CFB6972FF6A824E314", ct).ConfigureAwait(false); }
+        finally { _gate.Release(); }
+    }
+
+    public static async Task<RouteLatency> MeasureAsync(HttpClient api, RouteInfo route, CancellationToken ct = default)
+    {
+        // Cancelling the round stops the remaining targets once one of them answers Available.
+        using var round = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var pending = EgressHealthProbe.Targets.Select(target =>
+            MeasureTargetAsync(api, route, target, round.Token)).ToList();
+        RouteLatency? busy = null;
+        try
+        {
+            while (pending.Count != 0)
+            {
+                var finished = await Task.WhenAny(pending).ConfigureAwait(false);
+                pending.Remove(finished);
+                var result = await finished.ConfigureAwait(false);
+                // Caller cancellation is checked after each result, because a probe may return a
+                // value even though cancellation was requested.
+                ct.ThrowIfCancellationRequested();
+                // A busy half-open target must not mask a clean second target.
+                if (result.State == LatencyState.Available) return result;
+                // If no target is Available, the last result to complete is returned.
+                busy = result;
+            }
+        }
+        finally
+        {
+            // Unfinished probes are cancelled and awaited, so none outlive this call. Their
+            // cancellation exceptions are ignored.
+            round.Cancel();
+            try { await Task.WhenAll(pending).ConfigureAwait(false); } catch (OperationCanceledException) { }
+        }
+        return busy!;
+    }
+
+    private static async Task<RouteLatency> MeasureTargetAsync(HttpClient api, RouteInfo route, string target,
+        CancellationToken ct)
+    {
+        // Busy is the default result for every failure path that is not a timeout.
+        var result = new RouteLatency { RouteId = route.Id, State = LatencyState.Busy, TestedAt = DateTimeOffset.UtcNow };
+        try
+        {
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            // The local 7-second deadline is longer than the core's 5-second timeout, so the core
+            // can report its own timeout (504) first.
+            deadline.CancelAfter(TimeSpan.FromMilliseconds(7_000));
+            var path = "proxies/" + Uri.EscapeDataString(route.Name) + "/delay?timeout=" + TimeoutMilliseconds + "&url=" + Uri.EscapeDataString(target) +
+                       "&expected=204";
+            using var response = await api.GetAsync(path, deadline.Token).ConfigureAwait(false);
+            if (response.StatusCode == HttpStatusCode.GatewayTimeout)
+                return result with { State = LatencyState.TimedOut };
+            if (!response.IsSuccessStatusCode) return result;
+            await using var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+            using var document = await JsonDocument.ParseAsync(body, new() { MaxDepth = 4 }, deadline.Token).ConfigureAwait(false);
+            // Only a delay from 1 to 5,000 ms counts as Available. Zero or out-of-range values
+            // stay Busy.
+            if (document.RootElement.TryGetProperty("delay", out var delayValue) &&
+                delayValue.TryGetInt32(out var delay) && delay > 0 && delay <= TimeoutMilliseconds)
+                return result with { State = LatencyState.Available, DelayMs = delay };
+            return result;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (OperationCanceledException)
+        {
+            return result with { State = LatencyState.TimedOut };
+        }
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or
+            InvalidOperationException or IOException)
+        {
+            return result;
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        finally { listener.Stop(); }
+    }
+}
