@@ -9,10 +9,10 @@ public sealed record ClientSnapshot
     public MeshStatus Mesh { get; init; } = new("", "", "", "", false, "未加入");
     public bool HostElevated { get; init; }
     public int HostProcessId { get; init; }
-    public ConnectionState State { get; init; } = ConnectionState.Idle;
+    public ConnectionState State { get; init; } = ConnectionState.Disconnected;
     public bool ResourcesActive { get; init; }
     public string Message { get; init; } = "选择节点后即可连接";
-    public string ErrorCode { get; init; } = "";
+    public string? ErrorCode { get; init; }
     /// <summary>
     /// Collections default to empty arrays, so a snapshot built without them enumerates without
     /// null checks.

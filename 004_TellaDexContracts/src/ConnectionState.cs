@@ -1,13 +1,14 @@
 namespace TellaDex.Contracts;
 
 /// <summary>
-/// Idle is value zero, the state that default(ConnectionState) produces.
+/// Disconnected is value zero, the state that default(ConnectionState) produces.
 /// </summary>
 public enum ConnectionState
 {
-    Idle,
+    Disconnected,
     Connecting,
-    Verifying,
+    Starting,
+    Validating,
     Connected,
     Reconnecting,
     Disconnecting,

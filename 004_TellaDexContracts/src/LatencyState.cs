@@ -1,14 +1,16 @@
 namespace TellaDex.Contracts;
 
 /// <summary>
-/// Queued is value zero, the state that default(LatencyState) produces.
+/// Untested is value zero, the state that default(LatencyState) produces.
 /// </summary>
 public enum LatencyState
 {
-    Queued,
+    Untested,
+    Pending,
     Testing,
     Available,
-    Timeout,
+    Busy,
+    TimedOut,
     Failed,
     Cancelled
 }

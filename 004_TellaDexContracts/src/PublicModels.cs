@@ -70,7 +70,7 @@ public sealed record AccountInfo
 
     public string UsageSummary { get; init; } = "暂无统计";
 
-    public string DeviceId { get; init; } = "";
+    public string? DeviceId { get; init; } = "";
 
     /// <summary>
     /// Each quota figure is nullable so that an unknown amount stays distinct from zero.

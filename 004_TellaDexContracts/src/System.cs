@@ -21,7 +21,7 @@ public sealed record MeshRelayStatus(
     bool Available = false);
 
 /// <summary>
-/// Members and Relay default to null despite their non-nullable types, so check them before use.
+/// Members and Relay default to null, so check them before use.
 /// </summary>
 public sealed record MeshStatus(
     string Room = "",
@@ -30,11 +30,11 @@ public sealed record MeshStatus(
     string Ip = "",
     bool Owner = false,
     string State = "未加入",
-    MeshMember[] Members = null!,
+    MeshMember[]? Members = null,
     bool FileKeysSupported = false,
     long LeaseUntil = 0,
-    MeshRelayStatus Relay = null!);
+    MeshRelayStatus? Relay = null);
 
 public sealed record LanAdapter(string Id, string Name, string Address, int Prefix, string Network);
 
-public sealed record LanShareStatus(bool Active, string Address = "", int Port = 0, string CleanupMessage = null);
+public sealed record LanShareStatus(bool Active, string Address = "", int Port = 0, string? CleanupMessage = null);
