@@ -278,7 +278,7 @@ public sealed partial class ConnectionEngine : IDisposable
             // The core can exit during any of the awaits above; checked again after the proxy is
             // applied.
             if (session.Core.HasExited) { throw new ProfileException("core_exited", "连接内核已停止"); }
-            if (session.Mode == ConnectionMode.System)
+            if (session.Mode == ConnectionMode.Proxy)
             {
                 await _proxy.ApplyAsync(mixedPort, options.AllowLan, session.Core, _coreExecutable, session.Workspace.DirectoryPath, token).ConfigureAwait(false);
             }

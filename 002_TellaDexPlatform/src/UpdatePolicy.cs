@@ -11,7 +11,7 @@ public static class UpdatePolicy
            && snapshot.Mesh.State is not ("已连接" or "正在连接" or "网卡就绪，等待协调节点")
            && !snapshot.ResourcesActive
            && !snapshot.LatencyTesting
-           && snapshot.State is ConnectionState.Idle or ConnectionState.Vpn or ConnectionState.Elevated;
+           && snapshot.State is ConnectionState.Disconnected;
 
     /// <summary>Automatic checks are due every twelve hours, or at once when the last attempt lies more than five minutes in the future.</summary>
     public static bool CheckDue(bool enabled, DateTimeOffset? lastAttempt, DateTimeOffset now)

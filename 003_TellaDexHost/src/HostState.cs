@@ -73,10 +73,10 @@ public sealed class HostState : IDisposable
             // A connection task that is still running while the engine reports Disconnected or
             // Error is still planning. It is shown as Connecting with the planning message rather
             // than as the engine's state.
-            var networkActive = _connectionTask is { IsCompleted: false } && engine.State is ConnectionState.Disconnected or ConnectionState.Error;
+            var networkActive = _connectionTask is { IsCompleted: false } && engine.State is ConnectionState.Disconnected or ConnectionState.Failed;
             return new ClientSnapshot
             {
-                State = networkActive ? ConnectionState.Connecting : _planningError is not null ? ConnectionState.Error : engine.State,
+                State = networkActive ? ConnectionState.Connecting : _planningError is not null ? ConnectionState.Failed : engine.State,
                 ResourcesActive = NetworkActive,
                 Message = networkActive ? (_planningMessage ?? "正在准备启航…") : _planningError is not null ? _message : engine.State == ConnectionState.Disconnected ? _message : engine.Message,
                 ErrorCode = networkActive ? null : _planningError ?? engine.ErrorCode,
@@ -238,7 +238,7 @@ public sealed class HostState : IDisposable
                 {
                     // The incoming options replace _options before they are validated below.
                     _options = request.Payload.Deserialize<ConnectionOptions>(ContractJson.Options) ?? new ConnectionOptions();
-                    if (_options.Mode != ConnectionMode.SystemProxy && _options.Mode != ConnectionMode.Tun)
+                    if (_options.Mode != ConnectionMode.Proxy && _options.Mode != ConnectionMode.Tun)
                         return Error(request, "mode_invalid", "链接方式必须是系统代理或 TUN 模式。");
                     if (!RoutePlanner.ValidRegion(_options.Region))
                         return Error(request, "region_invalid", "航线组最多 32 个字符，不能包含控制字符。");
@@ -510,16 +510,16 @@ public sealed class HostState : IDisposable
     {
         // Only terminal latency results from an account-sourced profile are sent as research
         // observations. Pending and Testing updates are never reported.
-        if (_profileFromAccount && _accounts.Research.Enabled && result.State is LatencyState.Succeeded or LatencyState.Failed or LatencyState.TimedOut or LatencyState.Cancelled)
+        if (_profileFromAccount && _accounts.Research.Enabled && result.State is LatencyState.Available or LatencyState.Failed or LatencyState.TimedOut or LatencyState.Cancelled)
         {
             var route = _catalog.Routes.FirstOrDefault(r => r.Id == result.RouteId);
             var data = new Dictionary<string, string>
             {
                 ["protocol"] = NativeObservation.Protocol(route?.Protocol),
-                ["result"] = result.State switch { LatencyState.Succeeded => "succeeded", LatencyState.TimedOut => "timeout", LatencyState.Cancelled => "cancelled", _ => "failed" }
+                ["result"] = result.State switch { LatencyState.Available => "succeeded", LatencyState.TimedOut => "timeout", LatencyState.Cancelled => "cancelled", _ => "failed" }
             };
             NativeObservation.AddRoute(data, "target", route);
-            if (result.State == LatencyState.Succeeded) NativeObservation.AddRoute(data, "actual", route);
+            if (result.State == LatencyState.Available) NativeObservation.AddRoute(data, "actual", route);
             if (result.DelayMs is { } delay) data["delay_ms"] = NativeObservation.Number(delay);
             _accounts.Research.Enqueue(new NativeObservation("native_latency_probe", data));
         }
@@ -554,7 +554,7 @@ public sealed class HostState : IDisposable
                     _latencyMessage = $"正在测试 {finished} / {targets.Length} 条航线";
                 }, cancellation.Token);
                 var completed = Volatile.Read(in _routeLatencies).Where(item => targetIds.Contains(item.RouteId)).ToArray();
-                _latencyMessage = $"测试完成：{completed.Count(item => item.State == LatencyState.Succeeded)} 条可用，"
+                _latencyMessage = $"测试完成：{completed.Count(item => item.State == LatencyState.Available)} 条可用，"
                     + $"{completed.Count(item => item.State == LatencyState.TimedOut)} 条超时，"
                     + $"{completed.Count(item => item.State == LatencyState.Failed)} 条失败";
             }
@@ -608,7 +608,7 @@ public sealed class HostState : IDisposable
                 _profileFromAccount = true; _profileOwnerId = _account.UserId; _profileDeviceId = prepared.Device.Id;
                 // Once a new profile is saved, an engine left in Error or Stopping is disconnected
                 // so the next connect starts from a clean state.
-                if (_engine.Snapshot.State is ConnectionState.Error or ConnectionState.Stopping) await _engine.DisconnectAsync(ct);
+                if (_engine.Snapshot.State is ConnectionState.Failed or ConnectionState.Disconnecting) await _engine.DisconnectAsync(ct);
             }
             else if (prepared.State != "ready" && _profileFromAccount)
             {

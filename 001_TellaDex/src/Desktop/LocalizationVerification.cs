@@ -68,7 +68,7 @@ static class LocalizationVerification
         Ok(System.Globalization.CultureInfo.CurrentCulture.Equals(originalCulture), "Protocol culture unchanged");
         var snapshot = new ClientSnapshot
         {
-            State = ConnectionState.Ready,
+            State = ConnectionState.Starting,
             Routes = new[] { new RouteInfo { Id = "auto", Name = "Provider route", IsAutomatic = true }, new RouteInfo { Id = "jp", Name = "Provider JP", CountryCode = "JP", Available = true } },
             Options = new ConnectionOptions { Region = "JP", RouteId = "auto", Routing = "server" },
             Account = new AccountInfo { Email = "preview@example.invalid", PlanName = "Preview", CanConnect = true, EntitlementState = "active" },
@@ -157,7 +157,7 @@ static class LocalizationVerification
         var now = DateTimeOffset.UtcNow;
         // All samples share TestedAt = now, so they are fresh unless a check evaluates them at a
         // later time.
-        RouteLatency Latency(string id, int ms) => new() { RouteId = id, State = LatencyState.Measured, DelayMs = ms, TestedAt = now };
+        RouteLatency Latency(string id, int ms) => new() { RouteId = id, State = LatencyState.Available, DelayMs = ms, TestedAt = now };
         // Bounds are inclusive: up to 150 ms gives 4, up to 300 gives 3, up to 600 gives 2, and
         // anything above gives 1.
         foreach (var boundary in new (int Delay, int Quality)[] { (150, 4), (151, 3), (300, 3), (301, 2), (600, 2), (601, 1) })

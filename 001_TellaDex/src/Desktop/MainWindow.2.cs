@@ -20,12 +20,12 @@ internal sealed partial class MainWindow : Window
         bool ready = _snapshot.State == TellaDex.Contracts.ConnectionState.Connected;
         // A local connection request counts as pending before the service reports any connecting
         // state.
-        bool pending = _connectionRequest || _snapshot.State is TellaDex.Contracts.ConnectionState.Preparing or TellaDex.Contracts.ConnectionState.Connecting or TellaDex.Contracts.ConnectionState.Reconnecting;
+        bool pending = _connectionRequest || _snapshot.State is TellaDex.Contracts.ConnectionState.Starting or TellaDex.Contracts.ConnectionState.Validating or TellaDex.Contracts.ConnectionState.Connecting or TellaDex.Contracts.ConnectionState.Reconnecting;
         bool disconnecting = _snapshot.State == TellaDex.Contracts.ConnectionState.Disconnecting;
         // Still returning after the state has left Disconnecting, while the scene motion is in its
         // Returning phase.
         bool returningToPort = disconnecting || _voyageScene.Motion.Phase == VoyagePhase.Returning;
-        bool failed = _snapshot.State is TellaDex.Contracts.ConnectionState.Enforced or TellaDex.Contracts.ConnectionState.Failed;
+        bool failed = _snapshot.State is TellaDex.Contracts.ConnectionState.Blocked or TellaDex.Contracts.ConnectionState.Failed;
         bool conflict = HasProxyConflict(_snapshot);
         // Priority: proxy conflict, connected, failed or enforced, pending, returning, docked.
         _voyageTitle.Text = conflict ? UiText.T("检查系统代理") : ready ? UiText.T("自在巡航") : failed ? UiText.T("重新启航") : pending ? _voyageScene.Motion.Phase == VoyagePhase.Departing ? UiText.T("扬帆起航") : UiText.T("海上航行") : returningToPort ? UiText.T("正在返港") : UiText.T("停靠港口");
@@ -214,7 +214,7 @@ internal sealed partial class MainWindow : Window
         var scope = Segments(UiText.T("流量模式"), new[] { new Choice("global", UiText.T("全局")), new Choice("server", UiText.T("规则")) }, modes.Routing, value => ChangeConnectionModesAsync(modes.Mode, value), modesEditable);
         scope.ToolTip = UiText.T("规则沿用服务端策略；切换后自动重连。");
         settings.Children.Add(SettingRow(UiText.T("流量模式"), scope, true));
-        var mode = Segments(UiText.T("连接方式"), new[] { new Choice("proxy", UiText.T("系统代理")), new Choice("tun", UiText.T("虚拟网卡")) }, modes.Mode == ConnectionMode.Tun ? "tun" : "proxy", value => ChangeConnectionModesAsync(value == "tun" ? ConnectionMode.Tun : ConnectionMode.SystemProxy, modes.Routing), modesEditable);
+        var mode = Segments(UiText.T("连接方式"), new[] { new Choice("proxy", UiText.T("系统代理")), new Choice("tun", UiText.T("虚拟网卡")) }, modes.Mode == ConnectionMode.Tun ? "tun" : "proxy", value => ChangeConnectionModesAsync(value == "tun" ? ConnectionMode.Tun : ConnectionMode.Proxy, modes.Routing), modesEditable);
         mode.ToolTip = UiText.T("系统代理覆盖遵循代理的应用；虚拟网卡需要 Windows 授权。");
         settings.Children.Add(SettingRow(UiText.T("连接方式"), mode, false));
         card.Children.Add(settings);

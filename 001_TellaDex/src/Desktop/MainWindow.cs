@@ -254,31 +254,31 @@ internal sealed partial class MainWindow : Window {
     /// active and this exact error code.
     /// </summary>
     private static bool HasProxyConflict(ClientSnapshot snapshot) =>
-        snapshot.State == ConnectionState.Faulted && snapshot.ResourcesActive && snapshot.ErrorCode == "system_proxy_changed";
+        snapshot.State == ConnectionState.Failed && snapshot.ResourcesActive && snapshot.ErrorCode == "system_proxy_changed";
 
     /// <summary>
-    /// Arms match in order, so the proxy-conflict case must come before plain Faulted.
+    /// Arms match in order, so the proxy-conflict case must come before plain Failed.
     /// </summary>
     private static string StateText(ClientSnapshot snapshot) => snapshot.State switch {
         ConnectionState.Connected => UiText.T("已连接"),
-        ConnectionState.Ready => UiText.T("准备启航"),
-        ConnectionState.Preparing => UiText.T("正在验证连接"),
+        ConnectionState.Starting => UiText.T("准备启航"),
+        ConnectionState.Validating => UiText.T("正在验证连接"),
         ConnectionState.Reconnecting => UiText.T("正在重新连接"),
         ConnectionState.Disconnecting => UiText.T("正在停靠"),
-        ConnectionState.Faulted when HasProxyConflict(snapshot) => UiText.T("代理异常"),
-        ConnectionState.Faulted => UiText.T("连接未完成"),
+        ConnectionState.Failed when HasProxyConflict(snapshot) => UiText.T("代理异常"),
+        ConnectionState.Failed => UiText.T("连接未完成"),
         ConnectionState.Blocked => UiText.T("暂不可连接"),
         _ => UiText.T("未连接"),
     };
 
     /// <summary>
-    /// Ready shares the caution colour with the in-progress states. Any state not listed is shown
+    /// Starting shares the caution colour with the in-progress states. Any state not listed is shown
     /// as muted.
     /// </summary>
     private Brush StateBrush(ConnectionState state) => state switch {
         ConnectionState.Connected => Good,
-        ConnectionState.Faulted or ConnectionState.Blocked => Danger,
-        ConnectionState.Ready or ConnectionState.Preparing or ConnectionState.Reconnecting => Caution,
+        ConnectionState.Failed or ConnectionState.Blocked => Danger,
+        ConnectionState.Starting or ConnectionState.Validating or ConnectionState.Reconnecting => Caution,
         _ => Muted,
     };
 

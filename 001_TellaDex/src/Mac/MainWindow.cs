@@ -263,9 +263,9 @@ public sealed partial class MainWindow : Window
         // Nothing to update until Hero has created every label; callers may run before that.
         if(heroTitle is null || heroSubtitle is null || heroAction is null || heroConnect is null || heroStatus is null || heroDot is null || heroButtonContent is null) return;
         var connected = State == ConnectionState.Connected;
-        var connecting = State is ConnectionState.Preparing or ConnectionState.Connecting or ConnectionState.Reconnecting;
+        var connecting = State is ConnectionState.Starting or ConnectionState.Validating or ConnectionState.Connecting or ConnectionState.Reconnecting;
         var disconnecting = State == ConnectionState.Disconnecting;
-        var failed = State is ConnectionState.Failed or ConnectionState.Cancelled;
+        var failed = State is ConnectionState.Failed or ConnectionState.Blocked;
         // Counts as returning while the scene is still in its Returning phase, so the label
         // follows the animation after the state has left Disconnecting.
         var returning = disconnecting || scene.Motion.Phase == VoyagePhase.Returning;
