@@ -1,7 +1,15 @@
 using System;
 using System.Collections.Generic;
+#if MAC
+using Avalonia;
+using Avalonia.Media;
+using TellaDex.Mac.Visuals;
+using Geometry = Avalonia.Media.PathGeometry;
+using StreamGeometry = TellaDex.Mac.Visuals.PortGeometry;
+#else
 using System.Windows;
 using System.Windows.Media;
+#endif
 
 namespace TellaDex.Desktop
 {
@@ -138,7 +146,7 @@ namespace TellaDex.Desktop
 		/// Edge(f.StartPoint) closes each figure. A height with no crossing is dropped.
 		/// </summary>
 		private static (double Y,double Min,double Max)[] CreateBindingBands()
-		{ var flat=((Geometry)Bundle(0)).GetFlattenedPathGeometry(.25,ToleranceType.Absolute); var r=new List<(double,double,double)>(); foreach(double y in new[]{270.0,350,427}){double a=double.PositiveInfinity,b=double.NegativeInfinity; foreach(PathFigure f in flat.Figures){Point p=f.StartPoint; void Edge(Point q){if(p.Y<y&&q.Y>=y||q.Y<y&&p.Y>=y){double x=p.X+(q.X-p.X)*(y-p.Y)/(q.Y-p.Y);a=Math.Min(a,x);b=Math.Max(b,x);}p=q;} foreach(PathSegment s in f.Segments){if(s is PolyLineSegment l)foreach(Point q in l.Points)Edge(q);else if(s is LineSegment ls)Edge(ls.Point);} Edge(f.StartPoint);} if(double.IsFinite(a)&&b>a)r.Add((y,a,b));} return r.ToArray(); }
+		{ var flat=Bundle(0).GetFlattenedPathGeometry(.25,ToleranceType.Absolute); var r=new List<(double,double,double)>(); foreach(double y in new[]{270.0,350,427}){double a=double.PositiveInfinity,b=double.NegativeInfinity; foreach(PathFigure f in flat.Figures){Point p=f.StartPoint; void Edge(Point q){if(p.Y<y&&q.Y>=y||q.Y<y&&p.Y>=y){double x=p.X+(q.X-p.X)*(y-p.Y)/(q.Y-p.Y);a=Math.Min(a,x);b=Math.Max(b,x);}p=q;} foreach(PathSegment s in f.Segments){if(s is PolyLineSegment l)foreach(Point q in l.Points)Edge(q);else if(s is LineSegment ls)Edge(ls.Point);} Edge(f.StartPoint);} if(double.IsFinite(a)&&b>a)r.Add((y,a,b));} return r.ToArray(); }
 		internal static StreamGeometry BundleBindings(double opening)
 		{ double width=1-VoyageMotion.SmoothStep(.03,.7,opening); var result=new StreamGeometry(); using(var c=result.Open()) foreach(var b in BindingBands){double target=740+(b.Y-212)*.055;double l=target+(b.Min-target+2)*width;double r=target+(b.Max-target-2)*width;
 					c.BeginFigure(new(l,b.Y+2*width),false,false);
@@ -164,7 +172,9 @@ namespace TellaDex.Desktop
 					case LineSegment l: c.LineTo(map(l.Point), true, false); break;
 					case PolyLineSegment l: foreach (Point p in l.Points) c.LineTo(map(p), true, false); break;
 					case QuadraticBezierSegment q: c.QuadraticBezierTo(map(q.Point1), map(q.Point2), true, false); break;
+#if !MAC
 					case PolyQuadraticBezierSegment q: for (int i = 0; i < q.Points.Count; i += 2) c.QuadraticBezierTo(map(q.Points[i]), map(q.Points[i+1]), true, false); break;
+#endif
 					// Any other segment type, such as arcs, cannot be mapped point by point.
 					default: throw new NotSupportedException("The brand SVG contains an unsupported segment");
 				}

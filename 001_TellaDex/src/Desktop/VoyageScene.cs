@@ -1,14 +1,31 @@
 using System;
+#if MAC
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Threading;
+using TellaDex.Mac.Visuals;
+using DrawingContext = TellaDex.Mac.Visuals.SceneContext;
+using DrawingGroup = System.Action<TellaDex.Mac.Visuals.SceneContext>;
+using FrameworkElement = Avalonia.Controls.Control;
+using Freezable = Avalonia.AvaloniaObject;
+using RotateTransform = TellaDex.Mac.Visuals.RotateTransform;
+using ScaleTransform = TellaDex.Mac.Visuals.ScaleTransform;
+using StreamGeometry = TellaDex.Mac.Visuals.PortGeometry;
+using StreamGeometryContext = TellaDex.Mac.Visuals.ShapeWriter;
+using TransformGroup = TellaDex.Mac.Visuals.SceneTransformGroup;
+using TranslateTransform = TellaDex.Mac.Visuals.TranslateTransform;
+#else
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Threading;
+#endif
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Windows.Threading;
 using TellaDex.Contracts;
 
 namespace TellaDex.Desktop;
 
-internal sealed class VoyageScene : FrameworkElement
+internal sealed partial class VoyageScene : FrameworkElement
 {
     private static readonly Dictionary<string, Geometry> Shapes = new();
     private static readonly Dictionary<string, Brush> BrushesByColor = new();
@@ -34,13 +51,23 @@ internal sealed class VoyageScene : FrameworkElement
     private bool _darkTheme;
     private static readonly Brush Hull = Gradient("#51b9f1", "#4ab3ec", "#43ace7");
     private static readonly Brush SailCloth = Gradient("#fd8c79", "#fd8e79", "#fe927c");
-    private static readonly Brush LandscapeCountryMask = Freeze(new LinearGradientBrush(new GradientStopCollection
+    private static readonly Brush LandscapeCountryMask = Freeze(new LinearGradientBrush
     {
-        new(Color.FromArgb(20, 255, 255, 255), 0),
-        new(Color.FromArgb(20, 255, 255, 255), .45),
-        new(Colors.White, .76),
-        new(Colors.White, 1)
-    }, new Point(0, 0), new Point(1, 0)));
+#if MAC
+        StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+        EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative),
+#else
+        StartPoint = new Point(0, 0),
+        EndPoint = new Point(1, 0),
+#endif
+        GradientStops =
+        {
+            new(Color.FromArgb(20, 255, 255, 255), 0),
+            new(Color.FromArgb(20, 255, 255, 255), .45),
+            new(Colors.White, .76),
+            new(Colors.White, 1)
+        }
+    });
     private readonly bool _manual;
     private readonly DispatcherTimer _frameWakeup = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(8) };
     private readonly Dictionary<string, double> _backdrops = new();
@@ -69,7 +96,9 @@ internal sealed class VoyageScene : FrameworkElement
         IsHitTestVisible = false;
         Loaded += (_, _) => UpdateClock();
         Unloaded += (_, _) => Stop();
+#if !MAC
         IsVisibleChanged += (_, _) => UpdateClock();
+#endif
         _frameWakeup.Tick += (_, _) =>
         {
             // The timer keeps forcing redraws only while the same conditions that allow the render
@@ -159,8 +188,13 @@ internal sealed class VoyageScene : FrameworkElement
         // pause as elapsed time.
         _lastFrame = Stopwatch.GetTimestamp();
         _lastRenderingTime = TimeSpan.MinValue;
+#if MAC
+        _subscribed = true;
+        RequestFrame();
+#else
         CompositionTarget.Rendering += OnFrame;
         _subscribed = true;
+#endif
     }
 
     // Public so MainWindow's Activated/Deactivated handlers can close
@@ -172,7 +206,9 @@ internal sealed class VoyageScene : FrameworkElement
         // A fresh start must not inherit slow-frame streaks from before the stop.
         _slowFrames = 0;
         if (!_subscribed) return;
+#if !MAC
         CompositionTarget.Rendering -= OnFrame;
+#endif
         _subscribed = false;
     }
 
@@ -184,6 +220,7 @@ internal sealed class VoyageScene : FrameworkElement
 
     private void OnFrame(object? sender, EventArgs args)
     {
+#if !MAC
         if (args is RenderingEventArgs rendering)
         {
             // CompositionTarget.Rendering can fire more than once for the same rendered frame.
@@ -192,6 +229,7 @@ internal sealed class VoyageScene : FrameworkElement
             if (rendering.RenderingTime == _lastRenderingTime) return;
             _lastRenderingTime = rendering.RenderingTime;
         }
+#endif
         long now = Stopwatch.GetTimestamp();
         double seconds = (now - _lastFrame) / (double)Stopwatch.Frequency;
         _lastFrame = now;
@@ -212,9 +250,14 @@ internal sealed class VoyageScene : FrameworkElement
         Advance(Math.Min(seconds, .5));
     }
 
+#if MAC
+    private void OnRender(DrawingContext dc)
+    {
+#else
     protected override void OnRender(DrawingContext dc)
     {
         base.OnRender(dc);
+#endif
         const double designWidth = 660; // scaled-unit denominator, const by design
         if (ActualWidth <= 0 || ActualHeight <= 0) return;
         // All art is authored 660 units wide and scaled uniformly. For example, a 330×400 element
@@ -328,7 +371,7 @@ internal sealed class VoyageScene : FrameworkElement
             // height stops 20 units below the waterline so the submerged part is excluded; it is
             // set only in manual mode.
             Rect bounds = transform.TransformBounds(VoyageBoat.AnimatedHull.Bounds);
-            bounds.Height = Math.Max(0, Math.Min(bounds.Bottom, waterline + 20) - bounds.Top);
+            bounds = new Rect(bounds.X, bounds.Y, bounds.Width, Math.Max(0, Math.Min(bounds.Bottom, waterline + 20) - bounds.Top));
             VisibleBoatBounds = new Rect(bounds.X * scale, bounds.Y * scale, bounds.Width * scale, bounds.Height * scale);
         }
         if (harborOpacity > .001)
@@ -612,11 +655,16 @@ internal sealed class VoyageScene : FrameworkElement
         // The key alone identifies a cache entry. The first callback drawn under a key is kept for
         // good, and later callbacks with the same key are ignored.
         if (StaticLayers.TryGetValue(key, out var group)) return group;
+#if MAC
+        StaticLayers.Add(key, draw);
+        return draw;
+#else
         var drawing = new DrawingGroup();
         using (var dc = drawing.Open()) draw(dc);
         drawing.Freeze();
         StaticLayers.Add(key, drawing);
         return drawing;
+#endif
     }
 
     private static Geometry Shape(string data)
@@ -645,8 +693,13 @@ internal sealed class VoyageScene : FrameworkElement
         if (BrushesByColor.TryGetValue(key, out var cached)) return cached;
         var brush = new LinearGradientBrush
         {
+#if MAC
+            StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+            EndPoint = new RelativePoint(.25, 1, RelativeUnit.Relative),
+#else
             StartPoint = new Point(0, 0),
             EndPoint = new Point(.25, 1),
+#endif
             GradientStops =
             {
                 new GradientStop((Color)ColorConverter.ConvertFromString(top)!, 0),
@@ -668,7 +721,11 @@ internal sealed class VoyageScene : FrameworkElement
         // Pens are keyed by brush instance. This only reuses pens because Fill and Gradient return
         // the same brush for the same string.
         if (Pens.TryGetValue((brush, width), out var cached)) return cached;
+#if MAC
+        var pen = Freeze(new Pen(brush, width) { LineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round });
+#else
         var pen = Freeze(new Pen(brush, width) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round });
+#endif
         Pens.Add((brush, width), pen);
         return pen;
     }

@@ -68,6 +68,12 @@ internal sealed class TranslateTransform(double x, double y)
 internal sealed class RotateTransform(double angle, double cx = 0, double cy = 0)
     : SceneTransform(Matrix.CreateTranslation(-cx, -cy) * Matrix.CreateRotation(angle * Math.PI / 180) * Matrix.CreateTranslation(cx, cy));
 
+internal enum ToleranceType
+{
+    Absolute,
+    Relative,
+}
+
 internal sealed class PortGeometry
 {
     internal PathGeometry Native { get; } = new() { Figures = [] };
@@ -151,9 +157,27 @@ internal sealed class ShapeWriter(PathGeometry geometry) : IDisposable
     }
 }
 
+internal static class ColorConverter
+{
+    public static object ConvertFromString(string value) => Color.Parse(value);
+}
+
 internal static class DrawingCompatibility
 {
     public static void Freeze(this object value)
     {
+    }
+
+    extension(PathGeometry)
+    {
+        /// <summary>
+        /// The shared geometry is parsed straight into path figures, so the original serves as it is.
+        /// </summary>
+        public static PathGeometry CreateFromGeometry(PathGeometry original) => original;
+    }
+
+    extension(Point point)
+    {
+        public double LengthSquared => point.X * point.X + point.Y * point.Y;
     }
 }
