@@ -16,6 +16,13 @@ public sealed class AccountDeviceProvisioner {
 
     public AccountDeviceProvisioner(AccountApi api) => this.api = api;
 
+    /// <summary>
+    /// Called after this device was deactivated. PrepareAsync decides from the device list on
+    /// every call and keeps no device choice between calls, so there is nothing to forget.
+    /// </summary>
+    public void ForgetDeviceIntent() {
+    }
+
     public async Task<DevicePreparation> PrepareAsync(AccountInfo account,
         string? currentProfileDeviceId, bool forceDownload, CancellationToken ct) {
         // Without connect rights no device call is made: entitlement "active" or "pending_vpn"

@@ -316,7 +316,7 @@ public sealed class HostState : IDisposable
                         // the restore is skipped and the current state is returned.
                         if (await _store.LoadAsync("oidc", ct) is null && _account?.CanConnect == false) return Ok(request);
                         if (_accounts.Research.Pending > 0 && !await _accounts.Research.FlushAsync(ct)) return Error(request, "research_flush_pending", "上次网络优化数据正在回传，请稍后再试。");
-                        _account = await _accounts.RestoreAsync(ct);
+                        if ((_account = await _accounts.RestoreSessionAsync(ct)) is null) return Ok(request);
                         _usage = await _accounts.GetUsageAsync(ct);
                         await PrepareAccountDeviceAsync(false, ct);
                         return Ok(request);

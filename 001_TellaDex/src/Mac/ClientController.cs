@@ -65,7 +65,7 @@ internal sealed class ClientController
     Account=await Api.GetAccountAsync(ct);
     lastAccountSuccess=DateTimeOffset.UtcNow;
     if(!Account.CanConnect&&accountProfile)Revoke();}
-  catch(AccountApiException e)when(e.ErrorCode=="unauthenticated")
+  catch(AccountApiException e)when(e.ErrorCode=="authentication_failed")
    {Account=null;
     Api.Research.Stop();Revoke();}
   catch(OperationCanceledException)when(ct.IsCancellationRequested){}
@@ -307,14 +307,14 @@ internal sealed class ClientController
   if(session==null&&(accountProfile||!catalog.HasProfile))
   {var prepared=await new AccountDeviceProvisioner(Api).PrepareAsync(Account,null,true,ct);
    if(prepared.Profile!=null){var previousRoutes=Routes;catalog.Load(prepared.Profile);Preferences.Options=catalog.ResolveSelection(Preferences.Options,previousRoutes);accountProfile=true;}Notify(prepared.Message);}}
- catch(AccountApiException e)when(e.ErrorCode=="unauthenticated")
+ catch(AccountApiException e)when(e.ErrorCode=="authentication_failed")
  {Account=null;Usage=new();await StopMeshAsync(true);if(accountProfile){await DisconnectAsync();catalog.Clear();Delays.Clear();}Notify("登录已过期或此设备已被移除，请重新登录。");}
  catch when(accountProfile&&(session!=null||mesh!=null)&&
    DateTimeOffset.UtcNow-lastAccountSuccess>TimeSpan.FromSeconds(90))
   {await StopMeshAsync(false);await DisconnectAsync();throw;}
  Notify();}
  public async Task LogoutAsync(CancellationToken ct)
- {await StopMeshAsync(true);await DisconnectAsync();await Api.LogoutAsync(false,ct);
+ {await StopMeshAsync(true);await DisconnectAsync();await Api.DeactivateCurrentDeviceAsync(ct);
   Account=null;Usage=new();
   catalog.Clear();accountProfile=false;Delays.Clear();Notify("已退出账号。");}
  /// <summary>
@@ -575,7 +575,7 @@ internal sealed class ClientController
    if(Mesh.FileKeysSupported)
    {if(FleetFiles==null||!FleetFiles.IsSession(Mesh))
     {FleetFiles?.Dispose();FleetFiles=new(Mesh);}
-    var local=await Api.MeshAsync("file-key",new{grant=mesh.Grant,fingerprint=FleetFiles.Fingerprint},ct);
+    var local=await Api.MeshAsync("file-key",new{grant=mesh.Grant,filePin=FleetFiles.Fingerprint},ct);
     var members=(local["Members"] as JsonArray??[]).OfType<JsonObject>()
      .ToDictionary(m=>(string)m["Device"]!);
     Mesh=Mesh with{Members=Mesh.Members?.Select(m=>members.TryGetValue(m.Device,out var x)
