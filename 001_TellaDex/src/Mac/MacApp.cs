@@ -22,6 +22,7 @@ public sealed class MacApp : Application
         {
             var window = new MainWindow();
             lifetime.MainWindow = window;
+            if (Program.RenderSmokePath is { } smoke) window.Opened += async (_, _) => lifetime.Shutdown(await window.RenderSmokeAsync(smoke));
             // Shutdown is cancelled while the window reports it cannot exit yet. The window is
             // asked to exit through its own path instead.
             lifetime.ShutdownRequested += (_, e) =>

@@ -53,8 +53,7 @@ internal static class Program
             // Disposing a null lock is a no-op. Otherwise the lock is held until the desktop
             // lifetime ends.
             using (instanceLock)
-                Build().StartWithClassicDesktopLifetime(args);
-            return 0;
+                return Build().StartWithClassicDesktopLifetime(args);
         }
         catch
         {
