@@ -109,7 +109,7 @@ public sealed class LanFiles : IDisposable
     public PeerFiles Transfers { get; }
     public LanAdapter Adapter { get; }
     public bool Active => Volatile.Read(ref stopped) == 0;
-    public string StopReason { get; private set; }
+    public string? StopReason { get; private set; }
 
     private LanFiles(LanAdapter adapter,LocalFileFirewall firewall,string deviceId)
     {

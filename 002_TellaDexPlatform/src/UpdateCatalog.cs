@@ -113,11 +113,14 @@ public sealed record ClientRelease(
     public Uri Page => new("https://downloads.example/downloads.html");
 
     /// <summary>Selects the asset required by the installed package kind.</summary>
-    public ReleaseAsset Asset(UpdatePackageKind kind) => kind == UpdatePackageKind.Installed ? Installer : Portable;
+    public ReleaseAsset Asset(UpdatePackageKind kind) => kind == UpdatePackageKind.Installer ? Installer : Portable;
 }
 
+/// <summary>How the client is installed: by the setup program, or as a portable folder. Stored as a number in install-plan.json.</summary>
+public enum UpdatePackageKind { Installer, Portable }
+
 /// <summary>Compatible update, if any, and the highest published version seen during discovery.</summary>
-public sealed record UpdateDiscovery(ClientRelease? Update, ReleaseVersion LatestPublished);
+public sealed record UpdateDiscovery(ClientRelease? Update, ReleaseVersion? LatestPublished);
 
 /// <summary>A downloaded update package for one release.</summary>
 public sealed record DownloadedUpdate(
