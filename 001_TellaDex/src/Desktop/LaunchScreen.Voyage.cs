@@ -24,8 +24,8 @@ internal sealed class VoyageMotion
     public void SetState(ConnectionState state, bool request)
     {
         var connected = state == ConnectionState.Connected;
-        var idle = connected || state is ConnectionState.Warning or ConnectionState.Failure or ConnectionState.Recovery ||
-                   request && state is not (ConnectionState.Connecting or ConnectionState.SigningIn or ConnectionState.Syncing);
+        var idle = connected || state is ConnectionState.Connecting or ConnectionState.Starting or ConnectionState.Validating or ConnectionState.Reconnecting ||
+                   request && state is not (ConnectionState.Disconnecting or ConnectionState.Failed or ConnectionState.Blocked);
         // A boat already out past 0.04 starts at 2.4, skipping the winching delay; otherwise the
         // delay is counted from zero.
         if (idle && !_requested) _departureTime = Travel > 0.04 ? 2.4 : 0;

@@ -37,7 +37,7 @@ internal static partial class UiText
     }
 
     public static bool IsSupported(string? language) => language is "zh" or "en" or "fr";
-    public static string ResolveLanguage(string? saved, string installed, CultureInfo? systemCulture = null)
+    public static string ResolveLanguage(string? saved, string? installed, CultureInfo? systemCulture = null)
         => Normalize(IsSupported(saved) ? saved : installed, systemCulture);
     public static string PreferredLanguage(IEnumerable<string> languages)
     {
@@ -51,6 +51,11 @@ internal static partial class UiText
         return "en";
     }
     public static void Select(string? language) => Language = Normalize(language);
+    /// <summary>
+    /// Chinese is the source text; a key missing from the table comes back as given.
+    /// </summary>
+    public static string T(string source) =>
+        Language == "zh" || !Catalog.TryGetValue(source, out var values) ? source : values[Language == "en" ? 0 : 1];
     public static string Format(FormattableString value)
     {
         var format = value.Format;
