@@ -8,7 +8,10 @@ namespace TellaDex.Platform;
 /// earlier results cannot satisfy the same egress state.</summary>
 public static class EgressHealthProbe
 {
-    public static IReadOnlyList<string> Targets { get; } = Array.AsReadOnly(
+    /// <summary>
+    /// Settable so a test or lab run can point the probe at a local endpoint.
+    /// </summary>
+    public static IReadOnlyList<string> Targets { get; set; } = Array.AsReadOnly(
         ["https://www.gstatic.com/generate_204", "https://cp.cloudflare.com/generate_204"]);
 
     public static async Task VerifyAsync(HttpClient client, CancellationToken cancellationToken = default)
