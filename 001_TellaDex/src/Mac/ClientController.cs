@@ -417,6 +417,19 @@ internal sealed class ClientController
    catch{Delays[r.Id]="不可达";ObserveLatency(r,"failed");}finally{limit.Release();Notify();}}));
    Notify("延迟为 HTTPS 请求耗时，不代表吞吐速度或完整 VPN 验收。");}
  /// <summary>
+ /// Favourites keep the UiPreferences limits (500 ids of at most 200 characters); preview never saves.
+ /// </summary>
+ public async Task SetFavoriteAsync(string routeId,bool favorite)
+ {if(!favorite)Preferences.Favorites.Remove(routeId);
+  else if(routeId.Length<=200&&Preferences.Favorites.Count<500)Preferences.Favorites.Add(routeId);
+  Notify();if(Program.Preview)return;
+  try{await SavePreferencesAsync(CancellationToken.None);}catch(Exception error){Error(error);}}
+ /// <summary>
+ /// Tests one route; failures are reported through Error, since the caller does not wait.
+ /// </summary>
+ public async Task TestAsync(string routeId)
+ {try{await TestRoutesAsync(CancellationToken.None,routeId);}catch(Exception error){Error(error);}}
+ /// <summary>
  /// Going offline is best effort, limited to 3 s, and attempted only while signed in.
  /// </summary>
  public async Task ExitAsync(){StopLocalFiles();await StopMeshAsync(true);await DisconnectAsync();if(Account!=null){using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(3));try{await Api.OfflineAsync(timeout.Token);}catch{}}api?.Dispose();updates.Dispose();}

@@ -15,7 +15,7 @@ namespace TellaDex.Mac;
 /// Owns the supervisor, the core process, a proxy or TUN lease and the session directory.
 /// DisposeAsync releases all of them.
 /// </summary>
-internal sealed class CoreSession : IAsyncDisposable
+internal sealed class CoreSession : IAsyncDisposable, IDisposable
 {
     public const string ProbeUrl = "https://www.gstatic.com/generate_204";
     private Process? supervisor;
@@ -105,6 +105,11 @@ internal sealed class CoreSession : IAsyncDisposable
         }
         catch { await session.DisposeAsync(); throw; }
     }
+
+    /// <summary>
+    /// A proxy-mode core for latency probes only; it never touches the system proxy.
+    /// </summary>
+    public static Task<CoreSession> StartForProfileAsync(JsonObject profile, string route, CancellationToken ct) => StartAsync(profile, route, ct);
 
     public async Task VerifyAsync(CancellationToken ct)
     {
@@ -206,6 +211,12 @@ internal sealed class CoreSession : IAsyncDisposable
             Directory.Delete(directory, true); directory = null;
         }
     }
+
+    /// <summary>
+    /// A second dispose finds nothing left to release. Runs off the UI thread, whose context the
+    /// awaits inside DisposeAsync would otherwise need.
+    /// </summary>
+    public void Dispose() => Task.Run(() => DisposeAsync().AsTask()).GetAwaiter().GetResult();
 
     internal static string VerifiedCore()
     {

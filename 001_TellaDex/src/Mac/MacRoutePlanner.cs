@@ -54,7 +54,7 @@ internal static class MacRoutePlanner
         if (result.Count is 0 or > 64) throw new ProfileException("region_unavailable", "所选地区暂没有可用线路");
         return result;
     }
-    public static async Task ConnectAsync(AccountApi account, JsonObject cached, ConnectionOptions options,
+    public static async Task ConnectAsync(AccountApi? account, JsonObject cached, ConnectionOptions options,
         Action<string> progress, Action<RouteInfo, int> latency, Func<JsonObject, string, Task> connect, Func<Task> cleanup, CancellationToken ct)
     {
         // Kept across retries: the last decision, the candidate signature sent to the server,
@@ -105,7 +105,7 @@ internal static class MacRoutePlanner
             {
                 // Sends at most the 16 fastest route ids by mean latency, and probes only for
                 // routes not yet tried.
-                decision = await account.RouteDecisionAsync(measured.Values.OrderBy(s => s.Milliseconds.Average()).Select(s => s.RouteId).Take(16).ToArray(),
+                decision = account is null ? LocalDecision(candidates, measured.Values, used, revision) : await account.RouteDecisionAsync(measured.Values.OrderBy(s => s.Milliseconds.Average()).Select(s => s.RouteId).Take(16).ToArray(),
                     profile, options, revision, measured.Values.Where(s => !used.Contains(s.RouteId)).ToArray(), ct);
                 // The decision must name a measured, untried candidate, carry revision + 1 and
                 // repeat its server, country and protocol.
@@ -124,10 +124,25 @@ internal static class MacRoutePlanner
                 revision = decision!["revision"]!.GetValue<int>();
                 // The failed route is reported with a 5000 ms sample so the next assignment can
                 // move away from it.
-                decision = await account.RouteDecisionAsync([], profile, options, revision, [new RouteProbe(chosen.Id, [5000])], default);
+                decision = account is null ? LocalDecision(candidates, measured.Values, used, revision) : await account.RouteDecisionAsync([], profile, options, revision, [new RouteProbe(chosen.Id, [5000])], default);
                 reauthorized = true;
             }
         }
+    }
+    /// <summary>
+    /// Without an account (an imported profile) the route is decided here, in the shape the account
+    /// service answers: the fastest measured candidate not tried yet.
+    /// </summary>
+    internal static JsonObject LocalDecision(IReadOnlyList<RouteInfo> candidates, IEnumerable<RouteProbe> measured, ISet<string> used, int revision)
+    {
+        var route = measured.Where(s => !used.Contains(s.RouteId)).OrderBy(s => s.Milliseconds.Average())
+            .Select(s => candidates.First(r => r.Id == s.RouteId)).FirstOrDefault()
+            ?? throw new ProfileException("region_unavailable", "所选地区暂没有可用线路");
+        return new JsonObject
+        {
+            ["route_id"] = route.Id, ["revision"] = revision + 1, ["server_id"] = route.ServerId, ["country"] = route.CountryCode, ["protocol"] = Protocol(route.Protocol),
+            ["candidates"] = new JsonArray([.. candidates.Select(r => (JsonNode?)new JsonObject { ["id"] = r.Id, ["server_id"] = r.ServerId, ["country"] = r.CountryCode, ["protocol"] = Protocol(r.Protocol) })])
+        };
     }
     internal static void ValidateDecision(JsonObject decision, IReadOnlyList<RouteInfo> candidates, ISet<string> measured, ISet<string> used, int revision)
     {

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TellaDex.BusinessCore;
 using TellaDex.Contracts;
 
 namespace TellaDex.Mac;

@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
         var iconPath=Path.Combine(AppContext.BaseDirectory,"assets","brand","TellaDex.ico");
         // The icon path is resolved from the app's base directory, not the current working
         // directory.
-        Icon=new WindowIcon(iconPath);
+        base.Icon=new WindowIcon(iconPath);
         tray = new TrayIcon
         {
             Icon = new WindowIcon(iconPath),

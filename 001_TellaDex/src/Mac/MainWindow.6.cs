@@ -7,12 +7,13 @@ namespace TellaDex.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    private async void SelectRoute(RouteState route)
+    private async Task SelectRouteAsync(string routeId)
     {
+        var route = Routes.First(r => r.Id == routeId);
         client.Route = route.Id;
         client.Protocol = "auto";
         // Automatic routes, and routes with no country code, fall back to the region "auto".
-        client.Region = route.IsAutomatic ? "auto" : route.CountryCode ?? "auto";
+        client.Region = route.IsAutomatic || route.CountryCode == "" ? "auto" : route.CountryCode;
         // Keep the cached snapshot on the new route so a later redraw shows the selection. Skipped
         // when nothing has been rendered yet.
         if (renderSnapshot is not null)
@@ -20,7 +21,7 @@ public sealed partial class MainWindow : Window
         await PersistSelectionAsync();
     }
 
-    private async void ToggleFavorite(RouteState route)
+    private async void ToggleFavorite(RouteInfo route)
     {
         // Add returns false when the id is already a favourite, so a second click removes it.
         if (!client.Preferences.Favorites.Add(route.Id))
@@ -31,7 +32,7 @@ public sealed partial class MainWindow : Window
         await RunAsync(client.SavePreferencesAsync, false);
     }
 
-    private async void TestRoute(RouteState route)
+    private async void TestRoute(RouteInfo route)
     {
         await RunAsync(ct => client.TestRoutesAsync(ct, route.Id), true);
     }
@@ -39,15 +40,15 @@ public sealed partial class MainWindow : Window
     private Task MeshConnectActionAsync(bool connected, CancellationToken ct) =>
         client.MeshActionAsync(connected ? "disconnect" : "connect", null, ct);
 
-    private async void SendToMember(MeshMember member)
+    private async Task SendMeshFileAsync(MeshMember member)
     {
         await ChooseSendAsync(client.FleetFiles, member.Device);
     }
 
-    private async void RemoveMember(MeshMember member)
+    private async Task RemoveMeshMemberAsync(MeshMember member)
     {
         if (await ConfirmAsync("移除舰队成员", $"确定将“{member.Name}”移出舰队？"))
-            await RunAsync(ct => client.MeshActionAsync("remove", [member.Device], ct), true);
+            await RunAsync(ct => client.MeshActionAsync("remove", new { device = member.Device }, ct), true);
     }
 
     private static void PlaceOnCanvas(Canvas canvas, Control child, double x, double y)
@@ -57,7 +58,7 @@ public sealed partial class MainWindow : Window
         canvas.Children.Add(child);
     }
 
-    private async void OnHeroConnectClick()
+    private async Task DirectAction()
     {
         await HandleConnectAsync();
     }

@@ -11,7 +11,6 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Core = TellaDex.Client.TellaDexCore;
 
 public sealed partial class MainWindow
 {

@@ -59,16 +59,16 @@ public sealed partial class MainWindow : Window
         Padding = padding ?? new Thickness(24)
     };
 
-    private Button Button(object content, Action action, bool primary = false, IBrush? background = null, double radius = 11)
+    private Button Button(object content, Action action, bool primary = false, IBrush? background = null, double radius = 11, IBrush? fill = null, double fontSize = 13)
     {
         var button = new Button
         {
             Content = content,
-            Background = background ?? (primary ? Primary : Surface),
+            Background = background ?? fill ?? (primary ? Primary : Surface),
             Foreground = primary ? PrimaryText : Ink,
             BorderBrush = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            FontSize = 13,
+            FontSize = fontSize,
             Padding = new Thickness(16, 9),
             CornerRadius = new CornerRadius(radius),
             HorizontalAlignment = HorizontalAlignment.Stretch,
