@@ -168,6 +168,7 @@ public sealed class AccountApi : IDisposable {
         await SendAsync(HttpMethod.Post, "route/decision", new {
             ranked = rankedRouteIds,
             revision,
+            route_id = options.RouteId,
             region = options.Region,
             protocol = options.Protocol,
             routing = options.Routing,

@@ -16,16 +16,18 @@
 //   GET  /devices/{id}/profile *    -> the profile set for the account (403 entitlement_required, 404 profile_missing)
 //   GET  /usage *                   -> {available, partial, truncated, missing_sources, protocols, updated_at, window_from, window_until}
 //   POST /research * {version, dropped, events} -> {accepted, consent} (409 research_consent_required without consent)
-//   POST /route/decision * {ranked, revision, region, protocol, probes:[{route_id, milliseconds}]}
+//   POST /route/decision * {ranked, revision, route_id, region, protocol, probes:[{route_id, milliseconds}]}
 //        -> {route_id, revision (= revision + 1), server_id, country, protocol, candidates:[{id, server_id, country, protocol}]}
-//        Candidates are the account's routes in the chosen region and protocol; the choice is the best-ranked one
-//        not yet reported failed (a sample of 5000 ms or more marks a route failed for this device).
+//        Candidates are the nodes of the account's profile (id = node name; "server_id", "country", "available" fields)
+//        that the chosen route_id names, or with "auto" those in a fallback group of the "VPN" select group, within the
+//        chosen region and protocol, in profile order. The choice is the best-ranked candidate not yet reported failed
+//        (a sample of 5000 ms or more marks a route failed for this device); ranked [] keeps the last ranking.
 //   POST /mesh/{action} *           -> the room (Room, Name, Device, Ip, Owner, FileKeysSupported, Members, Invite, ...);
 //        create {name}, invite, join {invite}, state, remove {device}, leave, dissolve, lease {grant}, file-key {grant, filePin}
 //   GET  /shop                      -> {available, offers:[{id, name, kind, quotaBytes, unlimited}]}
 // Test-only calls (nothing in the product makes them):
 //   POST /admin/users {email, password}   -> {id}; a new account has no plan and cannot connect
-//   POST /admin/plan {email, plan, state?, profile?, routes?:[{id, server_id, country, protocol}]} -> {}
+//   POST /admin/plan {email, plan, state?, profile?} -> {}
 //        plan is a shop offer id; state defaults to "active" (the only state that grants connection)
 //   POST /admin/consent {email, granted}  -> {}; research consent for the account
 using System.Security.Cryptography;
@@ -70,7 +72,7 @@ public static class AccountService {
         }));
         app.MapGet("/devices", (HttpContext c) => state.Run(c, s => state.Devices.Where(d => d.UserId == s.User.Id).OrderBy(d => d.Status != "active")
             .Select(d => new { id = d.Id, name = d.Name, client = d.Client, status = d.Status, hasSubscription = s.User.CanConnect,
-                protocols = s.User.Routes.Select(r => Text(r, "protocol")).Distinct() })));
+                protocols = State.Routes(s.User.Profile, "auto", "auto", "auto").Select(r => Text(r, "protocol")).Distinct() })));
         app.MapGet("/devices/{id}/profile", (HttpContext c, string id) => state.Run(c, s => {
             if (!state.Devices.Any(d => d.Id == id && d.UserId == s.User.Id)) throw new Failure(404, "device_not_found", "设备不属于此账号。");
             if (!s.User.CanConnect) throw new Failure(403, "entitlement_required", "账户套餐不能连接，请在官网检查套餐状态。");
@@ -107,7 +109,6 @@ public static class AccountService {
         public bool Consent;
         public long ResearchEvents;
         public JsonObject? Profile;
-        public List<JsonObject> Routes = [];
         public bool CanConnect => Plan != "" && PlanState == "active";
     }
 

@@ -46,7 +46,6 @@ internal sealed class State {
         user.Plan = plan;
         user.PlanState = Text(body, "state") is { Length: > 0 } planState ? planState : "active";
         if (body["profile"] is JsonObject profile) user.Profile = (JsonObject)profile.DeepClone();
-        if (body["routes"] is JsonArray routes) user.Routes = [.. routes.OfType<JsonObject>().Select(r => (JsonObject)r.DeepClone())];
         return null;
     }
 
@@ -89,8 +88,7 @@ internal sealed class State {
         if (ranked.Count > 0) { device.Ranking = ranked; device.Failed.Clear(); }
         foreach (var probe in (body["probes"] as JsonArray ?? []).OfType<JsonObject>())
             if ((probe["milliseconds"] as JsonArray ?? []).Any(m => (int?)m >= 5000)) device.Failed.Add(Text(probe, "route_id"));
-        var candidates = caller.User.Routes.Where(r => (region is "" or "auto" || Text(r, "country") == region)
-            && (protocol is "" or "auto" || Text(r, "protocol") == protocol)).ToList();
+        var candidates = Routes(caller.User.Profile, Text(body, "route_id"), region, protocol);
         var chosen = device.Ranking.Where(id => !device.Failed.Contains(id)).Select(id => candidates.FirstOrDefault(r => Text(r, "id") == id))
             .FirstOrDefault(r => r is not null) ?? throw new Failure(409, "region_unavailable", "所选地区暂没有可用线路");
         device.Revision = (int?)body["revision"] + 1 ?? 1;
@@ -153,6 +151,24 @@ internal sealed class State {
             default:
                 throw new Failure(404, "operation_unknown", "未知组网操作。");
         }
+    }
+
+    /// <summary>
+    /// The profile's routes as the client lists them (see the header of AccountService.cs).
+    /// </summary>
+    public static List<JsonObject> Routes(JsonObject? profile, string route, string region, string protocol) {
+        var groups = (profile?["proxy-groups"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+        var select = groups.FirstOrDefault(g => Text(g, "name") == "VPN" && Text(g, "type") == "select");
+        var members = (select?["proxies"] as JsonArray ?? []).Select(n => (string?)n).ToHashSet();
+        var approved = groups.Where(g => members.Contains(Text(g, "name")) && Text(g, "type") == "fallback")
+            .SelectMany(g => (g["proxies"] as JsonArray ?? []).Select(n => (string?)n)).ToHashSet();
+        return [.. (profile?["proxies"] as JsonArray ?? []).OfType<JsonObject>()
+            .Where(n => n["available"] is not JsonValue flag || !flag.TryGetValue(out bool on) || on)
+            .Select(n => new JsonObject { ["id"] = Text(n, "name"), ["server_id"] = Text(n, "server_id"), ["country"] = Text(n, "country").ToUpperInvariant(),
+                ["protocol"] = Text(n, "type").ToLowerInvariant() switch { "vless" when n["reality-opts"] is JsonObject => "reality",
+                    "wireguard" when n["amnezia-wg-option"] is JsonObject => "amneziawg", var type => type } })
+            .Where(r => (route is "" or "auto" ? approved.Contains(Text(r, "id")) : Text(r, "id") == route)
+                && (region is "" or "auto" || Text(r, "country") == region) && (protocol is "" or "auto" || Text(r, "protocol") == protocol))];
     }
 
     private IEnumerable<Device> Members(Room room) => room.Members.Select(id => Devices.First(d => d.Id == id));
