@@ -102,6 +102,22 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ResearchIsCollectedOnlyWithConsentAndFlushedToTheService()
+    {
+        using var api = Api();
+        await api.LoginAsync("pilot@example.test", "正确密码", default);
+        Assert.False(api.Research.Enabled);
+        using var http = new HttpClient { BaseAddress = _address };
+        (await http.PostAsJsonAsync("admin/consent", new { email = "pilot@example.test", granted = true })).EnsureSuccessStatusCode();
+        // The consent arrives with the next heartbeat.
+        await api.HeartbeatAsync(default);
+        api.Research.Enqueue(new NativeObservation("native_connection_state", new Dictionary<string, string> { ["state"] = "connected" }));
+        Assert.Equal(1, api.Research.Pending);
+        Assert.True(await api.Research.FlushAsync(default));
+        Assert.Equal(0, api.Research.Pending);
+    }
+
+    [Fact]
     public async Task FailedResearchFlushReturnsFalseAndKeepsTheEvents()
     {
         using var research = new NativeResearch((_, _) => throw new HttpRequestException("offline"));
