@@ -1,7 +1,10 @@
 extern alias mac;
+using System.IO.Pipes;
 using mac::TellaDex.Desktop;
 using TellaDex.Contracts;
 using TellaDex.Localization;
+using TellaDex.Platform;
+using HostClient = TellaDex.Desktop.HostClient;
 
 namespace TellaDex.Tests;
 
@@ -58,5 +61,46 @@ public class DesktopTests
             Assert.Equal("语言", UiText.T("语言"));
         }
         finally { UiText.Select("zh"); }
+    }
+
+    [Fact]
+    public async Task HostClientExchangesFramesAndReusesItsConnection()
+    {
+        var name = "telladex-test-" + Guid.NewGuid().ToString("N");
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        // One server instance only: a second request must travel on the first connection.
+        await using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var serving = Task.Run(async () =>
+        {
+            await server.WaitForConnectionAsync(timeout.Token);
+            var seen = new List<string>();
+            while (await PipeWire.ReadAsync<ApiRequest>(server, timeout.Token) is { } request)
+            {
+                seen.Add(request.Operation + ":" + request.Payload.ValueKind);
+                var id = request.Operation == "mesh.leave" ? "other" : request.Id;
+                await PipeWire.WriteAsync(server, new ApiResponse { Id = id, Success = true, Snapshot = new ClientSnapshot { State = ConnectionState.Connected } }, timeout.Token);
+            }
+            return seen;
+        });
+        using (var client = new HostClient(name))
+        {
+            Assert.True((await client.InvokeAsync("snapshot", null, timeout.Token)).Success);
+            var created = await client.InvokeAsync("mesh.create", new { name = "周末" }, timeout.Token);
+            Assert.Equal(ConnectionState.Connected, created.Snapshot.State);
+            // A reply to another request is refused as a broken connection.
+            await Assert.ThrowsAsync<IOException>(() => client.InvokeAsync("mesh.leave", null, timeout.Token));
+        }
+        Assert.Equal(["snapshot:Null", "mesh.create:Object", "mesh.leave:Null"], await serving);
+    }
+
+    [Fact]
+    public void UpdatesInstallOnlyWhileNothingIsConnected()
+    {
+        var idle = new ClientSnapshot();
+        Assert.True(UpdatePolicy.CanInstall(idle, false));
+        Assert.False(UpdatePolicy.CanInstall(idle, true));
+        Assert.False(UpdatePolicy.CanInstall(idle with { State = ConnectionState.Connecting, ResourcesActive = true }, false));
+        Assert.False(UpdatePolicy.CanInstall(idle with { ResourcesActive = true }, false));
+        Assert.False(UpdatePolicy.CanInstall(idle with { Mesh = new MeshStatus(State: "已连接") }, false));
     }
 }

@@ -116,7 +116,7 @@ static class LocalizationVerification
                 }
             }
         }
-        foreach (var state in new[] { ConnectionState.MeshSyncing, ConnectionState.Connecting, ConnectionState.Disconnected, ConnectionState.CloseRequired })
+        foreach (var state in new[] { ConnectionState.Validating, ConnectionState.Connecting, ConnectionState.Disconnected, ConnectionState.Disconnecting })
         {
             foreach (var language in new[] { "zh", "en", "fr" })
             {
@@ -141,9 +141,9 @@ static class LocalizationVerification
         foreach (var language in UiText.Languages)
         {
             window.SetRenderLanguage(language.Code);
-            // The state is Disconnected while resources are still active. The UI must show the
+            // The state is Failed while resources are still active. The UI must show the
             // proxy problem and the disconnect action, not the "incomplete connection" text.
-            window.SetRenderSnapshot(snapshot with { State = ConnectionState.Disconnected, ResourcesActive = true, ErrorCode = "system_proxy_changed", Message = "系统代理设置已变化，部分应用可能无法按当前设置连接。客户端会自动复查。" }, "home");
+            window.SetRenderSnapshot(snapshot with { State = ConnectionState.Failed, ResourcesActive = true, ErrorCode = "system_proxy_changed", Message = "系统代理设置已变化，部分应用可能无法按当前设置连接。客户端会自动复查。" }, "home");
             window.AdvanceRenderScene(0, true);
             window.Root.UpdateLayout();
             var visible = Descendants<TextBlock>(window.Root).Where(t => t.IsVisible).Select(t => t.Text).ToHashSet();

@@ -230,7 +230,7 @@ internal sealed partial class MainWindow : Window
         // The finally still records the final transfer list if Dispose throws.
         var session = _localFiles; _localFiles = null;
         try { session?.Dispose(); }
-        finally { if (session is not null) { _localItems = session.Transfers.Items.Select(item => item with { Phase = item.Phase switch { FilePhase.Offered or FilePhase.Requested or FilePhase.Receiving => FilePhase.Cancelled, FilePhase.Sending => item.Bytes == item.Size ? FilePhase.Receiving : FilePhase.OutboundPairing, FilePhase.Waiting or FilePhase.Preparing => FilePhase.Cancelled, _ => item.Phase } }).ToArray(); _localPeers = []; _localView = ""; } }
+        finally { if (session is not null) { _localItems = session.Transfers.Items.Select(item => item with { Phase = item.Phase switch { FilePhase.Pending or FilePhase.Offering or FilePhase.Receiving => FilePhase.Canceled, FilePhase.Sending => item.Bytes == item.Size ? FilePhase.Unconfirmed : FilePhase.Failed, FilePhase.Connecting or FilePhase.Checking => FilePhase.Canceled, _ => item.Phase } }).ToArray(); _localPeers = []; _localView = ""; } }
     }
     private void SyncLocalFiles()
     {
@@ -245,7 +245,7 @@ internal sealed partial class MainWindow : Window
         // Ids no longer listed are dropped, so the set stays bounded. Add returning false then
         // limits each offer to one tray notice.
         _localNotified.IntersectWith(_localItems.Select(i => i.Id));
-        foreach (var item in _localItems.Where(i => i.Phase == FilePhase.Offered && _localNotified.Add(i.Id))) _tray?.ShowBalloonTip(5000, UiText.T("局域网文件请求"), item.Peer + UiText.T(" 想发送 ") + item.Name, Forms.ToolTipIcon.Info);
+        foreach (var item in _localItems.Where(i => i.Phase == FilePhase.Pending && _localNotified.Add(i.Id))) _tray?.ShowBalloonTip(5000, UiText.T("局域网文件请求"), item.Peer + UiText.T(" 想发送 ") + item.Name, Forms.ToolTipIcon.Info);
         // Serializing peers and items gives a cheap change check. The files page is rebuilt only
         // when it differs.
         var view = JsonSerializer.Serialize(new { Peers = _localPeers, Items = _localItems });

@@ -75,7 +75,7 @@ namespace TellaDex.Desktop
             _localAdapters=new[]{new Contracts.LanAdapter("fixture","Wi-Fi","192.0.2.12",24,"fixture")};
             _localPeers=new[]{new Platform.LocalFilePeer("fixture-peer","附近测试机","192.0.2.20","12345678")};
             // 24L*1024L*1024L is 24 MiB, i.e. 25,165,824 bytes.
-            _localItems=new[]{new Platform.MeshFileItem(Guid.Empty,"附近测试机","照片.zip",24L*1024L*1024L,true,Platform.FilePhase.Checking,0,"","12345678",0,false)};
+            _localItems=new[]{new Platform.MeshFileItem(Guid.Empty,"附近测试机","照片.zip",24L*1024L*1024L,true,Platform.FilePhase.Pending,0,"","12345678",0,false)};
         }
         /// <summary>
         /// The store is created on first use and reused after that.
@@ -253,7 +253,7 @@ namespace TellaDex.Desktop
             // The expiry is set even when no invitation is shown.
             _invite=invitation?"TELLADEX-DEMO-INVITE-NOT-A-REAL-CODE":null;_inviteExpires=DateTimeOffset.UtcNow.AddMinutes(10);_meshManagementOpen=false;
             // 240L*1024L is 245,760 bytes.
-            _fileItems=pending?new[]{new Platform.MeshFileItem(Guid.NewGuid(),"异地测试机","项目资料.zip",240L*1024L,true,Platform.FilePhase.Checking,0,"","",0,false)}:Array.Empty<Platform.MeshFileItem>();
+            _fileItems=pending?new[]{new Platform.MeshFileItem(Guid.NewGuid(),"异地测试机","项目资料.zip",240L*1024L,true,Platform.FilePhase.Pending,0,"","",0,false)}:Array.Empty<Platform.MeshFileItem>();
         }
     }
 }

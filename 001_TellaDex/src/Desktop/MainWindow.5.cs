@@ -107,7 +107,7 @@ sealed partial class MainWindow : Window
         // The transfer card is built here so the alert's button can scroll to it. It is added to
         // the page later, below the roster.
         var transferCard = WorkspaceCard(files);
-        var incoming = _fileItems.Count(i => i.Phase == FilePhase.Incoming);
+        var incoming = _fileItems.Count(i => i.Phase == FilePhase.Pending);
         if (incoming > 0)
         {
             var alert = new DockPanel();
@@ -225,7 +225,7 @@ sealed partial class MainWindow : Window
         };
         // Enter submits only when the button is enabled. It is marked handled so the key goes no
         // further.
-        value.KeyDown += (_, e) => { if (e.Key == Key.Enter && submit.IsEnabled) { e.Handled = true; submit.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); } };
+        value.KeyDown += (_, e) => { if (e.Key == Key.Enter && submit.IsEnabled) { e.Handled = true; submit.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); } };
         panel.Children.Add(submit);
         var consequence = Text(join ? UiText.T("加入成功后自动连接舰队。") : UiText.T("组建成功后自动连接，再邀请伙伴。"), 12, Muted);
         consequence.Margin = new Thickness(0, 12, 0, 0);

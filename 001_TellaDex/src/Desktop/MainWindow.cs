@@ -44,8 +44,8 @@ internal sealed partial class MainWindow : Window {
         CornerRadius = new CornerRadius(18), Padding = padding, Child = child,
     };
 
-    private TextBlock Text(string text, double size = 14, Brush? color = null, FontWeight? weight = null) => new() {
-        Text = text, FontSize = size, Foreground = color ?? Ink, FontWeight = weight ?? FontWeights.Normal,
+    private TextBlock Text(string text, double size = 14, Brush? color = null, FontWeight? bold = null, Thickness? margin = null) => new() {
+        Text = text, FontSize = size, Foreground = color ?? Ink, FontWeight = bold ?? FontWeights.Normal, Margin = margin ?? default,
         TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center,
     };
 
@@ -370,7 +370,7 @@ internal sealed partial class MainWindow : Window {
                 _notifiedOffers.IntersectWith(items.Select(i => i.Id));
                 // Add returns false for ids already announced, so each offer raises one notice. It
                 // runs lazily inside the foreach.
-                foreach (var offer in items.Where(i => i.Phase == FilePhase.Offered && _notifiedOffers.Add(i.Id)))
+                foreach (var offer in items.Where(i => i.Phase == FilePhase.Pending && _notifiedOffers.Add(i.Id)))
                     _tray?.ShowBalloonTip(5000, UiText.T("收到文件请求"), offer.Peer + UiText.T(" 想发送 ") + offer.Name, WinForms.ToolTipIcon.Info);
                 // The page is only re-rendered when the mesh page is showing.
                 if (_page == "mesh") RenderPage();

@@ -122,8 +122,8 @@ sealed partial class MainWindow : System.Windows.Window
         ShowWindow();
         // Pending local transfers take precedence over the mesh page. With nothing needed, the
         // window is only shown.
-        if (_localFiles?.Transfers.Items.Any(x => x.Phase == FilePhase.Needed) == true) Navigate("files");
-        else if (_files?.Items.Any(x => x.Phase == FilePhase.Needed) == true) Navigate("mesh");
+        if (_localFiles?.Transfers.Items.Any(x => x.Phase == FilePhase.Pending) == true) Navigate("files");
+        else if (_files?.Items.Any(x => x.Phase == FilePhase.Pending) == true) Navigate("mesh");
     }
     Border WorkspaceCard(UIElement content)
     {

@@ -17,25 +17,25 @@ internal static class SidebarVerification
         // that passed.
         void Check(bool condition, string message) { if (!condition) { throw new InvalidOperationException(message); } checks++; }
         var connected = Program.RenderFixture(ConnectionState.Connected, "CA");
-        foreach (var state in new[] { ConnectionState.Connected, ConnectionState.Connecting, ConnectionState.Disconnecting, ConnectionState.Failed, ConnectionState.Exiting, ConnectionState.Idle })
+        foreach (var state in new[] { ConnectionState.Connected, ConnectionState.Connecting, ConnectionState.Disconnecting, ConnectionState.Failed, ConnectionState.Disconnecting, ConnectionState.Disconnected })
         {
-            // ResourcesActive is false only for Idle, so each state renders with realistic
+            // ResourcesActive is false only for Disconnected, so each state renders with realistic
             // resource flags.
-            window.SetRenderSnapshot(connected with { State = state, ResourcesActive = state != ConnectionState.Idle }, "home");
+            window.SetRenderSnapshot(connected with { State = state, ResourcesActive = state != ConnectionState.Disconnected }, "home");
             window.Root.UpdateLayout();
             foreach (var name in new[] { "地区", "流量模式" })
             {
                 // The region control is matched by its automation id, and the traffic-mode control
                 // by its automation name.
                 var control = Descendants<FrameworkElement>(window.Root).Single(x => name == "地区" ? AutomationProperties.GetAutomationId(x) == "RouteLauncher" : AutomationProperties.GetName(x) == name);
-                // The region launcher is enabled only in Idle and Connected. The traffic-mode
-                // control is disabled only in Exiting.
-                var expected = name == "地区" ? state is ConnectionState.Idle or ConnectionState.Connected : state != ConnectionState.Exiting;
+                // The region launcher is enabled only in Disconnected and Connected. The traffic-mode
+                // control is disabled only in Disconnecting.
+                var expected = name == "地区" ? state is ConnectionState.Disconnected or ConnectionState.Connected : state != ConnectionState.Disconnecting;
                 Check(control.IsEnabled == expected, $"{name} control in {state}");
             }
             var routeButtons = Descendants<RadioButton>(Descendants<FrameworkElement>(window.Root).Single(x => AutomationProperties.GetName(x) == "流量模式")).ToArray();
             Check(routeButtons.Length == 2 && routeButtons.Count(x => x.IsChecked == true) == 1, "Routing segments preserve single-choice accessibility");
-            Check(Descendants<FrameworkElement>(window.Root).Single(x => AutomationProperties.GetName(x) == "连接方式").IsEnabled == (state != ConnectionState.Exiting), $"Proxy/TUN switching in {state}");
+            Check(Descendants<FrameworkElement>(window.Root).Single(x => AutomationProperties.GetName(x) == "连接方式").IsEnabled == (state != ConnectionState.Disconnecting), $"Proxy/TUN switching in {state}");
         }
         foreach (var label in new[] { "文件传输", "虚拟局域网", "VPN 连接" })
         {
