@@ -9,7 +9,12 @@ namespace TellaDex.Platform;
 
 public sealed class ReleaseUpdates : IDisposable
 {
-    public static readonly Uri Feed = new("https://telladex.example/downloads/windows/update.json");
+    /// <summary>
+    /// The setting TELLADEX_UPDATE_FEED (or a caller) points the feed elsewhere, e.g. at a local
+    /// stand-in. Downloads must then come from the same scheme, host, port and folder.
+    /// </summary>
+    public static Uri Feed { get; set; } = new(Environment.GetEnvironmentVariable("TELLADEX_UPDATE_FEED") ?? "https://telladex.example/downloads/windows/update.json");
+    private static Uri Downloads => new(Feed, "./");
     private const long MaximumPackageBytes = 512L * 1024 * 1024;
     private readonly HttpClient _http;
 
@@ -95,7 +100,7 @@ public sealed class ReleaseUpdates : IDisposable
                 var digest = asset.GetProperty("digest").GetString();
                 // The feed's download URL must equal this pinned path exactly, so a feed entry
                 // cannot point a download anywhere else.
-                var expectedUrl = $"https://telladex.example/downloads/windows/{latest}/{name}";
+                var expectedUrl = $"{Downloads}{latest}/{name}";
                 if (bytes <= 0 || bytes > maximum || asset.GetProperty("state").GetString() != "uploaded" ||
                     asset.GetProperty("browser_download_url").GetString() != expectedUrl ||
                     digest is null || !Regex.IsMatch(digest, "^sha256:[0-9a-fA-F]{64}$"))
@@ -243,9 +248,9 @@ public sealed class ReleaseUpdates : IDisposable
     }
 
     public static bool IsDownloadUrl(Uri url) =>
-        url.IsAbsoluteUri && url.Scheme == Uri.UriSchemeHttps && url.IsDefaultPort && url.UserInfo.Length == 0 &&
-        url.Fragment.Length == 0 && url.Host == "telladex.example" &&
-        url.AbsolutePath.StartsWith("/downloads/windows/", StringComparison.Ordinal) && url.Query.Length == 0;
+        url.IsAbsoluteUri && url.Scheme == Feed.Scheme && url.Port == Feed.Port && url.UserInfo.Length == 0 &&
+        url.Fragment.Length == 0 && url.Host == Feed.Host &&
+        url.AbsolutePath.StartsWith(Downloads.AbsolutePath, StringComparison.Ordinal) && url.Query.Length == 0;
 
     private static async Task<byte[]> ReadBoundedAsync(HttpContent content, int maximum, CancellationToken ct)
     {
