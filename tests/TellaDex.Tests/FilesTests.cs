@@ -103,3 +103,20 @@ public sealed class FilesTests : IDisposable
         Assert.False(File.Exists(partial));
     }
 }
+
+public class MeshFilesTests
+{
+    [Fact]
+    public void OnlyOtherMembersWithALiveFilePinAreReachable()
+    {
+        var pin = new string('A', 64);
+        var until = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60;
+        MeshMember self = new("me", "本机", "10.238.0.2", "本机", pin, until), peer = new("p", "P", "10.238.0.3", "直连", pin.ToLowerInvariant(), until);
+        var directory = new MeshFileDirectory(new MeshStatus("room-0001", "我", "me", "10.238.0.2", Members:
+            [self, peer, new("old", "O", "10.238.0.4", "直连", pin, until - 120), new("nopin", "N", "10.238.0.5")]));
+        Assert.Equal([peer], directory.Members);
+        Assert.True(directory.Authorized(peer, pin));
+        directory.Replace([self]);
+        Assert.False(directory.Authorized(peer, pin));
+    }
+}
