@@ -11,6 +11,8 @@ internal static class FileInbox
 
     internal static string DefaultDirectory()
     {
+        // macOS: ~/Downloads/TellaDex.
+        if (!OperatingSystem.IsWindows()) return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "TellaDex");
         // The returned buffer must be freed even on failure, which the finally block does.
         var result = SHGetKnownFolderPath(Downloads, 0, IntPtr.Zero, out var path);
         try

@@ -100,7 +100,8 @@ public sealed class LanFiles : IDisposable
     private readonly CancellationTokenSource lifetime = new();
     private readonly string id;
     private readonly int interfaceIndex;
-    private readonly LocalFileFirewall firewall;
+    // Windows only: macOS needs no firewall rule for the ports.
+    private readonly LocalFileFirewall? firewall;
     private readonly Task receive;
     private readonly Task announce;
     private int stopped;
@@ -111,14 +112,14 @@ public sealed class LanFiles : IDisposable
     public bool Active => Volatile.Read(ref stopped) == 0;
     public string? StopReason { get; private set; }
 
-    private LanFiles(LanAdapter adapter,LocalFileFirewall firewall,string deviceId)
+    private LanFiles(LanAdapter adapter,LocalFileFirewall? firewall,string deviceId)
     {
         Adapter = adapter;
         this.firewall = firewall;
         id = deviceId;
         directory = new LanFileDirectory(adapter);
         var network = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-            .FirstOrDefault(n=>Guid.TryParse(n.Id,out var value)&&value.ToString()==adapter.Id);
+            .FirstOrDefault(n=>OperatingSystem.IsWindows()?Guid.TryParse(n.Id,out var value)&&value.ToString()==adapter.Id:n.Name==adapter.Id);
         if (network is null) throw new IOException("所选网卡已不可用。");
         interfaceIndex = network.GetIPProperties().GetIPv4Properties().Index;
         Transfers = new PeerFiles(directory, null);
@@ -152,11 +153,11 @@ public sealed class LanFiles : IDisposable
     {
         if (!Guid.TryParseExact(deviceId,"N",out _)) throw new IOException("设备标识无效。");
         if (!LanAdapters.List().Contains(adapter)) throw new IOException("所选专用网络已改变，请刷新网卡。");
-        var firewall=await LocalFileFirewall.OpenAsync(adapter,ct);
+        var firewall=OperatingSystem.IsWindows()?await LocalFileFirewall.OpenAsync(adapter,ct):null;
         // The constructor cleans up its own sockets on failure, but the firewall is owned here
         // until construction succeeds.
         try { return new LanFiles(adapter,firewall,deviceId); }
-        catch { firewall.Dispose(); throw; }
+        catch { firewall?.Dispose(); throw; }
     }
 
     private void NetworkChanged(object? sender, EventArgs e)
@@ -201,7 +202,7 @@ public sealed class LanFiles : IDisposable
             {
                 // Rechecked on every 2-second round, so a changed network or a dead firewall stops
                 // sharing within one interval.
-                if (!firewall.Alive || !LanAdapters.List().Contains(Adapter))
+                if (firewall is { Alive: false } || !LanAdapters.List().Contains(Adapter))
                 {
                     Stop("专用网络或接收服务已变化，文件收发已关闭。");
                     return;
@@ -229,14 +230,14 @@ public sealed class LanFiles : IDisposable
         sender.Dispose();
         Transfers.Dispose();
         // The firewall is only signalled here. It is disposed in Dispose.
-        firewall.SignalStop();
+        firewall?.SignalStop();
     }
 
     public void Dispose()
     {
         if (Interlocked.Exchange(ref disposed, 1) != 0) return;
         Stop(null);
-        firewall.Dispose();
+        firewall?.Dispose();
         // Does not block. The token source is disposed only after both loops have finished with
         // it, and reading Exception marks their faults as observed.
         Task.WhenAll(receive, announce).ContinueWith(t => { _ = t.Exception; lifetime.Dispose(); }, TaskScheduler.Default);
@@ -270,6 +271,15 @@ public static class LanAdapters
 
     public static LanAdapter[] List()
     {
+        // macOS (and the Linux preview): up Ethernet and Wi-Fi interfaces other than tunnels and
+        // bridges, named and matched by interface name.
+        if (!OperatingSystem.IsWindows())
+            return [.. System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && !n.Name.StartsWith("utun") && !n.Name.StartsWith("bridge") &&
+                    n.NetworkInterfaceType is System.Net.NetworkInformation.NetworkInterfaceType.Ethernet or System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses
+                    .Where(ip => ip.Address.AddressFamily == AddressFamily.InterNetwork && ip.PrefixLength is > 0 and <= 30 && !IPAddress.IsLoopback(ip.Address))
+                    .Select(ip => new LanAdapter(n.Name, n.Name, ip.Address.ToString(), ip.PrefixLength, n.Id)))];
         var result = new List<LanAdapter>();
         dynamic manager = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"), true)!)!;
         using var adapters = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}");
