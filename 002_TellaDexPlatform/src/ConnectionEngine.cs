@@ -265,7 +265,7 @@ public sealed partial class ConnectionEngine : IDisposable
             // session token; startup then unwinds through the OperationCanceledException branch
             // and reports core_exited rather than "cancelled".
             _ = WatchCoreAsync(session);
-            await WaitForApiAsync(session, token).ConfigureAwait(false);
+            await WaitForApiAsync(session.Api, session.Core, token).ConfigureAwait(false);
             if (session.Mode == ConnectionMode.Tun)
             {
                 await TunNetwork.WaitForAdapterAsync(token).ConfigureAwait(false);
@@ -873,7 +873,7 @@ public sealed partial class ConnectionEngine : IDisposable
         return session.Job.Start(_coreExecutable, arguments, session.Workspace.DirectoryPath);
     }
 
-    private static async Task WaitForApiAsync(Session session, CancellationToken token)
+    internal static async Task WaitForApiAsync(HttpClient api, Process? core, CancellationToken token)
     {
         // 40 attempts, each a request of up to 2 s plus a 100 ms pause; a refused port fails fast,
         // so the wait is about 4 s at least.
@@ -881,13 +881,13 @@ public sealed partial class ConnectionEngine : IDisposable
         {
             token.ThrowIfCancellationRequested();
             // Also true when Core is null, so a missing process fails like an exited one.
-            if (session.Core?.HasExited != false)
+            if (core?.HasExited != false)
             {
                 throw new ProfileException("core_start_failed", "连接内核未能启动");
             }
             try
             {
-                using var response = await session.Api.GetAsync("version", token).ConfigureAwait(false);
+                using var response = await api.GetAsync("version", token).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode) { return; }
             }
             catch (HttpRequestException) { }

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace TellaDex.Platform;
 
-internal sealed record CoreRuntimeJournal
+internal record CoreRuntimeJournal
 {
     public int Version { get; init; } = 1;
     public int OwnerProcessId { get; init; }

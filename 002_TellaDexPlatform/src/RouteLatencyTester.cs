@@ -1,6 +1,10 @@
+using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using TellaDex.Contracts;
 
 namespace TellaDex.Platform;
@@ -29,6 +33,84 @@ public sealed class RouteLatencyTester
             "04F8D7FC2B314771E1ECBF15951D59F0E1CB7914503C88CFB6972FF6A824E314", ct).ConfigureAwait(false); }
         finally { _gate.Release(); }
     }
+
+    /// <summary>
+    /// Measures each route, up to four at once, reporting Testing and then its result. With api
+    /// null a core of its own serves the probes: it runs in a private workspace under
+    /// &lt;data&gt;/latency, is journaled so a crash leaves nothing behind, and is gone on return.
+    /// </summary>
+    public async Task TestAsync(JsonObject profile, IReadOnlyList<RouteInfo> routes, Action<RouteLatency>? progress,
+        CancellationToken ct, HttpClient? api)
+    {
+        if (api is not null)
+        {
+            await MeasureRoutesAsync(api, routes, progress, ct).ConfigureAwait(false);
+            return;
+        }
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        RuntimeWorkspace? workspace = null;
+        var job = new NativeCoreJob();
+        Process? core = null;
+        try
+        {
+            var mixedPort = FreePort();
+            int apiPort;
+            do { apiPort = FreePort(); } while (apiPort == mixedPort);
+            var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            // Any node will do as the selection: delays are asked per node name.
+            var options = new ConnectionOptions { RouteId = routes.FirstOrDefault(route => !route.IsAutomatic)?.Id ?? "auto" };
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(ConnectionEngine.BuildConfiguration(profile, options, mixedPort, apiPort, secret));
+            RuntimeWorkspace.RejectRedirectedPath(_executable);
+            // Held open with FileShare.Read until the core has started, so the hashed file is the
+            // one that runs.
+            await using var binary = new FileStream(_executable, FileMode.Open, FileAccess.Read, FileShare.Read);
+            try
+            {
+                if (!Convert.ToHexString(await SHA256.HashDataAsync(binary, ct).ConfigureAwait(false))
+                        .Equals(ConnectionEngine.ExpectedCoreHash, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new ProfileException("core_integrity_failed", "连接内核完整性校验失败，请重新安装客户端");
+                }
+                workspace = new RuntimeWorkspace(_directory);
+                await _runtime.TrackRuntimeAsync(workspace.DirectoryPath, _executable, token: ct).ConfigureAwait(false);
+                await workspace.WriteConfigurationAsync(bytes, ct).ConfigureAwait(false);
+            }
+            finally { CryptographicOperations.ZeroMemory(bytes); }
+            core = job.Start(_executable, ["-d", workspace.DirectoryPath, "-f", workspace.ConfigurationPath], workspace.DirectoryPath);
+            await _runtime.TrackRuntimeAsync(workspace.DirectoryPath, _executable, core, ct).ConfigureAwait(false);
+            using var client = new HttpClient(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false, UseCookies = false })
+            {
+                BaseAddress = new Uri("http://127.0.0.1:" + apiPort + "/"),
+                Timeout = TimeSpan.FromSeconds(8)
+            };
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", secret);
+            await ConnectionEngine.WaitForApiAsync(client, core, ct).ConfigureAwait(false);
+            await MeasureRoutesAsync(client, routes, progress, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            try
+            {
+                job.Dispose();
+                core?.WaitForExit(5000);
+                core?.Dispose();
+                if (workspace is not null)
+                {
+                    _runtime.ClearRuntimeJournal();
+                    workspace.Dispose();
+                }
+            }
+            finally { _gate.Release(); }
+        }
+    }
+
+    private static Task MeasureRoutesAsync(HttpClient api, IReadOnlyList<RouteInfo> routes, Action<RouteLatency>? progress, CancellationToken ct) =>
+        Parallel.ForEachAsync(routes.Where(route => !route.IsAutomatic), new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct },
+            async (route, token) =>
+            {
+                progress?.Invoke(new RouteLatency { RouteId = route.Id, State = LatencyState.Testing });
+                progress?.Invoke(await MeasureAsync(api, route, token).ConfigureAwait(false));
+            });
 
     public static async Task<RouteLatency> MeasureAsync(HttpClient api, RouteInfo route, CancellationToken ct = default)
     {

@@ -27,7 +27,7 @@ internal sealed class SystemProxyLease
         _settings=settings;
     }
 
-    public async Task TrackRuntimeAsync(string runtimeDirectory, string coreExecutable, System.Diagnostics.Process? core, CancellationToken cancellationToken)
+    public async Task TrackRuntimeAsync(string runtimeDirectory, string coreExecutable, System.Diagnostics.Process? core = null, CancellationToken token = default)
     {
         using var owner=System.Diagnostics.Process.GetCurrentProcess();
         byte[]? data=null;
@@ -39,7 +39,7 @@ internal sealed class SystemProxyLease
             RuntimeDirectory=Path.GetFullPath(runtimeDirectory)};
         // The serialized buffer is zeroed after saving so the plaintext does not linger in memory.
         try{data=JsonSerializer.SerializeToUtf8Bytes(journal);
-            await _store.SaveAsync(RuntimeJournalKey,data,cancellationToken).ConfigureAwait(false);
+            await _store.SaveAsync(RuntimeJournalKey,data,token).ConfigureAwait(false);
         }finally{if(data is not null)CryptographicOperations.ZeroMemory(data);}
     }
     public void ClearRuntimeJournal()=>_store.Delete(RuntimeJournalKey);

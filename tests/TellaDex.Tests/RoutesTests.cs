@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TellaDex.Contracts;
@@ -74,6 +78,9 @@ public class RoutesTests
         var options = catalog.ResolveSelection(new ConnectionOptions(), "Oregon 01");
         Assert.Equal("Oregon 01", options.RouteId);
         Assert.Equal("route_not_found", Assert.Throws<ProfileException>(() => catalog.ResolveSelection(options, "Paris 01")).Code);
+        Assert.True(RoutePlanner.ValidRegion("JP"));
+        Assert.False(RoutePlanner.ValidRegion("JP\n"));
+        Assert.False(RoutePlanner.ValidRegion(new string('A', 33)));
 
         // A new download that renames the node keeps the choice through its account route id.
         var previous = catalog.Routes;
@@ -85,5 +92,85 @@ public class RoutesTests
         renamed["proxies"]![2]!["route_id"] = "us-9";
         catalog.Load(renamed);
         Assert.Equal("auto", catalog.ResolveSelection(options, previous).RouteId);
+    }
+
+    internal static string StandInCore => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "mihomo.exe" : "mihomo");
+
+    /// <summary>Answers every request with 204, like the probe targets.</summary>
+    internal static TcpListener ProbeTarget()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var buffer = new byte[4096];
+                if (await stream.ReadAsync(buffer) > 0) await stream.WriteAsync("HTTP/1.1 204 No Content\r\nConnection: close\r\n\r\n"u8.ToArray());
+            }
+        });
+        return listener;
+    }
+
+    internal static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+    internal static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return Port(listener); }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public async Task LatencyTestMeasuresEachRouteThroughTheCore()
+    {
+        var targets = EgressHealthProbe.Targets;
+        using var web = ProbeTarget();
+        // Accepts and never answers: an upstream proxy that hangs.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var data = Directory.CreateTempSubdirectory("telladex-latency-").FullName;
+        try
+        {
+            EgressHealthProbe.Targets = ["http://127.0.0.1:" + Port(web) + "/generate_204"];
+            var profile = Profile(Port(web), Port(web), Port(silent), "http");
+            var catalog = new ProfileCatalog();
+            catalog.Load(profile);
+            var tester = new RouteLatencyTester(data, StandInCore);
+
+            // Its own core must be the pinned one: the stand-in is refused and leaves nothing behind.
+            var refused = await Assert.ThrowsAsync<ProfileException>(() => tester.TestAsync(profile, catalog.Routes, null, default, null));
+            Assert.Equal("core_integrity_failed", refused.Code);
+            Assert.Empty(Directory.Exists(Path.Combine(data, "latency", "runtime")) ? Directory.GetFileSystemEntries(Path.Combine(data, "latency", "runtime")) : []);
+
+            var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            var (mixed, apiPort) = (FreePort(), FreePort());
+            var configuration = ConnectionEngine.BuildConfiguration(profile, new ConnectionOptions(), mixed, apiPort, secret);
+            using var workspace = new RuntimeWorkspace(data);
+            await workspace.WriteConfigurationAsync(JsonSerializer.SerializeToUtf8Bytes(configuration), default);
+            using var job = new NativeCoreJob();
+            var core = job.Start(StandInCore, ["-d", workspace.DirectoryPath, "-f", workspace.ConfigurationPath], workspace.DirectoryPath);
+            using var api = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + apiPort + "/"), Timeout = TimeSpan.FromSeconds(8) };
+            api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", secret);
+            await ConnectionEngine.WaitForApiAsync(api, core, default);
+
+            var reports = new List<RouteLatency>();
+            await tester.TestAsync(profile, catalog.Routes, result => { lock (reports) reports.Add(result); }, default, api);
+            job.Dispose();
+            var results = reports.Where(r => r.State != LatencyState.Testing).ToDictionary(r => r.RouteId);
+            Assert.Equal(3, reports.Count(r => r.State == LatencyState.Testing));
+            Assert.Equal(LatencyState.Available, results["Tokyo 01"].State);
+            Assert.InRange(results["Osaka 01"].DelayMs!.Value, 1, 5000);
+            Assert.Equal(LatencyState.TimedOut, results["Oregon 01"].State);
+        }
+        finally
+        {
+            EgressHealthProbe.Targets = targets;
+            silent.Stop();
+            Directory.Delete(data, true);
+        }
     }
 }
