@@ -341,7 +341,7 @@ internal sealed partial class MainWindow : Window
         panel.Children.Add(Field(UiText.T("密码"), password));
         panel.Children.Add(LoginOptions());
         var error = Text("", 13, ErrorInk);
-        var submit = Button(UiText.T("登录"), async () => { }, true);
+        var submit = Button(UiText.T("登录"), () => { }, true);
         submit.Click += async (_, _) =>
         {
             submit.IsEnabled = false;
