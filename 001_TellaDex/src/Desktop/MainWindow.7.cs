@@ -220,8 +220,14 @@ internal sealed partial class MainWindow : Window
         AutomationProperties.SetAutomationId(close, "CloseRouteDrawer");
         DockPanel.SetDock(close, Dock.Right);
         header.Children.Add(close);
+        var test = Button(_snapshot.LatencyTesting ? UiText.T("正在测试…") : UiText.T("测试延迟"), async () => await OperateAsync("routes.test"), false, ControlFill, 12);
+        test.IsEnabled = !Busy && !_snapshot.LatencyTesting;
+        test.Margin = new Thickness(0, 0, 8, 0);
+        DockPanel.SetDock(test, Dock.Right);
+        header.Children.Add(test);
         header.Children.Add(Text(UiText.T("选择航线"), 20, Ink, FontWeights.SemiBold));
         list.Children.Add(header);
+        list.Children.Add(Text(UiText.Message(_snapshot.LatencyMessage), 12, Muted, null, new Thickness(0, 0, 0, 12)));
         var routes = _snapshot.Routes.Where(r => r.Available && !r.IsAutomatic).ToArray();
         var grid = new UniformGrid { Columns = _routeColumns };
         void Add(string country, string id, string label, RouteInfo? route)
@@ -278,9 +284,27 @@ internal sealed partial class MainWindow : Window
         var panel = SectionTitle(UiText.T("允许其他局域网设备通过本机上网"), UiText.T("将当前 VPN 航线共享给所选可信局域网中的设备。"), "link");
         var sharing = _snapshot.Sharing;
         if (sharing.Active)
+        {
             panel.Children.Add(Text(UiText.T("HTTP 代理 · ") + sharing.Address + ":" + sharing.Port, 14, Ink, FontWeights.SemiBold, new Thickness(0, 12, 0, 0)));
+            panel.Children.Add(Text(UiText.T("用户名：") + "telladex" + (_sharingPassword.Length > 0 ? UiText.T(" · 本次共享密码：") + _sharingPassword : ""), 13, Muted));
+            ActionButton(panel, UiText.T("关闭共享"), async () => { if (await OperateAsync("sharing.stop")) _sharingPassword = ""; }, !Busy);
+        }
+        else if (_sharingAdapters.Length == 0)
+            panel.Children.Add(Text(UiText.T("未发现可共享的局域网。"), 13, Muted, null, new Thickness(0, 12, 0, 0)));
         else
-            panel.Children.Add(Text(_sharingAdapters.Length == 0 ? UiText.T("未发现可共享的局域网。") : UiText.T("可共享的局域网：") + string.Join("、", _sharingAdapters.Select(a => a.Name + " · " + a.Address)), 13, Muted, null, new Thickness(0, 12, 0, 0)));
+        {
+            var picker = ChoiceBox(_sharingAdapters.Select(a => new Choice(a.Id + "/" + a.Address, a.Name + " · " + a.Address)).ToArray(), _sharingAdapter, true);
+            picker.Margin = new Thickness(0, 12, 0, 0);
+            picker.MaxWidth = 420; picker.HorizontalAlignment = HorizontalAlignment.Left;
+            picker.SelectionChanged += (_, _) => { if (picker.SelectedItem is Choice choice) _sharingAdapter = choice.Value; };
+            panel.Children.Add(picker);
+            // Sharing passes the VPN route on, so it starts only while connected.
+            ActionButton(panel, UiText.T("开启共享"), async () =>
+            {
+                var adapter = _sharingAdapters.FirstOrDefault(a => a.Id + "/" + a.Address == _sharingAdapter) ?? _sharingAdapters[0];
+                await OperateAsync("sharing.start", new { id = adapter.Id, address = adapter.Address });
+            }, !Busy && _snapshot.State == ConnectionState.Connected);
+        }
         if (sharing.CleanupMessage is { Length: > 0 } cleanup) panel.Children.Add(Text(UiText.Message(cleanup), 13, Caution));
         panel.Children.Add(Text(UiText.T("断开 VPN、切换航线或网络改变时，共享自动关闭。"), 12, Muted, null, new Thickness(0, 8, 0, 0)));
         return Card(panel, new Thickness(22));
