@@ -175,12 +175,18 @@ public sealed class HostState : IDisposable
         await _commands.WaitAsync(ct);
         try
         {
+            // After a successful shutdown every later request is refused.
+            if (_shuttingDown) return Error(request, "host_shutting_down", "本机服务正在退出。");
             switch (request.Operation)
             {
                 case "snapshot": return Ok(request);
                 case "devices.refresh":
                     if (_account is null) return Error(request, "not_authenticated", "请先登录 TellaDex 账号。");
+                    // The periodic account check: presence heartbeat, device list, and the account
+                    // profile dropped once its device is no longer active.
+                    await UpdatePresenceAsync(ct);
                     await RefreshDevicesAsync(ct);
+                    await ValidateAccountProfileAsync(ct);
                     return Ok(request);
                 case "devices.download":
                     if (_account is null) return Error(request, "not_authenticated", "请先登录 TellaDex 账号。");
@@ -199,7 +205,7 @@ public sealed class HostState : IDisposable
                 case "connect":
                 {
                     if (_account is null) return Error(request, "not_authenticated", "请先登录有连接权限的 TellaDex 账号。");
-                    if (!_account.CanConnect) return Error(request, "connection_blocked", _account.Status == "EXPIRED" ? "账号已到期，请续费后连接。" : "账号已停用，不能建立连接。");
+                    if (!_account.CanConnect) return Error(request, "connection_blocked", _account.EntitlementState == "expired" ? "账号已到期，请续费后连接。" : "账号已停用，不能建立连接。");
                     if (_profileFromAccount && (_accounts.Research.Enabled || _options.Mode == ConnectionMode.Tun))
                     {
                         // The account profile is refreshed before connecting. If that fails while
@@ -217,7 +223,13 @@ public sealed class HostState : IDisposable
                 case "connection.switch":
                 {
                     if (_account is null) return Error(request, "not_authenticated", "请先登录有连接权限的 TellaDex 账号。");
-                    if (!_account.CanConnect) return Error(request, "connection_blocked", _account.Status == "EXPIRED" ? "账号已到期，请续费后连接。" : "账号已停用，不能建立连接。");
+                    if (!_account.CanConnect) return Error(request, "connection_blocked", _account.EntitlementState == "expired" ? "账号已到期，请续费后连接。" : "账号已停用，不能建立连接。");
+                    // The payload (routeId, region, routing, mode) is laid over the current options,
+                    // checked and saved like "connection.options" before the switch.
+                    var merged = JsonSerializer.SerializeToNode(_options, ContractJson.Options)!.AsObject();
+                    if (request.Payload.ValueKind == JsonValueKind.Object)
+                        foreach (var item in request.Payload.EnumerateObject()) merged[item.Name] = JsonNode.Parse(item.Value.GetRawText());
+                    if (await SaveOptionsAsync(request, merged.Deserialize<ConnectionOptions>(ContractJson.Options)!, ct) is { } invalid) return invalid;
                     if (_profileFromAccount && (_accounts.Research.Enabled || _options.Mode == ConnectionMode.Tun))
                     {
                         try { await PrepareAccountDeviceAsync(false, ct); }
@@ -235,29 +247,11 @@ public sealed class HostState : IDisposable
                     await _engine.SpeedTestAsync(ct);
                     return Ok(request);
                 case "connection.options":
-                {
-                    // The incoming options replace _options before they are validated below.
-                    _options = request.Payload.Deserialize<ConnectionOptions>(ContractJson.Options) ?? new ConnectionOptions();
-                    if (_options.Mode != ConnectionMode.Proxy && _options.Mode != ConnectionMode.Tun)
-                        return Error(request, "mode_invalid", "链接方式必须是系统代理或 TUN 模式。");
-                    if (!RoutePlanner.ValidRegion(_options.Region))
-                        return Error(request, "region_invalid", "航线组最多 32 个字符，不能包含控制字符。");
-                    if (!new[] { "auto", "trojan", "hysteria2", "reality", "amneziawg" }.Contains(_options.Protocol))
-                        return Error(request, "protocol_invalid", "不支持的协议。");
-                    if (_options.Routing is not ("global" or "server"))
-                        return Error(request, "routing_invalid", "分流方式必须是全局代理或服务器分流。");
-                    if (_options.AlwaysProtect)
-                        return Error(request, "not_sellable", "内核修改能力尚未合规实现，当前版本不能启用。");
-                    await StopLatencyTestAsync(true);
-                    var bytes = JsonSerializer.SerializeToUtf8Bytes(_options, ContractJson.Options);
-                    try { await _store.SaveAsync("options", bytes, ct); }
-                    finally { Array.Clear(bytes, 0, bytes.Length); }
-                    return Ok(request);
-                }
+                    return await SaveOptionsAsync(request, request.Payload.Deserialize<ConnectionOptions>(ContractJson.Options) ?? new ConnectionOptions(), ct) ?? Ok(request);
                 case "routes.select":
                 {
-                    // A missing or null routeId is passed as an empty string.
-                    var options = _catalog.ResolveSelection(_options, request.Payload.GetProperty("routeId").GetString() ?? "");
+                    // A missing routeId is an invalid request.
+                    var options = _catalog.ResolveSelection(_options, Field(request.Payload, "routeId"));
                     if (options == _options) return Ok(request);
                     var bytes = JsonSerializer.SerializeToUtf8Bytes(options, ContractJson.Options);
                     try { await _store.SaveAsync("options", bytes, ct); _options = options; }
@@ -304,12 +298,14 @@ public sealed class HostState : IDisposable
                     // rule applies to session restore and logout.
                     if (_accounts.Research.Pending > 0 && !await _accounts.Research.FlushAsync(ct)) return Error(request, "research_flush_pending", "本机网络优化数据正在回传，请稍后再试。");
                     ResetMesh();
-                    _account = await _accounts.LoginAsync(request.Payload.GetProperty("email").GetString() ?? "", request.Payload.GetProperty("password").GetString() ?? "", ct);
+                    _account = await _accounts.LoginAsync(Field(request.Payload, "email"), Field(request.Payload, "password"), ct);
                     _usage = new AccountUsage();
+                    await RefreshDevicesAsync(ct);
+                    RestoreAccountProfile();
                     await PrepareAccountDeviceAsync(false, ct);
                     return Ok(request);
                 }
-                case "account.session":
+                case "account.restore":
                     try
                     {
                         // With no stored "oidc" entry and an account already known to be blocked,
@@ -318,6 +314,10 @@ public sealed class HostState : IDisposable
                         if (_accounts.Research.Pending > 0 && !await _accounts.Research.FlushAsync(ct)) return Error(request, "research_flush_pending", "上次网络优化数据正在回传，请稍后再试。");
                         _account = await _accounts.RestoreAsync(ct);
                         _usage = await _accounts.GetUsageAsync(ct);
+                        // A cached account profile of this user and an active device is loaded
+                        // again before the device is prepared.
+                        await RefreshDevicesAsync(ct);
+                        RestoreAccountProfile();
                         await PrepareAccountDeviceAsync(false, ct);
                         return Ok(request);
                     }
@@ -342,6 +342,55 @@ public sealed class HostState : IDisposable
                     await ForgetAccountAsync(ct);
                     return Ok(request);
                 }
+                case "routes.test":
+                {
+                    // Tests every fixed route, or only the one named by an optional routeId.
+                    if (!_catalog.HasProfile) return Error(request, "profile_missing", "请先登录或导入设备配置。");
+                    var routeId = Text(request.Payload, "routeId");
+                    await StopLatencyTestAsync(false);
+                    StartLatencyTest(_catalog.NativeProfile, _catalog.Routes.Where(route => !route.IsAutomatic && (routeId == "" || route.Id == routeId)).ToArray());
+                    return Ok(request);
+                }
+                case "sharing.adapters":
+                    return Ok(request) with { Adapters = LanAdapters.List() };
+                case "sharing.start":
+                {
+                    // The share password is shown once through DisplaySecret.
+                    var password = await _engine.StartSharingAsync(Field(request.Payload, "id"), Field(request.Payload, "address"), ct);
+                    return Ok(request) with { DisplaySecret = password };
+                }
+                case "sharing.stop":
+                    await _engine.StopSharingAsync(ct);
+                    return Ok(request);
+                case "tun.component.check":
+                    _tunComponent = await TunComponent.InspectAsync(ct: ct);
+                    return Ok(request);
+                case "tun.component.install":
+                    _tunComponent = await TunComponent.InstallAsync(ct);
+                    return Ok(request);
+                case "diagnostics":
+                    _diagnostics =
+                    [
+                        new("账户会话", _account is null ? "未登录" : "已登录", "此项不代表 VPN 已连接"),
+                        new("设备配置", _catalog.HasProfile ? "已加载" : "未加载", "完整节点凭据不进入诊断输出"),
+                        new("连接内核", File.Exists(Path.Combine(AppContext.BaseDirectory, "vendor", "mihomo", "mihomo.exe")) ? "已安装" : "未安装", "Mihomo 1.19.32；实际协议须分别完成握手验证"),
+                        new("当前连接路径", NetworkActive ? "资源已启用" : "未连接", Snapshot.Message),
+                        new("虚拟网卡组件", _tunComponent.Available ? "可用" : "不可用", _tunComponent.Message),
+                        new("管理员授权", WindowsPrivileges.IsAdministrator ? "已授权" : "未授权", "TUN 模式、组网与局域网共享需要 Windows 授权"),
+                        new("服务统计", _accounts.Research.Enabled ? "授权租约有效" : "等待授权租约", "内存队列；不读取访问目标、通信内容或硬件序列号"),
+                        new("持续网络保护", "尚未实现", "断开后恢复网络，不宣称持续断网保护")
+                    ];
+                    return Ok(request);
+                case "shutdown":
+                    // Resources are released in order; a failure leaves the host serving so the UI
+                    // can retry. Only a complete cleanup refuses later requests.
+                    await StopLatencyTestAsync(false);
+                    ResetMesh();
+                    await _engine.StopSharingAsync(ct);
+                    await StopNetworkAsync(ct);
+                    await _accounts.Research.FlushAsync(ct);
+                    _shuttingDown = true;
+                    return Ok(request);
                 default:
                     return Error(request, "operation_unknown", "未知本机操作。");
             }
@@ -411,6 +460,36 @@ public sealed class HostState : IDisposable
             Message = message,
             Snapshot = Snapshot
         };
+    }
+
+    /// <summary>
+    /// A required string field; when it is missing HandleAsync answers request_invalid.
+    /// </summary>
+    private static string Field(JsonElement value, string key) =>
+        value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key, out var item) && item.ValueKind == JsonValueKind.String
+            ? item.GetString()! : throw new ArgumentException("Missing request field.", key);
+
+    /// <summary>
+    /// Checks options as "connection.options" does and saves them; only saved options become
+    /// current. Returns the error reply for invalid options, otherwise null.
+    /// </summary>
+    private async Task<ApiResponse?> SaveOptionsAsync(ApiRequest request, ConnectionOptions options, CancellationToken ct)
+    {
+        if (options.Mode != ConnectionMode.Proxy && options.Mode != ConnectionMode.Tun)
+            return Error(request, "mode_invalid", "链接方式必须是系统代理或 TUN 模式。");
+        if (!RoutePlanner.ValidRegion(options.Region))
+            return Error(request, "region_invalid", "航线组最多 32 个字符，不能包含控制字符。");
+        if (!new[] { "auto", "trojan", "hysteria2", "reality", "amneziawg" }.Contains(options.Protocol))
+            return Error(request, "protocol_invalid", "不支持的协议。");
+        if (options.Routing is not ("global" or "server"))
+            return Error(request, "routing_invalid", "分流方式必须是全局代理或服务器分流。");
+        if (options.AlwaysProtect)
+            return Error(request, "not_sellable", "内核修改能力尚未合规实现，当前版本不能启用。");
+        await StopLatencyTestAsync(true);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(options, ContractJson.Options);
+        try { await _store.SaveAsync("options", bytes, ct); _options = options; }
+        finally { Array.Clear(bytes, 0, bytes.Length); }
+        return null;
     }
 
     /// <summary>
