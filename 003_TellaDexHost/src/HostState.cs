@@ -366,7 +366,7 @@ public sealed class HostState : IDisposable
                     _tunComponent = await TunComponent.InspectAsync(ct: ct);
                     return Ok(request);
                 case "tun.component.install":
-                    _tunComponent = await TunComponent.InstallAsync(ct);
+                    _tunComponent = await TunComponent.InspectAsync(install: true, ct);
                     return Ok(request);
                 case "diagnostics":
                     _diagnostics =
@@ -824,7 +824,7 @@ public sealed class HostState : IDisposable
             : new MeshRelayStatus((string?)relay["Mode"] ?? "unavailable", (long?)relay["Quota"] ?? 0, (long?)relay["Used"] ?? 0, (long?)relay["Reserved"] ?? 0, (long?)relay["Remaining"], (long?)relay["Resets"] ?? 0, (bool?)relay["Available"] ?? false);
         var members = (data["Members"] as JsonArray ?? [])
             .OfType<JsonObject>()
-            .Select(m => new MeshMember((string?)m["Device"], (string?)m["Name"], (string?)m["Ip"], (string?)m["Path"] is { Length: > 0 } path ? path : "未知", (string?)m["FilePin"] ?? "", (long?)m["FileUntil"] ?? 0))
+            .Select(m => new MeshMember((string?)m["Device"] ?? "", (string?)m["Name"] ?? "", (string?)m["Ip"] ?? "", (string?)m["Path"] is { Length: > 0 } path ? path : "未知", (string?)m["FilePin"] ?? "", (long?)m["FileUntil"] ?? 0))
             .ToArray();
         _meshStatus = new MeshStatus((string?)data["Room"] ?? "", (string?)data["Name"] ?? "", (string?)data["Device"] ?? "", (string?)data["Ip"] ?? "",
             (bool?)data["Owner"] ?? false, state, members, (bool?)data["FileKeysSupported"] ?? false, (long?)data["Expires"] ?? (_mesh?.Alive == true ? _meshStatus.LeaseUntil : 0), relayStatus);
@@ -882,6 +882,6 @@ public sealed class HostState : IDisposable
         // While the mesh is wanted, the lease is refreshed so membership changes from this action
         // reach the live network.
         if (_meshWanted) await RefreshMeshLeaseAsync(ct);
-        return Ok(request) with { DisplaySecret = (string?)result["Invite"] };
+        return Ok(request) with { DisplaySecret = (string?)result["Invite"] ?? "" };
     }
 }
