@@ -54,9 +54,9 @@ public sealed partial class ConnectionEngine
     {
         session.Cancellation.Cancel();
         session.CleanupFailed = false;
-        StopSharing();
         try
         {
+            StopSharing();
             if (session.TrafficTask is { } traffic) await traffic.ConfigureAwait(false);
             if (session.Meter is { } meter) meter.Stop(session.Core is { HasExited: false } && await ReadFinalTrafficAsync(session).ConfigureAwait(false));
             // The proxy goes back before the core stops, so apps never point at a dead port.
