@@ -11,10 +11,11 @@ internal static class Program
         // Platform relaunches this executable for its firewall guards; those modes run alone.
         if (args.FirstOrDefault() == "--mesh-firewall") return MeshFirewall.Run(args);
         if (args.FirstOrDefault() == "--lan-firewall") return LanSharing.GuardFirewall(args);
-        // One host per user: a second start leaves the running host in place.
+        // One host per user: a second start leaves the running host in place. The wait covers a
+        // host that is still exiting after "shutdown" when the UI starts it again elevated.
         using var instance = new Mutex(false, @"Local\" + PipeIdentity.Name + ".Host");
         bool primary;
-        try { primary = instance.WaitOne(0); } catch (AbandonedMutexException) { primary = true; }
+        try { primary = instance.WaitOne(TimeSpan.FromSeconds(10)); } catch (AbandonedMutexException) { primary = true; }
         if (!primary) return 0;
         var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), PipeIdentity.DataRoot, "Host");
         Directory.CreateDirectory(directory);

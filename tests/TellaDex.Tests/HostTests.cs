@@ -52,6 +52,11 @@ public sealed class HostTests : IAsyncLifetime
         Assert.Contains(imported.Snapshot.Routes, route => route.Id == "Oregon 01");
         var selected = await Send(host, "routes.select", new { routeId = "Oregon 01" });
         Assert.Equal("Oregon 01", selected.Snapshot.Options.RouteId);
+        // The next start of the host finds the imported profile and the choice again.
+        using var restarted = Host();
+        await restarted.InitializeAsync(CancellationToken.None);
+        Assert.Equal(selected.Snapshot.Routes, restarted.Snapshot.Routes);
+        Assert.Equal("Oregon 01", restarted.Snapshot.Options.RouteId);
     }
 
     [Fact]
@@ -65,6 +70,17 @@ public sealed class HostTests : IAsyncLifetime
         Assert.Equal("pilot@example.test", restored.Snapshot.Account?.Email);
         Assert.Equal("ready", restored.Snapshot.DeviceSetupState);
         Assert.Contains(restored.Snapshot.Routes, route => route.Id == "Tokyo 01");
+    }
+
+    [Fact]
+    public async Task SwitchAppliesTheChosenModeAndRoutingBeforeReconnecting()
+    {
+        (await _admin.PostAsJsonAsync("admin/plan", new { email = "pilot@example.test", plan = "standard-monthly", profile = RoutesTests.Profile() })).EnsureSuccessStatusCode();
+        using var host = Host();
+        await SignInAsync(host);
+        var switched = await Send(host, "connection.switch", new { routeId = "Tokyo 01", region = "auto", routing = "server", mode = "tun" });
+        Assert.True(switched.Success, switched.Message);
+        Assert.Equal(new ConnectionOptions { Mode = ConnectionMode.Tun, RouteId = "Tokyo 01", Routing = "server" }, switched.Snapshot.Options);
     }
 
     [Fact]
