@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         return button;
     }
 
-    private Control Icon(string name, double size, IBrush? color = null) => new BrandGlyph(name, color ?? Ink)
+    private new Control Icon(string name, double size, IBrush? color = null) => new BrandGlyph(name, color ?? Ink)
     {
         Width = size,
         Height = size,
