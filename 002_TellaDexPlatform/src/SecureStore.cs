@@ -37,7 +37,11 @@ public sealed class SecureStore {
         }
     }
 
-    public void Delete(string key) => File.Delete(FilePath(key));
+    /// <summary>A key never saved, even before the directory exists, is already deleted.</summary>
+    public void Delete(string key) {
+        string path = FilePath(key);
+        if (Directory.Exists(directory)) File.Delete(path);
+    }
 
     /// <summary>
     /// Keys are plain names such as "oidc" or "ui-preferences"; anything that could leave the

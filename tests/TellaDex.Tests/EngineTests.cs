@@ -117,6 +117,26 @@ public class EngineTests
         finally { Directory.Delete(data, true); }
     }
 
+    [Fact]
+    public async Task EngineRefusesACoreThatIsNotThePinnedOneAndLeavesNothingBehind()
+    {
+        var data = Directory.CreateTempSubdirectory("telladex-engine-").FullName;
+        try
+        {
+            using var engine = new ConnectionEngine(data, RoutesTests.StandInCore);
+            var catalog = new ProfileCatalog();
+            catalog.Load(RoutesTests.Profile());
+            await engine.ConnectAsync(catalog.NativeProfile, new ConnectionOptions { RouteId = "Tokyo 01" }, catalog.Routes);
+            Assert.Equal(ConnectionState.Failed, engine.Snapshot.State);
+            Assert.Equal("core_integrity_failed", engine.Snapshot.ErrorCode);
+            Assert.False(engine.HasActiveSession);
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(data, "runtime")));
+            var speed = await Assert.ThrowsAsync<ProfileException>(() => engine.SpeedTestAsync(default));
+            Assert.Equal("speed_test_requires_connection", speed.Code);
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
     /// <summary>Writes the configuration the way the engine does and runs the core's -t check on it.</summary>
     private static async Task<int> CheckAsync(string data, JsonObject configuration)
     {
