@@ -46,6 +46,17 @@ public class DesktopTests
     }
 
     [Fact]
+    public void VoyageLayoutKeepsTheWaterAboveTheConnectButtonAndSailsTheBoatOut()
+    {
+        for (var height = 400; height <= 960; height += 40)
+        {
+            var moored = VoyageLayout.Create(height, height - 100, 0);
+            Assert.True(moored.Waterline + 20 < height - 100);
+            Assert.True(VoyageLayout.Create(height, height - 100, 1).Center < moored.Center);
+        }
+    }
+
+    [Fact]
     public void UiTextTranslatesKnownKeysAndKeepsUnknownOnes()
     {
         try

@@ -30,7 +30,7 @@ internal sealed partial class MainWindow : Window
         var tunMessage = Text(UiText.Message(_snapshot.TunComponent.Message), 13, Muted);
         tunMessage.Margin = new Thickness(0, 10, 0, 10);
         tunPanel.Children.Add(tunMessage);
-        if (_snapshot.TunComponent.Available) tunPanel.Children.Add(Text(_snapshot.TunComponent.Version + (_snapshot.TunComponent.DriverVersion is { } d ? UiText.T(" · 系统驱动 ") + d : ""), 12, Muted));
+        if (_snapshot.TunComponent.Available) tunPanel.Children.Add(Text(_snapshot.TunComponent.Version + (_snapshot.TunComponent.DriverVersion is { Length: > 0 } d ? UiText.T(" · 系统驱动 ") + d : ""), 12, Muted));
         var tunActions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         var check = Button(UiText.T("检查组件"), async () => await OperateAsync("tun.component.check"));
         check.IsEnabled = !Busy; tunActions.Children.Add(check);
