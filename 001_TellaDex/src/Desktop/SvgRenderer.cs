@@ -3,12 +3,16 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
+#if MAC
+using DrawingImage = Avalonia.Media.IImage;
+#else
 using System.Windows;
 using System.Windows.Media;
+#endif
 
 namespace TellaDex.Desktop;
 
-internal static class SvgRenderer
+internal static partial class SvgRenderer
 {
     /// <summary>
     /// Keys compare case-insensitively, so "Icons/A.svg" and "icons/a.svg" share one entry.
@@ -29,6 +33,7 @@ internal static class SvgRenderer
         Cache[relativePath] = image;
         return image;
     }
+#if !MAC
 
     internal static DrawingImage Parse(XmlReader reader)
     {
@@ -163,4 +168,5 @@ internal static class SvgRenderer
         => Regex.Matches(value, @"[-+]?(?:\d*\.\d+|\d+\.?\d*)(?:[eE][-+]?\d+)?").Select(match => double.Parse(match.Value, CultureInfo.InvariantCulture)).ToArray();
 
     private sealed record Paint(Brush? Fill, Brush? Stroke, double Width, FillRule FillRule);
+#endif
 }
