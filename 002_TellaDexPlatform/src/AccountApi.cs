@@ -98,6 +98,11 @@ public sealed class AccountApi : IDisposable {
         get;
     }
 
+    /// <summary>
+    /// The service's address (TELLADEX_ACCOUNT_URL applied); the shop's plan icons are read below it.
+    /// </summary>
+    public Uri BaseAddress => http.BaseAddress!;
+
     public async Task<AccountInfo> LoginAsync(string email, string password, CancellationToken ct) {
         if (string.IsNullOrWhiteSpace(email)) throw new AccountApiException("account_required", "请输入账号邮箱。");
         if (password.Length == 0) throw new AccountApiException("password_required", "请输入密码。");

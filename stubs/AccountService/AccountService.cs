@@ -65,7 +65,7 @@ public static class AccountService {
         }));
         app.MapPost("/offline", (HttpContext c) => state.Run(c, s => { s.Device.Online = false; return new { }; }));
         app.MapPost("/logout", (HttpContext c) => state.Run(c, s => {
-            s.Device.Status = "inactive";
+            s.Device.Status = "revoked";
             s.Device.Online = false;
             state.Sessions.Remove(s.Token);
             return new { };

@@ -73,6 +73,19 @@ public sealed class HostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task UsageRefreshAfterSignInReadsTheAccountUsage()
+    {
+        (await _admin.PostAsJsonAsync("admin/plan", new { email = "pilot@example.test", plan = "standard-monthly", profile = RoutesTests.Profile() })).EnsureSuccessStatusCode();
+        using var host = Host();
+        await SignInAsync(host);
+        // The usage page's refresh button sends this operation.
+        var refreshed = await Send(host, "account.restore");
+        Assert.True(refreshed.Success, refreshed.Message);
+        Assert.Equal("available", refreshed.Snapshot.Usage.State);
+        Assert.NotNull(refreshed.Snapshot.Usage.UpdatedAt);
+    }
+
+    [Fact]
     public async Task SwitchAppliesTheChosenModeAndRoutingBeforeReconnecting()
     {
         (await _admin.PostAsJsonAsync("admin/plan", new { email = "pilot@example.test", plan = "standard-monthly", profile = RoutesTests.Profile() })).EnsureSuccessStatusCode();

@@ -11,8 +11,9 @@ namespace TellaDex.Desktop;
 
 /// <summary>
 /// IClientApi over the per-user host pipe, in the host's PipeWire frames. Each connection carries
-/// one request at a time, so a poll never waits behind a long command; an idle connection is
-/// reused. TellaDex.Host.exe is started beside this program when its pipe is absent.
+/// one request at a time and an idle connection is reused; the host still runs every operation,
+/// a poll included, one after another, so a poll waits behind a long command. TellaDex.Host.exe
+/// is started beside this program when its pipe is absent.
 /// </summary>
 internal sealed class HostClient : IClientApi, IDisposable
 {

@@ -125,8 +125,8 @@ static class LocalizationVerification
                 window.AdvanceRenderScene(0, true);
                 window.Root.UpdateLayout();
                 var action = Descendants<Button>(window.Root).Single(c => AutomationProperties.GetAutomationId(c) == "RouteLauncher");
-                // The route launcher must be enabled only while Connecting or Disconnected.
-                Ok(action.IsEnabled == (state is ConnectionState.Connecting or ConnectionState.Disconnected), $"Connection controls preserved {language}/{state}");
+                // The route launcher must be enabled only while Disconnected or Connected.
+                Ok(action.IsEnabled == (state is ConnectionState.Disconnected or ConnectionState.Connected), $"Connection controls preserved {language}/{state}");
                 // Large titles that cannot wrap are measured at their natural width. They may
                 // exceed the laid-out width by at most 2 pixels.
                 foreach (var title in Descendants<TextBlock>(window.Root).Where(t => t.FontSize > 30 && t.TextWrapping == System.Windows.TextWrapping.NoWrap))

@@ -282,16 +282,16 @@ internal sealed partial class MainWindow : Window
             var value = Text("—", 25, null, FontWeights.SemiBold);
             copy.Children.Add(value);
             item.Children.Add(copy);
-            // The closure captures this iteration's value and label, so each column refreshes its
+            // The closure captures this iteration's value and icon, so each column refreshes its
             // own text.
-            _statisticsBindings.Add(() => value.Text = label switch
+            _statisticsBindings.Add(() => value.Text = icon switch
             {
-                "下载速度" => FormatRate(_snapshot.Statistics.DownloadBytesPerSecond),
-                "上传速度" => FormatRate(_snapshot.Statistics.UploadBytesPerSecond),
+                "download" => FormatRate(_snapshot.Statistics.DownloadBytesPerSecond),
+                "upload" => FormatRate(_snapshot.Statistics.UploadBytesPerSecond),
                 _ => _snapshot.Statistics.Running ? FormatDuration(_snapshot.Statistics.DurationSeconds) : "—"
             });
             // The first column has no left divider.
-            var border = new Border { Child = item, BorderBrush = BorderColor, BorderThickness = new Thickness(index == 0 ? 0 : 1, 0, 0, 0), ToolTip = label == "连接时长" ? UiText.T("从本次连接验证成功开始计时；断开后可在用量页查看。") : UiText.T("当前连接的实际传输速度，每秒更新；不是线路最高带宽。") };
+            var border = new Border { Child = item, BorderBrush = BorderColor, BorderThickness = new Thickness(index == 0 ? 0 : 1, 0, 0, 0), ToolTip = icon == "clock" ? UiText.T("从本次连接验证成功开始计时；断开后可在用量页查看。") : UiText.T("当前连接的实际传输速度，每秒更新；不是线路最高带宽。") };
             Grid.SetColumn(border, index++);
             grid.Children.Add(border);
         }

@@ -185,7 +185,7 @@ namespace TellaDex.Desktop
                 using var api=new Platform.AccountApi(new Uri("https://vendor.example/"),null,false);
                 _shopCatalog=await api.GetShopCatalogAsync(_lifetime.Token);
                 // An icon failure also lands in the catch and discards the whole catalog.
-                await LoadShopIconsAsync(_shopCatalog);
+                await LoadShopIconsAsync(_shopCatalog,api.BaseAddress);
             }
             catch
             {

@@ -195,7 +195,7 @@ internal sealed partial class MainWindow : Window
         var launcher = Button(content, () => SetRouteDrawer(!_drawerOpen), false, ControlFill, 12);
         launcher.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         launcher.Margin = new Thickness(0, 14, 0, 6);
-        launcher.IsEnabled = (!Busy || _connectionRequest) && _snapshot.State != ConnectionState.Disconnecting && _snapshot.Routes.Count > 0;
+        launcher.IsEnabled = (!Busy || _connectionRequest) && _snapshot.State is ConnectionState.Disconnected or ConnectionState.Connected && _snapshot.Routes.Count > 0;
         AutomationProperties.SetAutomationId(launcher, "RouteLauncher");
         AutomationProperties.SetName(launcher, UiText.T("地区"));
         return launcher;
@@ -392,7 +392,7 @@ internal sealed partial class MainWindow : Window
         page.Children.Add(WorkspaceCard(session));
         var usage = _snapshot.Usage;
         var section = SectionTitle(UiText.T("账户用量"), usage.State switch { "available" => UiText.T("服务端返回的统计"), "partial" => UiText.T("部分节点统计暂未取得"), "unavailable" => UiText.T("暂时无法获取统计，请重试"), _ => UiText.T("点击刷新读取账户统计") });
-        ActionButton(section, UiText.T("刷新账户用量"), async () => await OperateAsync("subscriptions.refresh"), !Busy && _snapshot.Account is not null);
+        ActionButton(section, UiText.T("刷新账户用量"), async () => await OperateAsync("account.restore"), !Busy && _snapshot.Account is not null);
         if (usage.UpdatedAt is { } updated) section.Children.Add(Text(UiText.T("更新时间 · ") + updated.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), 12, Muted));
         foreach (var row in usage.Rows)
         {

@@ -15,6 +15,9 @@ internal static class Program
         if (args.FirstOrDefault() == "--local-file-firewall") return LocalFileFirewall.Run(args);
         UiText.Select(UiText.ResolveLanguage(null, InstallerLanguage.Read()));
         // Each check writes its report into the folder given after the switch: 0 when every check passed.
+        if (args.Length == 2 && args[0] is "--verify-theme" or "--verify-sidebar" or "--verify-localization") Directory.CreateDirectory(args[1]);
+        // The theme and sidebar checks find their controls by the Chinese labels.
+        if (args.Length == 2 && args[0] is "--verify-theme" or "--verify-sidebar") UiText.Select("zh");
         if (args.Length == 2 && args[0] is "--verify-theme") return Verify(window => ThemeVerification.RunAsync(window!, args[1]));
         if (args.Length == 2 && args[0] is "--verify-sidebar") return Verify(window => SidebarVerification.RunAsync(window!, args[1]));
         if (args.Length == 2 && args[0] is "--verify-localization") return Verify(_ => LocalizationVerification.RunAsync(args[1]), false);
