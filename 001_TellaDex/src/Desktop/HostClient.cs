@@ -91,7 +91,8 @@ internal sealed class HostClient : IClientApi, IDisposable
         var path = Path.Combine(AppContext.BaseDirectory, "TellaDex.Host.exe");
         if (!File.Exists(path)) throw new IOException("未找到本机服务程序 TellaDex.Host.exe。");
         var start = new ProcessStartInfo(path) { UseShellExecute = elevated, CreateNoWindow = true, WorkingDirectory = AppContext.BaseDirectory };
-        if (elevated) start.Verb = "runas";
+        // With the shell, CreateNoWindow is ignored: the elevated console host is hidden as LanSharing hides its own.
+        if (elevated) { start.Verb = "runas"; start.WindowStyle = ProcessWindowStyle.Hidden; }
         using var _ = Process.Start(start);
     }
 
