@@ -45,6 +45,7 @@ public static class AutomaticEnvironment {
             } catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException) {
                 missing["manufacturer"] = "permission_denied";
                 missing["model_code"] = "permission_denied";
+                missing["device_class"] = "permission_denied";
             } catch {
                 missing["device_class"] = "unsupported";
             }

@@ -97,7 +97,7 @@ internal static class FileInbox
             var resume = name.StartsWith(".telladex-resume-", StringComparison.Ordinal)
                 && name.Length == ".telladex-resume-".Length + 64 + ".part".Length
                 && name[".telladex-resume-".Length..][..64].All(Uri.IsHexDigit);
-            if (!resume && !(name.Length == 9 + 32 + ".part".Length && Guid.TryParseExact(name[9..41], "N", out _)))
+            if (!resume && !(name.Length == ".telladex-".Length + 32 + ".part".Length && Guid.TryParseExact(name[".telladex-".Length..][..32], "N", out _)))
                 continue;
             try
             {

@@ -186,7 +186,10 @@ internal sealed class GameDiscovery : IDisposable
         {
             while (!token.IsCancellationRequested)
             {
-                var client = await listener.AcceptTcpClientAsync(token);
+                TcpClient client;
+                // A client that resets before its accept completes ends only that accept.
+                try { client = await listener.AcceptTcpClientAsync(token); }
+                catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionAborted) { continue; }
                 // Accepts only clients on this machine and only while the target is still a
                 // member.
                 if (!interfaces.Contains(((IPEndPoint)client.Client.RemoteEndPoint!).Address) ||

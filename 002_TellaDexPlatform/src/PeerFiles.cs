@@ -399,8 +399,10 @@ public class PeerFiles : IDisposable
             }
             // Corrupt data is not worth resuming, so the partial file is deleted.
             if (!CryptographicOperations.FixedTimeEquals(actual, expected)) { preservePartial = false; throw new InvalidDataException("digest"); }
-            // Flushed to disk before publishing, so the saved file is complete.
+            // Flushed to disk and closed before publishing, so the saved file is complete and
+            // can be moved.
             output.Flush(true);
+            output.Dispose();
             // The cancel and membership checks and the publish happen under gate, so Cancel lands
             // either before (aborting) or after Saved. Clearing partial keeps finally from
             // deleting the published file.

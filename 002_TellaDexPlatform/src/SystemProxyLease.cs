@@ -94,7 +94,7 @@ internal sealed class SystemProxyLease
             OwnerStartedUtcTicks=owner.StartTime.ToUniversalTime().Ticks,
             CoreProcessId=core.Id,CoreStartedUtcTicks=core.StartTime.ToUniversalTime().Ticks,
             CoreExecutable=Path.GetFullPath(coreExecutable),RuntimeDirectory=Path.GetFullPath(runtimeDirectory),
-            Before=old,Applied=applied,BeforeConnection=before.Connection,
+            Before=_journal?.Before??old,Applied=applied,BeforeConnection=_journal?.BeforeConnection??before.Connection,
             AppliedConnection=connection};
         // The journal is saved before anything is written, so a crash mid-takeover can still be
         // undone by RecoverAsync.

@@ -145,6 +145,9 @@ public static class UpdateInstallation
             }
 
             await WriteResultAsync(new UpdateResult(plan.Version, "installed", DateTimeOffset.UtcNow)).ConfigureAwait(false);
+            // The update stands, so the portable backup of the previous install goes; a failure
+            // to delete it leaves it in place and does not undo the update.
+            if (rollbackPath is not null) try { UpdateFiles.DeleteOwnedTree(rollbackPath); } catch { }
             installLock.Dispose();
             installLock = null;
             StartClient(plan.Target);
@@ -262,7 +265,8 @@ public static class UpdateInstallation
             // If the swapped-in tree fails here, the catch moves it back to the stage and restores
             // the backup.
             await ValidatePayloadAsync(target, version, true, CancellationToken.None).ConfigureAwait(false);
-            // The backup is kept, not deleted; RunAsync uses it to roll back.
+            // The backup is kept, not deleted; RunAsync uses it to roll back and deletes it once
+            // the update stands.
             return backup;
         }
         catch

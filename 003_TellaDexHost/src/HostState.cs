@@ -508,11 +508,11 @@ public sealed class HostState : IDisposable
 
     private void StartConnection(bool switchRoute)
     {
-        _connectionCancellation?.Dispose();
+        // An attempt still under way is cancelled, and the new one starts once it has ended.
+        var previous = (Task: _connectionTask, Cancellation: _connectionCancellation);
+        _connectionCancellation?.Cancel();
         var cancellation = new CancellationTokenSource();
         _connectionCancellation = cancellation;
-        _planningError = null;
-        _planningMessage = "正在准备线路检测…";
         // Profile, options and source are captured before Task.Run, so a later options change or
         // import does not alter an attempt already under way.
         var profile = _catalog.NativeProfile;
@@ -520,6 +520,10 @@ public sealed class HostState : IDisposable
         var fromAccount = _profileFromAccount;
         _connectionTask = Task.Run(async () =>
         {
+            if (previous.Task is not null) await previous.Task;
+            previous.Cancellation?.Dispose();
+            _planningError = null;
+            _planningMessage = "正在准备线路检测…";
             try
             {
                 if (switchRoute)

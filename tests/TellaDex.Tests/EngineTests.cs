@@ -48,6 +48,8 @@ public class EngineTests
             Assert.Equal(original.Values["ProxyServer"], journal.Before["ProxyServer"]);
             Assert.Equal(original.Connection, journal.BeforeConnection);
 
+            // A suspended lease still gives back the settings from before the takeover.
+            await lease.SuspendAsync(core, "mihomo", Path.Combine(data, "runtime", "x"), default);
             Assert.True(await lease.ReleaseAsync());
             Assert.Equal(original.Values, settings.Values);
             Assert.Equal(original.Connection, settings.Connection);

@@ -93,6 +93,10 @@ public sealed class FilesTests : IDisposable
         var partial = FileInbox.ResumePath(receiver.Inbox, receiverView.ResumeScope, "a",
             FileTransferWire.ResumeKey(path, bytes.Length), Path.GetFileName(path), bytes.Length);
         File.WriteAllBytes(partial, bytes[..(1 << 20)]);
+        // An abandoned ordinary staging part older than 10 minutes is swept on the way.
+        var abandoned = Path.Combine(Path.GetDirectoryName(partial)!, $".telladex-{Guid.NewGuid():N}.part");
+        File.WriteAllBytes(abandoned, [1]);
+        File.SetLastWriteTimeUtc(abandoned, DateTime.UtcNow.AddHours(-1));
         sender.Send("b", path);
         receiver.Decide((await Until(receiver, x => x.Phase == FilePhase.Pending)).Id, true);
         var saved = await Until(receiver, x => x.Phase is FilePhase.Saved or FilePhase.Failed);
@@ -101,6 +105,7 @@ public sealed class FilesTests : IDisposable
         Assert.Equal(1 << 20, (await Until(sender, x => x.Phase == FilePhase.Sent)).ResumedBytes);
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(receiver.Inbox, saved.Detail)));
         Assert.False(File.Exists(partial));
+        Assert.False(File.Exists(abandoned));
     }
 }
 

@@ -97,6 +97,24 @@ public sealed class HostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ConnectAgainWhilePlanningCancelsTheEarlierAttemptFirst()
+    {
+        (await _admin.PostAsJsonAsync("admin/plan", new { email = "pilot@example.test", plan = "standard-monthly", profile = RoutesTests.Profile() })).EnsureSuccessStatusCode();
+        // Each attempt stays in planning (the proxy conflict check) until it is cancelled.
+        var planning = new List<CancellationToken>();
+        using var host = new HostState(_directory, new AccountApi(_admin.BaseAddress!, new SecureStore(_directory), false),
+            async (_, _, token) => { lock (planning) planning.Add(token); await Task.Delay(Timeout.Infinite, token); });
+        await SignInAsync(host);
+        Assert.True((await Send(host, "connect")).Success);
+        for (var i = 0; i < 500 && planning.Count < 1; i++) await Task.Delay(10);
+        Assert.True((await Send(host, "connect")).Success);
+        for (var i = 0; i < 500 && planning.Count < 2; i++) await Task.Delay(10);
+        Assert.True(planning[0].IsCancellationRequested);
+        Assert.True((await Send(host, "disconnect")).Success);
+        Assert.Equal(ConnectionState.Disconnected, host.Snapshot.State);
+    }
+
+    [Fact]
     public async Task CreatedMeshRoomIsReadBackByMeshState()
     {
         using var host = Host();

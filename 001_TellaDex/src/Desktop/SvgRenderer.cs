@@ -63,9 +63,9 @@ internal static partial class SvgRenderer
         var fill = attributes is null ? inherited.Fill : BrushOf(attributes.Value);
         var strokeAttribute = node.Attribute("stroke");
         var stroke = strokeAttribute is null ? inherited.Stroke : BrushOf(strokeAttribute.Value);
-        // Only "evenodd" switches the rule. Any other value keeps the inherited one.
+        // "evenodd" and "nonzero" set the rule. Any other value keeps the inherited one.
         var paint = new Paint(fill, stroke, Value(node, "stroke-width", inherited.Width),
-            (string?)node.Attribute("fill-rule") == "evenodd" ? FillRule.EvenOdd : inherited.FillRule);
+            (string?)node.Attribute("fill-rule") switch { "evenodd" => FillRule.EvenOdd, "nonzero" => FillRule.Nonzero, _ => inherited.FillRule });
         var group = new DrawingGroup();
         if (node.Attribute("transform") is { } transform) group.Transform = ParseTransform(transform.Value);
         // Each element gets its own group, so its transform also applies to its children.
@@ -75,7 +75,7 @@ internal static partial class SvgRenderer
             Geometry? geometry = node.Name.LocalName switch
             {
                 "path" => Geometry.Parse(node.Attribute("d")?.Value ?? string.Empty).Clone(),
-                "rect" => new RectangleGeometry(new Rect(Value(node, "x"), Value(node, "y"), Value(node, "width"), Value(node, "height")), Value(node, "rx"), Value(node, "ry", Value(node, "rx"))),
+                "rect" => new RectangleGeometry(new Rect(Value(node, "x"), Value(node, "y"), Value(node, "width"), Value(node, "height")), Value(node, "rx", Value(node, "ry")), Value(node, "ry", Value(node, "rx"))),
                 "circle" => new EllipseGeometry(new Point(Value(node, "cx"), Value(node, "cy")), Value(node, "r"), Value(node, "r")),
                 "ellipse" => new EllipseGeometry(new Point(Value(node, "cx"), Value(node, "cy")), Value(node, "rx"), Value(node, "ry")),
                 "line" => new LineGeometry(new Point(Value(node, "x1"), Value(node, "y1")), new Point(Value(node, "x2"), Value(node, "y2"))),

@@ -148,8 +148,8 @@ internal sealed class MacMesh : IAsyncDisposable
         catch
         {
             // This disposes the partly built instance, stopping the helper and removing the socket
-            // directory.
-            await result.DisposeAsync();
+            // directory. Failures here are ignored so the original exception is rethrown.
+            try { await result.DisposeAsync(); } catch { }
             throw;
         }
     }
@@ -182,18 +182,25 @@ internal sealed class MacMesh : IAsyncDisposable
         discovery = null;
         channel?.Dispose();
         channel = null;
-        if (helper is not null)
+        try
         {
-            // WaitAsync throws TimeoutException if the helper has not finished within 20 seconds.
-            await helper.WaitAsync(TimeSpan.FromSeconds(20));
-            helper = null;
+            if (helper is not null)
+            {
+                // WaitAsync throws TimeoutException if the helper has not finished within 20
+                // seconds, and the helper's own failure if it faulted; the cleanup below still runs.
+                await helper.WaitAsync(TimeSpan.FromSeconds(20));
+                helper = null;
+            }
         }
-        core?.Dispose();
-        core = null;
-        if (Directory.Exists(socketDirectory))
+        finally
         {
-            File.Delete(Path.Combine(socketDirectory, "control"));
-            Directory.Delete(socketDirectory);
+            core?.Dispose();
+            core = null;
+            if (Directory.Exists(socketDirectory))
+            {
+                File.Delete(Path.Combine(socketDirectory, "control"));
+                Directory.Delete(socketDirectory);
+            }
         }
     }
 

@@ -100,6 +100,8 @@ internal static class MacRoutePlanner
                 // and end the attempt.
                 var candidateSignature = JsonSerializer.Serialize(new JsonArray([.. candidates.Select(r => (JsonNode?)(r.Id + "|" + r.ServerId + "|" + r.CountryCode + "|" + Protocol(r.Protocol)))]));
                 if (candidateSignature != signature) throw new ProfileException("profile_timeout", "线路候选在重新授权后发生了变化，请重新连接");
+                // The decision fetched after the failed attempt is checked like the first one.
+                ValidateDecision(decision!, candidates, measured.Keys.ToHashSet(StringComparer.Ordinal), used, revision);
             }
             else
             {

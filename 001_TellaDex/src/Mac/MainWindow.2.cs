@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window
             ("上传速度", "upload", statistics.UploadBytesPerSecond is { } upload
                 ? Bytes(upload) + "/s" : "—"),
             ("连接时长", "clock", statistics.HasSession
-                ? TimeSpan.FromSeconds(statistics.DurationSeconds).ToString(@"hh\:mm\:ss")
+                ? $"{statistics.DurationSeconds / 3600:00}:{statistics.DurationSeconds / 60 % 60:00}:{statistics.DurationSeconds % 60:00}"
                 : "—")
         })
         {
