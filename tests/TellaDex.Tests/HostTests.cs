@@ -35,7 +35,8 @@ public sealed class HostTests : IAsyncLifetime
         Directory.Delete(_directory, true);
     }
 
-    private HostState Host() => new(_directory, new AccountApi(_admin.BaseAddress!, new SecureStore(_directory), false), (_, _, _) => Task.CompletedTask);
+    private HostState Host(Func<ConnectionMode, Action<string>, CancellationToken, Task>? resolveConflicts = null) =>
+        new(_directory, new AccountApi(_admin.BaseAddress!, new SecureStore(_directory), false), resolveConflicts ?? ((_, _, _) => Task.CompletedTask));
 
     private static Task<ApiResponse> Send(HostState host, string operation, object? payload = null) =>
         host.HandleAsync(new ApiRequest { Operation = operation, Payload = JsonSerializer.SerializeToElement(payload, ContractJson.Options) }, CancellationToken.None);
@@ -102,8 +103,7 @@ public sealed class HostTests : IAsyncLifetime
         (await _admin.PostAsJsonAsync("admin/plan", new { email = "pilot@example.test", plan = "standard-monthly", profile = RoutesTests.Profile() })).EnsureSuccessStatusCode();
         // Each attempt stays in planning (the proxy conflict check) until it is cancelled.
         var planning = new List<CancellationToken>();
-        using var host = new HostState(_directory, new AccountApi(_admin.BaseAddress!, new SecureStore(_directory), false),
-            async (_, _, token) => { lock (planning) planning.Add(token); await Task.Delay(Timeout.Infinite, token); });
+        using var host = Host(async (_, _, token) => { lock (planning) planning.Add(token); await Task.Delay(Timeout.Infinite, token); });
         await SignInAsync(host);
         Assert.True((await Send(host, "connect")).Success);
         for (var i = 0; i < 500 && planning.Count < 1; i++) await Task.Delay(10);
