@@ -1,10 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.Immutable;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-
 namespace TellaDex.Contracts;
 
 public sealed record DiagnosticResult(string Name, string State, string Detail);
