@@ -23,7 +23,7 @@ public sealed class HostState : IDisposable
     private IReadOnlyList<DeviceInfo> _devices = [];
     private readonly ConnectionEngine _engine;
     private readonly RouteSwitcher _switcher = new();
-    private readonly RouteLatencyTester _connectionTests;
+    private readonly RouteLatencyTester _planningTester;
     private string? _planningMessage;
     private string? _planningError;
     private CancellationTokenSource? _connectionCancellation;
@@ -34,7 +34,7 @@ public sealed class HostState : IDisposable
     private Task? _latencyTask;
     private string _latencyMessage = "通过节点请求 HTTPS，显示连接延迟";
     private string _message = "登录或导入设备配置后，选择航线连接";
-    private System.Text.Json.Nodes.JsonObject? _cachedProfile;
+    private JsonObject? _cachedProfile;
     private bool _profileFromAccount;
     private string? _profileOwnerId;
     private string? _profileDeviceId;
@@ -59,7 +59,7 @@ public sealed class HostState : IDisposable
             _options.Routing == "global" ? "global" : "rule");
         _deviceProvisioner = new AccountDeviceProvisioner(_accounts);
         _engine = new ConnectionEngine(dataDirectory, Path.Combine(AppContext.BaseDirectory, "vendor", "mihomo", "mihomo.exe"));
-        _connectionTests = new RouteLatencyTester(dataDirectory, Path.Combine(AppContext.BaseDirectory, "vendor", "mihomo", "mihomo.exe"));
+        _planningTester = new RouteLatencyTester(dataDirectory, Path.Combine(AppContext.BaseDirectory, "vendor", "mihomo", "mihomo.exe"));
         // Research is enabled only for account-sourced profiles, never for imported ones.
         _engine.ResearchEnabled = () => _profileFromAccount && _accounts.Research.Enabled;
         _engine.ResearchObservation = _accounts.Research.Enqueue;
@@ -71,15 +71,15 @@ public sealed class HostState : IDisposable
         {
             var engine = _engine.Snapshot;
             // A connection task that is still running while the engine reports Disconnected or
-            // Error is still planning. It is shown as Connecting with the planning message rather
+            // Failed is still planning. It is shown as Connecting with the planning message rather
             // than as the engine's state.
-            var networkActive = _connectionTask is { IsCompleted: false } && engine.State is ConnectionState.Disconnected or ConnectionState.Failed;
+            var planning = _connectionTask is { IsCompleted: false } && engine.State is ConnectionState.Disconnected or ConnectionState.Failed;
             return new ClientSnapshot
             {
-                State = networkActive ? ConnectionState.Connecting : _planningError is not null ? ConnectionState.Failed : engine.State,
+                State = planning ? ConnectionState.Connecting : _planningError is not null ? ConnectionState.Failed : engine.State,
                 ResourcesActive = NetworkActive,
-                Message = networkActive ? (_planningMessage ?? "正在准备启航…") : _planningError is not null ? _message : engine.State == ConnectionState.Disconnected ? _message : engine.Message,
-                ErrorCode = networkActive ? null : _planningError ?? engine.ErrorCode,
+                Message = planning ? (_planningMessage ?? "正在准备启航…") : _planningError is not null ? _message : engine.State == ConnectionState.Disconnected ? _message : engine.Message,
+                ErrorCode = planning ? null : _planningError ?? engine.ErrorCode,
                 Account = _account,
                 Options = _options,
                 Routes = _catalog.Routes,
@@ -335,10 +335,10 @@ public sealed class HostState : IDisposable
                     // Device deactivation gets its own 15-second limit. A timeout surfaces as
                     // OperationCanceledException too, so either cancellation or timeout leaves the
                     // account signed in.
-                    var intent = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                    try { await _accounts.DeactivateCurrentDeviceAsync(intent.Token); _deviceProvisioner.ForgetDeviceIntent(); }
+                    var deactivation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                    try { await _accounts.DeactivateCurrentDeviceAsync(deactivation.Token); _deviceProvisioner.ForgetDeviceIntent(); }
                     catch (OperationCanceledException) { _message = "退出已取消，账号仍保持登录"; return Error(request, "logout_cancelled", _message); }
-                    finally { intent.Dispose(); }
+                    finally { deactivation.Dispose(); }
                     await ForgetAccountAsync(ct);
                     return Ok(request);
                 }
@@ -445,7 +445,7 @@ public sealed class HostState : IDisposable
     private ApiResponse Error(ApiRequest r, string code, string message)
     {
         // A planning error is recorded only for connect or switch requests while no network is
-        // active and a profile exists. This makes the snapshot show Error with this message
+        // active and a profile exists. This makes the snapshot show Failed with this message
         // instead of the engine's state.
         if (r.Operation is "connect" or "connection.switch" && !NetworkActive && _catalog.HasProfile)
         {
@@ -536,12 +536,12 @@ public sealed class HostState : IDisposable
                     }, () => _engine.HasActiveSession, async token =>
                     {
                         await _resolveConflicts(options.Mode, message => _planningMessage = message, token);
-                        await RoutePlanner.ConnectAsync(_engine, _connectionTests, fromAccount ? _accounts : null, profile, options, message => _planningMessage = message, PublishLatency, token);
+                        await RoutePlanner.ConnectAsync(_engine, _planningTester, fromAccount ? _accounts : null, profile, options, message => _planningMessage = message, PublishLatency, token);
                     }, cancellation.Token);
                 else
                 {
                     await _resolveConflicts(options.Mode, message => _planningMessage = message, cancellation.Token);
-                    await RoutePlanner.ConnectAsync(_engine, _connectionTests, fromAccount ? _accounts : null, profile, options, message => _planningMessage = message, PublishLatency, cancellation.Token);
+                    await RoutePlanner.ConnectAsync(_engine, _planningTester, fromAccount ? _accounts : null, profile, options, message => _planningMessage = message, PublishLatency, cancellation.Token);
                 }
             }
             catch (OperationCanceledException) { _message = "连接已取消"; }
@@ -689,7 +689,7 @@ public sealed class HostState : IDisposable
                 // operator relies on.
                 await SaveProfileAsync(prepared.Profile, "account", _account.UserId, prepared.Device!.Id, ct);
                 _profileFromAccount = true; _profileOwnerId = _account.UserId; _profileDeviceId = prepared.Device.Id;
-                // Once a new profile is saved, an engine left in Error or Stopping is disconnected
+                // Once a new profile is saved, an engine left in Failed or Disconnecting is disconnected
                 // so the next connect starts from a clean state.
                 if (_engine.Snapshot.State is ConnectionState.Failed or ConnectionState.Disconnecting) await _engine.DisconnectAsync(ct);
             }
