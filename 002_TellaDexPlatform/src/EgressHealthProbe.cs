@@ -4,8 +4,7 @@ using System.Net.Http.Headers;
 namespace TellaDex.Platform;
 
 /// <summary>Establishes egress by requesting the canonical HTTPS 204 endpoints through the
-/// configured route. Outcome authorites are mutually exclusive so transport failure and missing
-/// earlier results cannot satisfy the same egress state.</summary>
+/// configured route.</summary>
 public static class EgressHealthProbe
 {
     /// <summary>
@@ -16,9 +15,6 @@ public static class EgressHealthProbe
 
     public static async Task VerifyAsync(HttpClient client, CancellationToken cancellationToken = default)
     {
-        // Isolated round bounded below the caller's overall budget. Completion and losing-race
-        // cancellation are separate authorities: an in-flight request alone does not satisfy
-        // caller cancellation. Bounded drain releases both bodies.
         using var round = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // The caller's token is linked in, so either the 5 s cap or caller cancellation ends the
         // round.
@@ -54,7 +50,7 @@ public static class EgressHealthProbe
         }
     }
 
-    /// <returns>passed: exact desktop-proxy direct satisfaction HTTP 204;
+    /// <returns>passed: the target answered exactly HTTP 204;
     /// responded: some HTTPS response from the route. Caller and attempt cancellation are owned by
     /// the round and rethrown by VerifyAsync — they are not probe outcomes, and no exception can
     /// orphan an in-flight request.</returns>
