@@ -56,13 +56,12 @@ public sealed partial class ConnectionEngine : IDisposable
             Mode = mode;
             // The controller is on loopback and must not go through the system proxy; redirects
             // and cookies are disabled, and the 2 s timeout keeps polling short.
-            var socketApiHandler = new HttpClientHandler
+            Api = new HttpClient(new HttpClientHandler
             {
                 UseProxy = false,
                 UseCookies = false,
                 AllowAutoRedirect = false
-            };
-            Api = new HttpClient(socketApiHandler)
+            })
             {
                 BaseAddress = new Uri("http://127.0.0.1:" + apiPort + "/"),
                 Timeout = TimeSpan.FromSeconds(2)
@@ -89,8 +88,8 @@ public sealed partial class ConnectionEngine : IDisposable
     private RouteInfo? _researchTarget;
     private ConnectionState? _lastResearchState;
     private ConnectionMeter? _meter;
-    private LanSharing? sharing;
-    private string? lanCleanupMessage;
+    private LanSharing? _sharing;
+    private string? _lanCleanupMessage;
 
     public ConnectionEngine(string dataDirectory, string coreExecutable)
     {
@@ -456,13 +455,13 @@ public sealed partial class ConnectionEngine : IDisposable
         var groups = ValidateGroups(profile["proxy-groups"] as JsonArray, nodeNames);
         if (!groups.TryGetValue("VPN", out var vpnGroup)
             || ProfileCatalog.Text(vpnGroup, "type") != "select"
-            || vpnGroup["proxies"] is not JsonArray { Count: > 0 } providerCandidates)
+            || vpnGroup["proxies"] is not JsonArray { Count: > 0 } vpnMembers)
         {
             throw new ProfileException("automatic_policy_missing", "配置缺少官网提供的 VPN 航线选择策略");
         }
         // Only the first member of the VPN group that is itself a fallback group supplies the
         // automatic candidates; url-test and select members are not considered.
-        var fallbackPolicy = providerCandidates.Select(Text).Select(name => groups.GetValueOrDefault(name))
+        var fallbackPolicy = vpnMembers.Select(Text).Select(name => groups.GetValueOrDefault(name))
             .FirstOrDefault(group => group is not null && ProfileCatalog.Text(group, "type") == "fallback");
         if (fallbackPolicy?["proxies"] is not JsonArray automaticCandidates)
         {
@@ -799,7 +798,7 @@ public sealed partial class ConnectionEngine : IDisposable
     private static JsonArray BuildRules(JsonArray? rules, string routing, HashSet<string> nodes, IEnumerable<string> groups)
     {
         // Placed first so no profile rule can send this domain anywhere but the selection group.
-        var result = new JsonArray("DOMAIN,www.gstatic.com,TellaDex VPN");
+        var result = new JsonArray("DOMAIN,www.gstatic.com," + SelectionGroup);
         var targets = nodes.Concat(groups).Concat(["DIRECT", "REJECT"]).ToHashSet(StringComparer.Ordinal);
         if (rules is not null)
         {
@@ -842,7 +841,7 @@ public sealed partial class ConnectionEngine : IDisposable
                 result.Add(string.Join(',', parts));
             }
         }
-        result.Add("MATCH,TellaDex VPN");
+        result.Add("MATCH," + SelectionGroup);
         return result;
     }
 
@@ -1221,10 +1220,10 @@ public sealed partial class ConnectionEngine : IDisposable
     {
         get
         {
-            var item = Volatile.Read(ref sharing);
+            var item = Volatile.Read(ref _sharing);
             return item is { Alive: true }
                 ? new LanShareStatus(true, item.Adapter.Address, item.Port, null)
-                : new LanShareStatus(false, "", 0, lanCleanupMessage);
+                : new LanShareStatus(false, "", 0, _lanCleanupMessage);
         }
     }
 
@@ -1239,7 +1238,7 @@ public sealed partial class ConnectionEngine : IDisposable
             {
                 throw new ProfileException("lan_requires_connection", "请先连接并验证一条航线。");
             }
-            if (sharing is not null)
+            if (_sharing is not null)
             {
                 throw new ProfileException("lan_already_active", "共享已开启。");
             }
@@ -1247,10 +1246,10 @@ public sealed partial class ConnectionEngine : IDisposable
             var adapter = LanAdapters.List().SingleOrDefault(a => a.Id == id && a.Address == address)
                 ?? throw new ProfileException("lan_network_changed", "请选择当前专用网络中的物理网卡。");
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, session!.Cancellation.Token);
-            sharing = await LanSharing.StartAsync(adapter, _directory, _coreExecutable, session.SharePort,
+            _sharing = await LanSharing.StartAsync(adapter, _directory, _coreExecutable, session.SharePort,
                 session.ShareKey, linked.Token);
-            _ = WatchShareAsync(sharing, session);
-            return sharing.Password;
+            _ = WatchShareAsync(_sharing, session);
+            return _sharing.Password;
         }
         catch (ProfileException) { throw; }
         catch (Exception)
@@ -1262,13 +1261,13 @@ public sealed partial class ConnectionEngine : IDisposable
 
     private async Task WatchShareAsync(LanSharing item, Session session)
     {
-        while (ReferenceEquals(Volatile.Read(ref sharing), item))
+        while (ReferenceEquals(Volatile.Read(ref _sharing), item))
         {
             await Task.Delay(400);
             await _gate.WaitAsync();
             try
             {
-                if (!ReferenceEquals(sharing, item)) { break; }
+                if (!ReferenceEquals(_sharing, item)) { break; }
                 // Polled every 400 ms under the gate; sharing stops when it dies, the core exits
                 // or the state leaves Connected.
                 if (!item.Alive || session.Core?.HasExited != false || Snapshot.State != ConnectionState.Connected)
@@ -1286,20 +1285,20 @@ public sealed partial class ConnectionEngine : IDisposable
     {
         // Exchange ensures only one caller disposes; only IO and access errors are turned into a
         // message.
-        var item = Interlocked.Exchange(ref sharing, null);
+        var item = Interlocked.Exchange(ref _sharing, null);
         if (item is null) { return; }
         try { item.Dispose(); }
-        catch (IOException) { lanCleanupMessage = "共享已停止，临时资源将在下次启动时重试清理。"; }
-        catch (UnauthorizedAccessException) { lanCleanupMessage = "共享已停止，临时资源清理需要重新授权。"; }
+        catch (IOException) { _lanCleanupMessage = "共享已停止，临时资源将在下次启动时重试清理。"; }
+        catch (UnauthorizedAccessException) { _lanCleanupMessage = "共享已停止，临时资源清理需要重新授权。"; }
     }
 
     private void RecoverLanFiles()
     {
         // A successful recovery clears any earlier cleanup message.
-        try { RuntimeWorkspace.RecoverLanWorkspaces(_directory); lanCleanupMessage = null; }
+        try { RuntimeWorkspace.RecoverLanWorkspaces(_directory); _lanCleanupMessage = null; }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            lanCleanupMessage = "上次局域网会话的临时文件尚待清理。";
+            _lanCleanupMessage = "上次局域网会话的临时文件尚待清理。";
         }
     }
 

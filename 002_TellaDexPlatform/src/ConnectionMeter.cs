@@ -83,7 +83,7 @@ public sealed class ConnectionMeter
         {
             // ??= keeps the first stop time, so repeated Stop calls never move the end of the
             // session.
-            var ended = _ended ??= _clock.GetTimestamp();
+            _ended ??= _clock.GetTimestamp();
             _partial |= !finalCounterRead;
         }
     }

@@ -15,7 +15,7 @@ internal sealed class LanFileDirectory : FilePeerDirectory
     internal sealed record Announcement(string Protocol, int Version, string Id, string Name, string Pin);
 
     private readonly object gate = new();
-    private readonly Dictionary<string, (MeshMember X, long At)> peers = new();
+    private readonly Dictionary<string, (MeshMember Member, long At)> peers = new();
 
     public LanFileDirectory(LanAdapter adapter)
     {
@@ -31,7 +31,7 @@ internal sealed class LanFileDirectory : FilePeerDirectory
         {
             // Entries count only for 20 seconds after their last announcement, which covers
             // several missed 2-second broadcasts.
-            lock (gate) return [.. peers.Values.Where(x => Environment.TickCount64 - x.At < 20_000).Select(x => x.X)];
+            lock (gate) return [.. peers.Values.Where(x => Environment.TickCount64 - x.At < 20_000).Select(x => x.Member)];
         }
     }
 
@@ -79,7 +79,7 @@ internal sealed class LanFileDirectory : FilePeerDirectory
         {
             // Drops expired entries and any other id last seen at the same IP, so one address maps
             // to at most one device and the newest announcement wins.
-            foreach (var old in peers.Where(x => Environment.TickCount64 - x.Value.At >= 20_000 || (x.Value.X.Ip == remote.ToString() && x.Key != packet.Id)).Select(x => x.Key).ToArray())
+            foreach (var old in peers.Where(x => Environment.TickCount64 - x.Value.At >= 20_000 || (x.Value.Member.Ip == remote.ToString() && x.Key != packet.Id)).Select(x => x.Key).ToArray())
                 peers.Remove(old);
             // Caps the table at 64 devices. Ids already present may still refresh when it is full.
             if (peers.Count >= 64 && !peers.ContainsKey(packet.Id)) return false;

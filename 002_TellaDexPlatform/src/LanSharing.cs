@@ -59,7 +59,7 @@ public sealed class LanSharing : IDisposable
         {
             // The executable is hashed through the same read-only handle that stays open in
             // binary, and any digest other than the fixed one aborts before anything is launched.
-            if (!Convert.ToHexString(await SHA256.HashDataAsync(file, ct)).Equals("04F8D7FC2B314771E1ECBF15951D59F0E1CB7914503C88CFB6972FF6A824E314", StringComparison.OrdinalIgnoreCase))
+            if (!Convert.ToHexString(await SHA256.HashDataAsync(file, ct)).Equals(ConnectionEngine.ExpectedCoreHash, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("core integrity");
             service = new LanSharing(adapter, Path.Combine(directory, "sharing"), file, port);
             var config = ShareConfig(adapter, port, service.Password, upstream, upstreamKey);
@@ -91,9 +91,9 @@ public sealed class LanSharing : IDisposable
         // collide.
         var secret = Guid.NewGuid().ToString("N");
         var owner = WindowsIdentity.GetCurrent().User!.Value;
-        var object_name = @"Local\TellaDex.Lan." + secret;
-        using var ready = new EventWaitHandle(false, EventResetMode.ManualReset, object_name + ".ready");
-        stop = new EventWaitHandle(false, EventResetMode.ManualReset, object_name + ".stop");
+        var name = @"Local\TellaDex.Lan." + secret;
+        using var ready = new EventWaitHandle(false, EventResetMode.ManualReset, name + ".ready");
+        stop = new EventWaitHandle(false, EventResetMode.ManualReset, name + ".stop");
         var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
         // The process id together with its start time lets the helper tell this process from a
         // later one that reuses the id.

@@ -114,32 +114,30 @@ public sealed class LocalFileFirewall : IDisposable
         var name = @"Local\TellaDex.LocalFiles." + args[1];
         using var ready = EventWaitHandle.OpenExisting(name + ".ready");
         using var stop = EventWaitHandle.OpenExisting(name + ".stop");
-        var policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true)!)!;
+        dynamic policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true)!)!;
         var added = new List<string>();
         try
         {
-            foreach (var (protocol, port) in new[] { (6, 42675), (17, 42674) })
+            foreach (var (protocol, port) in new[] { (6, LanFiles.TransferPort), (17, LanFiles.DiscoveryPort) })
             {
-                var rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true)!)!;
+                dynamic rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true)!)!;
                 // The session id and protocol in the name keep each offer's rules distinct, so
                 // removal touches only these rules.
                 var ruleName = $"TellaDex Local Files {args[1]} {protocol}";
-                dynamic singleRule = rule;
-                singleRule.Name = ruleName;
-                singleRule.Grouping = "TellaDex Local Files";
-                singleRule.ApplicationName = Environment.ProcessPath;
-                singleRule.Direction = 1;
-                singleRule.Action = 1;
-                singleRule.Protocol = protocol;
-                singleRule.LocalPorts = port.ToString();
-                singleRule.Profiles = 2;
-                singleRule.Interfaces = new object[] { adapter.Name };
-                singleRule.RemoteAddresses = LanAdapters.Subnet(adapter);
-                if (protocol == 6) singleRule.LocalAddresses = adapter.Address;
-                singleRule.EdgeTraversal = false;
-                singleRule.Enabled = true;
-                dynamic singlePolicy = policy;
-                singlePolicy.Rules.Add(rule);
+                rule.Name = ruleName;
+                rule.Grouping = "TellaDex Local Files";
+                rule.ApplicationName = Environment.ProcessPath;
+                rule.Direction = 1;
+                rule.Action = 1;
+                rule.Protocol = protocol;
+                rule.LocalPorts = port.ToString();
+                rule.Profiles = 2;
+                rule.Interfaces = new object[] { adapter.Name };
+                rule.RemoteAddresses = LanAdapters.Subnet(adapter);
+                if (protocol == 6) rule.LocalAddresses = adapter.Address;
+                rule.EdgeTraversal = false;
+                rule.Enabled = true;
+                policy.Rules.Add(rule);
                 // Only rules that were actually added are recorded, so cleanup never removes
                 // another offer's rules.
                 added.Add(ruleName);
@@ -155,7 +153,7 @@ public sealed class LocalFileFirewall : IDisposable
             var failed = false;
             foreach (var ruleName in added)
             {
-                try { dynamic singlePolicy = policy; singlePolicy.Rules.Remove(ruleName); }
+                try { policy.Rules.Remove(ruleName); }
                 catch (System.Runtime.InteropServices.COMException) { failed = true; }
             }
             // The throw gives a non-zero exit code, which the owner's Dispose reports as

@@ -1,5 +1,3 @@
-using System.Buffers;
-using System.Net.Sockets;
 
 namespace TellaDex.Platform;
 

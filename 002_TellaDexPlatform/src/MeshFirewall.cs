@@ -65,7 +65,7 @@ port.ToString()];
    // Once the room rules exist, losing the adapter ends the session so the finally removes
    // everything.
    if(added&&!visible)break;
-   if(!added&visible){addRule(6,true);addRule(17,true);dynamic r=Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule",true))!;var name="TellaDex Mesh "+args[1]+" file transfer";r.Name=name;r.Grouping="TellaDex Mesh";r.ApplicationName=Path.Combine(AppContext.BaseDirectory,"TellaDex.exe");r.Protocol=6;r.LocalPorts=42673.ToString();r.Direction=1;r.Action=1;r.LocalAddresses=ip.ToString();r.RemoteAddresses=LanAdapters.Subnet(new("", "", ip.ToString(), 24, ""));r.Interfaces=new object[]{"TellaDex-Mesh"};r.Profiles=int.MaxValue;r.EdgeTraversal=false;r.Enabled=true;((dynamic)policy).Rules.Add(r);names.Add(name);added=true;}
+   if(!added&visible){addRule(6,true);addRule(17,true);dynamic r=Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule",true))!;var name="TellaDex Mesh "+args[1]+" file transfer";r.Name=name;r.Grouping="TellaDex Mesh";r.ApplicationName=Path.Combine(AppContext.BaseDirectory,"TellaDex.exe");r.Protocol=6;r.LocalPorts=FileTransferWire.Port.ToString();r.Direction=1;r.Action=1;r.LocalAddresses=ip.ToString();r.RemoteAddresses=LanAdapters.Subnet(new("", "", ip.ToString(), 24, ""));r.Interfaces=new object[]{"TellaDex-Mesh"};r.Profiles=int.MaxValue;r.EdgeTraversal=false;r.Enabled=true;((dynamic)policy).Rules.Add(r);names.Add(name);added=true;}
    rules.RemoveCreated();if(added)routed.Set();}}
  finally{try{foreach(var name in names)((dynamic)policy).Rules.Remove(name);rules.RemoveCreated();}finally{drivers.Restore();guard.ReleaseMutex();}}
  return 0;

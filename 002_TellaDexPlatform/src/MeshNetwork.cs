@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 namespace TellaDex.Platform;

@@ -323,7 +323,7 @@ public class PeerFiles : IDisposable
                 offer.ResumeKey != null && !FileTransferWire.ValidDigest(offer.ResumeKey)) throw new InvalidDataException();
             job = Add(peer, offer.Name!, offer.Size, true);
             var ct = job.Cancel.Token;
-            var closeAt = DateTimeOffset.UtcNow.AddSeconds(120);
+            var closeAt = DateTimeOffset.UtcNow.AddSeconds(FileTransferWire.OfferSeconds);
             // Waits up to 120 s for Decide, checking every 200 ms. Readable data or EOF from the
             // sender during the wait is treated as the sender giving up.
             while (!job.Decision.Task.IsCompleted && DateTimeOffset.UtcNow < closeAt)

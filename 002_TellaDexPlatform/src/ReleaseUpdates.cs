@@ -15,7 +15,7 @@ public sealed class ReleaseUpdates : IDisposable
     /// </summary>
     public static Uri Feed { get; set; } = new(Environment.GetEnvironmentVariable("TELLADEX_UPDATE_FEED") ?? "https://telladex.example/downloads/windows/update.json");
     private static Uri Downloads => new(Feed, "./");
-    private const long MaximumPackageBytes = 512L * 1024 * 1024;
+    internal const long MaximumPackageBytes = 512L * 1024 * 1024;
     private readonly HttpClient _http;
 
     /// <summary>

@@ -30,7 +30,7 @@ public sealed class RouteLatencyTester
         // The gate allows only one recovery at a time.
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try { await _runtime.RecoverAsync(_executable,
-            "04F8D7FC2B314771E1ECBF15951D59F0E1CB7914503C88CFB6972FF6A824E314", ct).ConfigureAwait(false); }
+            ConnectionEngine.ExpectedCoreHash, ct).ConfigureAwait(false); }
         finally { _gate.Release(); }
     }
 
@@ -118,7 +118,7 @@ public sealed class RouteLatencyTester
         using var round = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var pending = EgressHealthProbe.Targets.Select(target =>
             MeasureTargetAsync(api, route, target, round.Token)).ToList();
-        RouteLatency? busy = null;
+        RouteLatency? last = null;
         try
         {
             while (pending.Count != 0)
@@ -132,7 +132,7 @@ public sealed class RouteLatencyTester
                 // A busy half-open target must not mask a clean second target.
                 if (result.State == LatencyState.Available) return result;
                 // If no target is Available, the last result to complete is returned.
-                busy = result;
+                last = result;
             }
         }
         finally
@@ -142,7 +142,7 @@ public sealed class RouteLatencyTester
             round.Cancel();
             try { await Task.WhenAll(pending).ConfigureAwait(false); } catch (OperationCanceledException) { }
         }
-        return busy!;
+        return last!;
     }
 
     private static async Task<RouteLatency> MeasureTargetAsync(HttpClient api, RouteInfo route, string target,

@@ -158,12 +158,12 @@ internal sealed class SystemProxyLease
         var journal=_journal;
         // With no active lease, there is nothing to restore and the call reports true.
         if(journal is null)return Task.FromResult(true);
-        var hadChanges=RestoreOwnedValues(journal);
+        var restored=RestoreOwnedValues(journal);
         // The journal is deleted even when restore returned false because settings were changed
         // elsewhere.
         _store.Delete(JournalKey);
         _journal=null;
-        return Task.FromResult(hadChanges);
+        return Task.FromResult(restored);
     }
 
     public async Task<bool> RecoverAsync(string? expectedCoreExecutable,string? expectedCoreHash,
@@ -225,11 +225,11 @@ internal sealed class SystemProxyLease
         // A process is stopped only if both its id and its start time match the journal.
         if(processId<=0||!IsSameProcess(processId,startedUtcTicks))return;
         using var orphan=System.Diagnostics.Process.GetProcessById(processId);
-        var actualCore=Path.GetFullPath(coreExecutable);
+        var journaledCore=Path.GetFullPath(coreExecutable);
         var canonicalCore=Path.GetFullPath(expectedCoreExecutable!);
         // The journaled path and the live process image must both match the expected core path
         // before anything is killed.
-        if(!string.Equals(actualCore,canonicalCore,StringComparison.OrdinalIgnoreCase)||
+        if(!string.Equals(journaledCore,canonicalCore,StringComparison.OrdinalIgnoreCase)||
             !string.Equals(orphan.MainModule?.FileName,canonicalCore,StringComparison.OrdinalIgnoreCase))
             throw new ProfileException("recovery_core_mismatch","检测到无法确认归属的连接进程，请使用诊断页面处理");
         await using var binary=new FileStream(
@@ -275,11 +275,10 @@ internal sealed class SystemProxyLease
             (journal.Before["ProxyEnable"].Number==1?ProxyTypeProxy:0)|
             (string.IsNullOrEmpty(Text("AutoConfigURL"))?0:ProxyTypeAutoProxyUrl),
             Text("ProxyServer"),Text("ProxyOverride"),Text("AutoConfigURL"));
-        var restoredConnection=requestedConnection;
-        _settings.Write(restoredConnection,journal.Before);
+        _settings.Write(requestedConnection,journal.Before);
         var restored=_settings.Read();
         // The settings are read back, and a mismatch throws instead of reporting success.
-        if(!SameValues(journal.Before,restored.Values)||restoredConnection!=restored.Connection)
+        if(!SameValues(journal.Before,restored.Values)||requestedConnection!=restored.Connection)
             throw new IOException("The system proxy could not be restored.");
         return true;
 

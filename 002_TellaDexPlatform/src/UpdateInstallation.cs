@@ -194,7 +194,7 @@ public static class UpdateInstallation
         // The byte limit is 512 MiB. Hashes must be 64 uppercase hex characters, the form
         // Convert.ToHexString produces.
         if (desired is null || current is null || desired.CompareTo(current) <= 0 || !Enum.IsDefined(plan.Kind) || plan.PackageName != expectedPackage ||
-            plan.Bytes is <= 0 or > 536870912 || plan.Desktop.Id <= 0 || plan.Host.Id <= 0 ||
+            plan.Bytes is <= 0 or > ReleaseUpdates.MaximumPackageBytes || plan.Desktop.Id <= 0 || plan.Host.Id <= 0 ||
             !IsHash(plan.Sha256) || !IsHash(plan.OriginalExeSha256))
             throw new UpdateException("更新任务校验失败。");
         var target = Path.TrimEndingDirectorySeparator(Path.GetFullPath(plan.Target));
