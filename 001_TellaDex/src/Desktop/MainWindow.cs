@@ -71,13 +71,12 @@ internal sealed partial class MainWindow : Window {
     /// false. With an empty array and no match, that first-choice lookup throws.
     /// </summary>
     private ComboBox ChoiceBox(Choice[] choices, string? selected, bool selectFirstIfMissing = true) {
-        var box = new ComboBox {
+        return new ComboBox {
             ItemsSource = choices,
             SelectedItem = choices.FirstOrDefault(choice => choice.Value == selected) ?? (selectFirstIfMissing ? choices[0] : null),
             MinHeight = 39, Padding = new Thickness(9, 6, 9, 6), FontSize = 14,
             Foreground = Ink, Background = ControlFill, BorderBrush = Brushes.Transparent,
         };
-        return box;
     }
 
     private Style ComboStyle() {

@@ -78,7 +78,7 @@ internal static class SidebarVerification
         window.Root.UpdateLayout();
         // The viewer is found by its "workspace" tag because a page can contain several
         // ScrollViewers.
-        var scrollViewer = Descendants<ScrollViewer>(window.Root).Single(s => (s as FrameworkElement)?.Tag as string == "workspace");
+        var scrollViewer = Descendants<ScrollViewer>(window.Root).Single(s => s.Tag as string == "workspace");
         var anchoredOffset = scrollViewer.VerticalOffset;
         Check(anchoredOffset > 0, "Incoming request shortcut brings receive controls into view");
         // Re-rendering the same snapshot stands in for a periodic status refresh.
@@ -87,7 +87,7 @@ internal static class SidebarVerification
         window.Root.UpdateLayout();
         // The viewer is looked up again because the re-render may have replaced it. A drift under
         // 2 pixels counts as preserved.
-        Check(Math.Abs(Descendants<ScrollViewer>(window.Root).Single(s => (s as FrameworkElement)?.Tag as string == "workspace").VerticalOffset - anchoredOffset) < 2, "Status refresh must preserve page scroll position");
+        Check(Math.Abs(Descendants<ScrollViewer>(window.Root).Single(s => s.Tag as string == "workspace").VerticalOffset - anchoredOffset) < 2, "Status refresh must preserve page scroll position");
         window.SetRenderSnapshot(connected with { Account = null, Mesh = new MeshStatus("", "", "", "", false, "未加入", null, false, 0, null) }, "mesh");
         window.Root.UpdateLayout();
         Check(Descendants<Button>(window.Root).Any(x => x.Content is string value && value == "前往账户"), "Unauthenticated mesh has an account entry point");

@@ -59,8 +59,8 @@ internal static partial class SvgRenderer
     {
         // An absent fill or stroke inherits the parent's. "none" gives null, which clears it for
         // descendants.
-        var attributes = node.Attribute("fill");
-        var fill = attributes is null ? inherited.Fill : BrushOf(attributes.Value);
+        var fillAttribute = node.Attribute("fill");
+        var fill = fillAttribute is null ? inherited.Fill : BrushOf(fillAttribute.Value);
         var strokeAttribute = node.Attribute("stroke");
         var stroke = strokeAttribute is null ? inherited.Stroke : BrushOf(strokeAttribute.Value);
         // "evenodd" and "nonzero" set the rule. Any other value keeps the inherited one.

@@ -32,13 +32,13 @@ internal sealed partial class VoyageScene : FrameworkElement
     private static readonly Dictionary<(Brush Brush, double Width), Pen> Pens = new();
     private static readonly Dictionary<string, DrawingGroup> StaticLayers = new();
     private const double RigAspect = 540.0 / 600.0;
-    // Tailwind-role brushes (K3 #2.3)
+    // Palette brushes.
     internal static readonly Brush Ink = Fill("#031631");
     private static readonly Brush Foam = Fill("#f8fefd");   // sea-50
     private static readonly Brush Coral = Fill("#fe927c");  // coral-400
     private static readonly Pen Outline = Stroke(Ink, 5.3);
     private static readonly Pen Rope = Stroke(Ink, 5.2);
-    // K3 §2.3 [role] day tints.
+    // Day tints.
     private static readonly Brush Sky = Gradient("#84dbfb", "#9fe3fb", "#b0e7fa");
     private static readonly Brush Sea = Gradient("#62c8ef", "#62c8ef", "#52bce8");
     private static readonly Brush NearSea = Gradient("#52b9df", "#45b2dc", "#45b2dc");
@@ -79,12 +79,8 @@ internal sealed partial class VoyageScene : FrameworkElement
     private string? _country;
 
     public VoyageMotion Motion { get; } = new();
-    // K3 §4.1/§10: scene-local scaled-unit heights of the boat's two
-    // ActionPanels, written by MainWindow's measure-or-assume each
-    // layout (MaxTableHeight 420 worst case until measured); +inf =
-    // no boat overlap (open/stopped states, pre-layout). Replaces the
-    // retired LayoutTransform baseline-alignment coupling (D6, K3 §10
-    // hot-path rule 4).
+    // Top of the hero's connect button in scene units, set by MainWindow as the card resizes; the
+    // waterline keeps clear of it. +∞ until laid out.
     internal double ActionTop { get; set; } = double.PositiveInfinity;
     // Element-space rectangle of the visible hull, clipped at the waterline.
     internal Rect VisibleBoatBounds { get; private set; }
@@ -112,7 +108,7 @@ internal sealed partial class VoyageScene : FrameworkElement
         };
     }
 
-    // Night Watch: the evening dark, scoped per the constant comment
+    // The evening dark, scoped per the constant comment
     // above — only the boat scene's own sky/sea grounds, never the
     // sunnier destination backdrops (which paint over both anyway).
     public void SetTheme(bool dark)
@@ -131,7 +127,7 @@ internal sealed partial class VoyageScene : FrameworkElement
         // Only these four codes have backdrop art. Any other value, or null, leaves no current
         // country, so every backdrop fades out.
         _country = normalized is "CA" or "JP" or "SG" or "US"
-            ? country!.ToUpperInvariant()
+            ? normalized
             : null;
         // TryAdd fails on a repeat, so each country enters the key list once. Entries are never
         // removed: a backdrop that is no longer current just eases to 0 and is skipped while
@@ -197,9 +193,7 @@ internal sealed partial class VoyageScene : FrameworkElement
 #endif
     }
 
-    // Public so MainWindow's Activated/Deactivated handlers can close
-    // the same composition-rate gate the load lifecycle uses (F4: ~60Hz
-    // redraw of a hidden window was a flagged memory campaign offender).
+    // Public so MainWindow can stop the render clock when it closes.
     public void Stop()
     {
         _frameWakeup.Stop();
@@ -258,7 +252,7 @@ internal sealed partial class VoyageScene : FrameworkElement
     {
         base.OnRender(dc);
 #endif
-        const double designWidth = 660; // scaled-unit denominator, const by design
+        const double designWidth = 660; // art width in design units
         if (ActualWidth <= 0 || ActualHeight <= 0) return;
         // All art is authored 660 units wide and scaled uniformly. For example, a 330×400 element
         // gives scale 0.5 and a design height of 800.
@@ -266,10 +260,8 @@ internal sealed partial class VoyageScene : FrameworkElement
         double height = ActualHeight / scale;
         double loop = Motion.ReducedMotion ? 0 : Motion.Loop;
         double sea = Motion.ReducedMotion ? 0 : Motion.SeaPhase;
-        // K3 §2.1 [final]: every vertical anchor derives from the
-        // allocated height/shared action band each frame — the voyage
-        // panel never scrolls, and the waterline no longer assumes a
-        // 400 viewport (D1 [final]).
+        // Every vertical anchor derives from the allocated height and the action band each frame;
+        // the voyage panel never scrolls.
         VoyageLayout layout = VoyageLayout.Create(height, ActionTop, Motion.Travel);
         double tall = layout.Tall;
         double waterline = layout.Waterline;
@@ -283,12 +275,11 @@ internal sealed partial class VoyageScene : FrameworkElement
         // dock, rope, wake, boat, then the near waves that cover the lower hull.
         dc.DrawRectangle(_darkTheme ? NightSky : Sky, null, new Rect(0, 0, designWidth, height));
         var moon = new Point(566, Math.Max(78, shoreline - 154 - 96 * tall));
-        // K3 #4.7 [role]: three-layer bloom tints.
+        // Three-layer moon glow.
         dc.DrawEllipse(Fill(_darkTheme ? "#123de7ff" : "#20fff5dc"), null, moon, 64, 64);
         dc.DrawEllipse(Fill(_darkTheme ? "#1cdaeaff" : "#36fff9e7"), null, moon, 49, 49);
         dc.DrawEllipse(Fill(_darkTheme ? "#dce9f0" : "#fef9e7"), null, moon, 36, 36);
-        // K3 §4.2/§2.3: independent 24 s vitality cadence; reduced
-        // motion pins it at 0.
+        // Clouds run on their own 24 s clock; reduced motion pins it at 0.
         double cloudClock = Motion.ReducedMotion ? 0 : Motion.Clock;
         // A cloud crosses once every 24 s, moving from x = 730 leftwards over 1060 units. With
         // offset 0.725 at clock 0, x = 730 - 768.5 = -38.5.
@@ -323,10 +314,8 @@ internal sealed partial class VoyageScene : FrameworkElement
             if (backdrop.Value < .001) continue;
             dc.PushOpacity(backdrop.Value);
             dc.PushTransform(new TranslateTransform(0, shoreline));
-            // K3 §4.1: the hand-drawn island masks are backdrop-owned; the
-            // destination then reveals by a deterministic rail extent. Keep
-            // the boat deck and hull above this plane — only the island
-            // backdrops are masked, per the shared transition clause.
+            // The hand-drawn island masks belong to the backdrops; the boat deck and hull stay
+            // above this plane, and only the island backdrops are masked.
             bool mask = backdrop.Key != "JP";
             if (mask) dc.PushOpacityMask(LandscapeCountryMask);
             if (backdrop.Key == "CA")
@@ -334,7 +323,7 @@ internal sealed partial class VoyageScene : FrameworkElement
             else
                 dc.DrawImage(
                     SvgRenderer.Load($"scene/hero-backdrop-{backdrop.Key.ToLowerInvariant()}.svg"),
-                    new Rect(0, -385, 660, 560));
+                    new Rect(0, -385, designWidth, 560));
             if (mask) dc.Pop();
             dc.Pop();
             dc.Pop();
@@ -350,22 +339,22 @@ internal sealed partial class VoyageScene : FrameworkElement
             dc.Pop();
             dc.Pop();
         }
-        double scale2 = layout.BoatScale;
+        double boatScale = layout.BoatScale;
         double center = layout.Center;
         // Reduced motion removes heave and roll entirely.
         var pose = Motion.ReducedMotion
             ? new VoyageDynamics.HullPose(0, 0)
-            : VoyageDynamics.Pose(center, scale2 * RigAspect, sea, loop, Motion.Speed);
+            : VoyageDynamics.Pose(center, boatScale * RigAspect, sea, loop, Motion.Speed);
         double heave = pose.Heave;
         double roll = pose.Roll;
-        double left = center - 760 * scale2;
-        double top = waterline - 556 * scale2 + heave;
+        double left = center - 760 * boatScale;
+        double top = waterline - 556 * boatScale + heave;
         if (_manual)
         {
             var transform = new TransformGroup();
             transform.Children.Add(new ScaleTransform(RigAspect, 1, 760, 530));
             transform.Children.Add(new RotateTransform(roll, 760, 530));
-            transform.Children.Add(new ScaleTransform(scale2, scale2));
+            transform.Children.Add(new ScaleTransform(boatScale, boatScale));
             transform.Children.Add(new TranslateTransform(left, top));
             // Reports the hull's on-screen box in element pixels (design units times scale). The
             // height stops 20 units below the waterline so the submerged part is excluded; it is
@@ -379,7 +368,7 @@ internal sealed partial class VoyageScene : FrameworkElement
             // The mast tip is found by rolling it in rig space and then mapping it to design
             // space, so the rope stays attached as the boat rocks.
             Point mast = new RotateTransform(roll, 760, 530).Transform(new Point(592.6, 512));
-            mast = new Point(left + mast.X * scale2, top + mast.Y * scale2);
+            mast = new Point(left + mast.X * boatScale, top + mast.Y * boatScale);
             // The mooring rope fades out as the sail opens from .05 to .5.
             dc.PushOpacity(1 - VoyageMotion.SmoothStep(.05, .5, Motion.Sail));
             var rope = new StreamGeometry();
@@ -392,16 +381,16 @@ internal sealed partial class VoyageScene : FrameworkElement
             dc.Pop();
         }
         Point stern = new RotateTransform(roll, 760, 530).Transform(new Point(610.6, 553));
-        dc.DrawEllipse(Fill(_darkTheme ? "#18273550" : "#1835769b"), null, new Point(center, waterline + heave + 3), 170 * scale2, 9 * scale2);
+        dc.DrawEllipse(Fill(_darkTheme ? "#18273550" : "#1835769b"), null, new Point(center, waterline + heave + 3), 170 * boatScale, 9 * boatScale);
         // The wake appears only once the boat is travelling and has some speed: Travel multiplied
         // by a 0.03–0.4 speed ramp.
-        DrawWake(dc, left + stern.X * scale2, waterline, sea, loop, Motion.Travel * VoyageMotion.SmoothStep(.03, .4, Motion.Speed));
+        DrawWake(dc, left + stern.X * boatScale, waterline, sea, loop, Motion.Travel * VoyageMotion.SmoothStep(.03, .4, Motion.Speed));
         // Transforms pushed later apply to the geometry first. The boat is therefore squeezed by
         // RigAspect (in DrawBoat), then rolled about (760, 530), then scaled, then translated. The
         // TransformGroup above lists the same steps in that order and must stay in step with these
         // pushes.
         dc.PushTransform(new TranslateTransform(left, top));
-        dc.PushTransform(new ScaleTransform(scale2, scale2));
+        dc.PushTransform(new ScaleTransform(boatScale, boatScale));
         dc.PushTransform(new RotateTransform(roll, 760, 530));
         DrawBoat(dc, loop);
         dc.Pop();
@@ -409,7 +398,7 @@ internal sealed partial class VoyageScene : FrameworkElement
         dc.Pop();
         DrawWave(dc, waterline + 7, 12, sea, loop, 480, _darkTheme ? NightNearSea : NearSea, Stroke(_darkTheme ? Fill("#a1c6cf") : Foam, 5), height);
         DrawWave(dc, waterline + 65, 14, sea + 2, loop, 620,
-            _darkTheme ? NightNearSea : Gradient("#52b9df", "#45b2dc", "#45b2dc"), Stroke(Fill(_darkTheme ? "#5f92a4" : "#a7e4f5"), 5), height);
+            _darkTheme ? NightNearSea : NearSea, Stroke(Fill(_darkTheme ? "#5f92a4" : "#a7e4f5"), 5), height);
         DrawWave(dc, height - 18, 9, sea + 4, loop, 760, Fill(_darkTheme ? "#19374e" : "#45b4dc"), null, height);
         dc.Pop();
         dc.Pop();
@@ -431,8 +420,7 @@ internal sealed partial class VoyageScene : FrameworkElement
         if (sail > .001)
         {
             dc.PushOpacity(VoyageMotion.SmoothStep(0, .13, sail));
-            // K3 §2.3: flutter continuity — a sail left mid-flutter by
-            // the loop gate glides back, never step-jumps.
+            // A sail left mid-flutter by the loop gate glides back, never step-jumps.
             double phase = Motion.ReducedMotion ? 0 : Motion.Clock;
             StreamGeometry main = VoyageDynamics.SailGeometry(true, sail, phase);
             StreamGeometry jib = VoyageDynamics.SailGeometry(false, sail, phase);
@@ -447,9 +435,9 @@ internal sealed partial class VoyageScene : FrameworkElement
             StreamGeometry bundle = VoyageDynamics.Bundle(sail);
             dc.DrawGeometry(SailCloth, null, bundle);
             dc.PushClip(bundle);
-            Path(dc, "M733 220 C736 300 726 389 750 482", null, Stroke(Fill("#fe927c"), 6));
+            Path(dc, "M733 220 C736 300 726 389 750 482", null, Stroke(Coral, 6));
             dc.Pop();
-            // K3 §4.3: +2.5% scaled-unit ink linework, fading out before
+            // Ink linework at +2.5% scale, fading out before
             // the sail reaches its open end state.
             if (sail < .22)
             {
@@ -473,7 +461,7 @@ internal sealed partial class VoyageScene : FrameworkElement
         Path(dc, "M-19 0 L-12 -76 L11 -76 L19 0 Z", Fill("#ffffed"));
         Path(dc, "M4 -76 L11 -76 L19 0 L8 0 Z", Fill("#d7eaf0"));
         dc.DrawRectangle(Fill("#fbfded"), Stroke(Fill("#85b7cd"), 1), new Rect(-16, -85, 31, 8));
-        dc.DrawRectangle(Fill("#fe927c"), null, new Rect(-11, -99, 21, 15));
+        dc.DrawRectangle(Coral, null, new Rect(-11, -99, 21, 15));
         Path(dc, "M-16 -99 Q-2 -120 14 -99 Z", Coral);
         dc.DrawEllipse(Fill("#fff8cf"), null, new Point(-1, -89), 6, 4);
         dc.DrawRectangle(Ink, null, new Rect(-4, -57, 6, 11));
@@ -591,7 +579,7 @@ internal sealed partial class VoyageScene : FrameworkElement
     private static void DrawWake(DrawingContext dc, double x, double y, double phase, double loop, double strength)
     {
         if (strength < .001) return;
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < VoyageDynamics.FoamCount; i++)
         {
             VoyageDynamics.FoamParcel parcel = VoyageDynamics.Foam(phase, i);
             double px = x - parcel.Distance;

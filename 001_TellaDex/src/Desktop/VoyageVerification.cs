@@ -98,14 +98,14 @@ internal static class VoyageVerification
 
         // One 3 s step and 180 steps of 1/60 s must reach the same state, so motion cannot depend
         // on frame rate.
-        var f60 = new VoyageMotion();
-        var f144 = new VoyageMotion();
-        f60.SetState(ConnectionState.Connecting, true);
-        f144.SetState(ConnectionState.Connecting, true);
-        f60.Advance(3);
+        var singleStep = new VoyageMotion();
+        var perFrame = new VoyageMotion();
+        singleStep.SetState(ConnectionState.Connecting, true);
+        perFrame.SetState(ConnectionState.Connecting, true);
+        singleStep.Advance(3);
         for (var frame = 0; frame < 180; frame++)
-            f144.Advance(1d / 60);
-        Assert(Math.Abs(f60.Travel - f144.Travel) < .00001 && Math.Abs(f60.SeaPhase - f144.SeaPhase) < .00001,
+            perFrame.Advance(1d / 60);
+        Assert(Math.Abs(singleStep.Travel - perFrame.Travel) < .00001 && Math.Abs(singleStep.SeaPhase - perFrame.SeaPhase) < .00001,
             "Frame cadence changed motion");
 
         scene = new VoyageScene(true);
@@ -136,10 +136,10 @@ internal static class VoyageVerification
             var motionDifference = Difference(first, moving);
             Assert(seam < .5, name + " full loop has a visible seam");
             Assert(motionDifference > .4, name + " is not visibly animated");
-            // seaHeight is passed as the exclusive bottom edge, so the sea band covers rows 428
+            // seaBottom is passed as the exclusive bottom edge, so the sea band covers rows 428
             // through 527.
-            int seaY = 428, seaHeight = 528;
-            var wave = Regional(first, moving, 0, seaY, 440, seaHeight);
+            int seaY = 428, seaBottom = 528;
+            var wave = Regional(first, moving, 0, seaY, 440, seaBottom);
             var boat = Regional(first, moving, 210, 250, 410, 495);
             var sky = Regional(first, moving, 0, 245, 170, 395);
             Assert(wave > .05, name + " waves are too static");
@@ -470,7 +470,7 @@ internal static class VoyageVerification
         var correlation = 1.0;
         foreach (var instability in new[] { 0.0, .5, 1.5 })
         {
-            double sumHeave = 0, sumWater = 0, sumHV = 0, sumWV = 0, sumWW = 0;
+            double sumHeave = 0, sumWater = 0, sumHeaveSq = 0, sumWaterSq = 0, sumHeaveWater = 0;
             for (var i = 0; i < 240; i++)
             {
                 // t runs from 0 to 23.9 s. h has a 12 s period. w turns at π/4 rad/s (an 8 s
@@ -487,13 +487,13 @@ internal static class VoyageVerification
                 maxHeave = Math.Max(maxHeave, Math.Abs(pose.Heave));
                 maxRoll = Math.Max(maxRoll, Math.Abs(pose.Roll));
                 sumHeave += pose.Heave; sumWater += water;
-                sumHV += pose.Heave * pose.Heave; sumWV += water * water;
-                sumWW += pose.Heave * water;
+                sumHeaveSq += pose.Heave * pose.Heave; sumWaterSq += water * water;
+                sumHeaveWater += pose.Heave * water;
             }
             // Pearson correlation of heave against mean waterline height over n = 240 samples. It
             // is checked separately for each instability level.
-            var r = (240 * sumWW - sumHeave * sumWater) /
-                Math.Sqrt((240 * sumHV - sumHeave * sumHeave) * (240 * sumWV - sumWater * sumWater));
+            var r = (240 * sumHeaveWater - sumHeave * sumWater) /
+                Math.Sqrt((240 * sumHeaveSq - sumHeave * sumHeave) * (240 * sumWaterSq - sumWater * sumWater));
             correlation = Math.Min(correlation, r);
             check(r > .84, "Hull heave no longer follows its visible waterline");
         }

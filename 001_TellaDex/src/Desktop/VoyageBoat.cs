@@ -29,7 +29,7 @@ namespace TellaDex.Desktop
 
 	internal static class VoyageDynamics
 	{
-		const int FadeSeconds = 12;
+		const int HalfLoopSeconds = 12;
 		internal const int FoamCount = 12;
 		private static readonly PathGeometry MainCloth = OriginalCurves(VoyageBoat.RightSail);
 		private static readonly PathGeometry JibCloth = OriginalCurves(VoyageBoat.LeftSail);
@@ -42,7 +42,7 @@ namespace TellaDex.Desktop
 
 		internal static double Wind(double seconds, double response = 0)
 		{
-			double angle = (seconds - response) * Math.PI / FadeSeconds;
+			double angle = (seconds - response) * Math.PI / HalfLoopSeconds;
 			// The term sizes sum to .35, so Wind stays within .65..1.35. The slowest term repeats
 			// every 24 s.
 			return 1 + .19 * Math.Sin(angle * 3 + .35) + .09 * Math.Sin(angle * 7 - 1.1) + .07 * Math.Sin(angle + .3);
@@ -102,19 +102,19 @@ namespace TellaDex.Desktop
 			double shapeOpening = VoyageMotion.SmoothStep(main ? .02 : .16, main ? .94 : 1.0, opening);
 			// At shapeOpening 0 every point collapses onto the luff. The head is fully open at
 			// shapeOpening .78 and the foot at 1, so the sail opens top first.
-			double reset = VoyageMotion.SmoothStep(0, 1, shapeOpening * 1.28 - height * .28);
+			double unfurl = VoyageMotion.SmoothStep(0, 1, shapeOpening * 1.28 - height * .28);
 			double response = main ? .17 : .31;
 			double gust = Wind(seconds, response) - 1;
 			// Zero at head, foot and luff, and largest at mid-height on the far edge.
-			double memberEffect = Math.Sin(height * Math.PI) * chord;
+			double billow = Math.Sin(height * Math.PI) * chord;
 			// Ripple period is .8 s with at most 2.7 units of lift, travelling down the sail.
-			double flutter = Math.Sin(Math.PI * 2.5 * (seconds - response) - height * 4) * 2.7 * memberEffect;
+			double flutter = Math.Sin(Math.PI * 2.5 * (seconds - response) - height * 4) * 2.7 * billow;
 			// A gust pushes the main toward +x and the jib toward -x, away from the mast on each
 			// side.
-			double width = point.X - luff + (main ? 35 : -29) * gust * memberEffect;
+			double width = point.X - luff + (main ? 35 : -29) * gust * billow;
 			return new(
-				luff + width * reset,
-				point.Y + (gust * 3 * memberEffect + flutter) * reset);
+				luff + width * unfurl,
+				point.Y + (gust * 3 * billow + flutter) * unfurl);
 		}
 
 		internal readonly record struct SailContour(

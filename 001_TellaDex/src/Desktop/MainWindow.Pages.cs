@@ -53,7 +53,7 @@ internal sealed partial class MainWindow : Window
             "about" => BuildAboutPage(),
             "files" => BuildLocalFilesPage(),
             "mesh" => BuildMeshPage(),
-            "sharing" => LanScroll(WithChild(LanPage(UiText.T("共享上网"), UiText.T("将当前 VPN 航线共享给所选可信局域网中的设备。")), BuildSharingCard())),
+            "sharing" => WorkspaceScroll(WithChild(WorkspacePage(UiText.T("共享上网"), UiText.T("将当前 VPN 航线共享给所选可信局域网中的设备。")), BuildSharingCard())),
             _ => BuildHomePage(),
         });
         Grid.SetColumn(content, 1);
@@ -121,7 +121,7 @@ internal sealed partial class MainWindow : Window
         var sharing = BuildSharingCard();
         if (sharing is FrameworkElement element) element.Margin = new Thickness(0, 14, 0, 0);
         page.Children.Add(sharing);
-        return LanScroll(page);
+        return WorkspaceScroll(page);
     }
 
     /// <summary>
@@ -503,7 +503,7 @@ internal sealed partial class MainWindow : Window
         return new Border { Child = row, BorderBrush = BorderColor, BorderThickness = new Thickness(0, 0, 0, divider ? 1 : 0) };
     }
 
-    StackPanel LanPage(string title, string subtitle)
+    StackPanel WorkspacePage(string title, string subtitle)
     {
         var page = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
         var heading = PageHeading(title, subtitle);
@@ -512,7 +512,7 @@ internal sealed partial class MainWindow : Window
         return page;
     }
 
-    UIElement LanScroll(StackPanel page) => _workspaceScroll = new ScrollViewer { Content = page, Tag = "workspace", VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    UIElement WorkspaceScroll(StackPanel page) => _workspaceScroll = new ScrollViewer { Content = page, Tag = "workspace", VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
     void ActionButton(Panel parent, string text, Action action, bool enabled)
     {

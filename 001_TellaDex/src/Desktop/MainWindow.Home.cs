@@ -247,9 +247,9 @@ internal sealed partial class MainWindow : Window
         var icon = new Border { Width = 54, Height = 60, CornerRadius = new CornerRadius(17), Background = new LinearGradientBrush((Color)ColorConverter.ConvertFromString("#35b9d8"), (Color)ColorConverter.ConvertFromString("#176188"), 90), Child = Glyph("shield", 32, Brushes.White), Margin = new Thickness(0, 0, 23, 0) };
         layout.Children.Add(icon);
         var copy = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var connectionMode = _snapshot.Options.Mode == ConnectionMode.Tun;
-        copy.Children.Add(Text(connectionMode ? UiText.T("虚拟网卡 · 连接时接管") : UiText.T("代理模式 · 连接时启用"), 18, null, FontWeights.SemiBold));
-        var detail = Text(connectionMode ? UiText.T("接管系统流量，断开后恢复原网络；持续断网保护尚未实现。") : UiText.T("作用于遵循系统代理的应用；全设备持续保护尚未启用。"), 13, Muted);
+        var tunMode = _snapshot.Options.Mode == ConnectionMode.Tun;
+        copy.Children.Add(Text(tunMode ? UiText.T("虚拟网卡 · 连接时接管") : UiText.T("代理模式 · 连接时启用"), 18, null, FontWeights.SemiBold));
+        var detail = Text(tunMode ? UiText.T("接管系统流量，断开后恢复原网络；持续断网保护尚未实现。") : UiText.T("作用于遵循系统代理的应用；全设备持续保护尚未启用。"), 13, Muted);
         detail.Margin = new Thickness(0, 7, 12, 0);
         copy.Children.Add(detail);
         layout.Children.Add(copy);

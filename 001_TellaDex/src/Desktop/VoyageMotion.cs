@@ -24,13 +24,13 @@ internal sealed class VoyageMotion
     public void SetState(ConnectionState state, bool request)
     {
         var connected = state == ConnectionState.Connected;
-        var idle = connected || state is ConnectionState.Connecting or ConnectionState.Starting or ConnectionState.Validating or ConnectionState.Reconnecting ||
+        var underway = connected || state is ConnectionState.Connecting or ConnectionState.Starting or ConnectionState.Validating or ConnectionState.Reconnecting ||
                    request && state is not (ConnectionState.Disconnecting or ConnectionState.Failed or ConnectionState.Blocked);
         // A boat already out past 0.04 starts at 2.4, skipping the winching delay; otherwise the
         // delay is counted from zero.
-        if (idle && !_requested) _departureTime = Travel > 0.04 ? 2.4 : 0;
-        _returning = !idle && (_requested || Travel > 0.005);
-        _requested = idle;
+        if (underway && !_requested) _departureTime = Travel > 0.04 ? 2.4 : 0;
+        _returning = !underway && (_requested || Travel > 0.005);
+        _requested = underway;
         _connected = connected;
         UpdatePhase();
     }

@@ -16,7 +16,7 @@ namespace TellaDex.Desktop
     {
         private UIElement BuildLocalFilesPage()
         {
-            var page=LanPage(Localization.UiText.T("文件传输"),Localization.UiText.T("在同一 Wi-Fi 或有线网络中直接收发文件，无需连接 VPN 或加入虚拟局域网。"));
+            var page=WorkspacePage(Localization.UiText.T("文件传输"),Localization.UiText.T("在同一 Wi-Fi 或有线网络中直接收发文件，无需连接 VPN 或加入虚拟局域网。"));
             if(_localError!=null){var error=Text(Localization.UiText.Message(_localError),14,ErrorInk);error.Margin=new Thickness(0,0,0,14);page.Children.Add(error);}
             // In render mode the fixture flag alone turns the page on, and _localFiles may be null
             // there. That is why the subtitle below reads its text from the render branch and
@@ -47,7 +47,7 @@ namespace TellaDex.Desktop
             // while a refresh or another operation is running.
             if(!enabled) ActionButton(main,Localization.UiText.T("刷新网卡"),async()=>await RefreshLocalAdaptersAsync(),!_localBusy&&!_refreshingLocal);
             main.Children.Add(WorkspaceDetails(Localization.UiText.T("收发设置说明"),Text(Localization.UiText.T("开启时需要 Windows 授权。每次接收由你确认并选择位置；关闭收发或切换网络会中止传输。"),13,Muted)));
-            var setup=WorkspaceCard(main);page.Children.Add(setup);
+            page.Children.Add(WorkspaceCard(main));
             var peersSection=SectionTitle(Localization.UiText.T("附近设备  ·  ")+_localPeers.Length,Localization.UiText.T("选择一台设备，发送文件给对方。"),"globe");
             if(_localPeers.Length==0)peersSection.Children.Add(Text(enabled?Localization.UiText.T("正在寻找设备。请让对方连接同一网络，并在 TellaDex 的文件传输页开启接收。"):Localization.UiText.T("开启文件收发后，显示同一网络中的 TellaDex 设备。"),14,Muted));
             foreach(var peer in _localPeers)
@@ -58,7 +58,7 @@ namespace TellaDex.Desktop
                 // may still be listed.
                 var send=Button(Localization.UiText.T("发送文件"),()=>SendLocalFile(peer));send.IsEnabled=enabled&&!_localBusy;send.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(send,1);card.Children.Add(send);peersSection.Children.Add(card);
             }
-            var peers=WorkspaceCard(peersSection);page.Children.Add(peers);
+            page.Children.Add(WorkspaceCard(peersSection));
             var transfers=SectionTitle(Localization.UiText.T("传输记录"),Localization.UiText.T("接收请求优先显示。开始前请与对方核对设备码。"),"download");
             if(_localItems.Length==0){var empty=Text(Localization.UiText.T("还没有传输文件。选择上方的设备开始发送。"),14,Muted);empty.Margin=new Thickness(0,22,0,12);transfers.Children.Add(empty);}
             // The transfer list from _localFiles may be null when receiving is off or in render
@@ -66,7 +66,7 @@ namespace TellaDex.Desktop
             AddTransferRows(transfers,_localFiles?.Transfers,_localItems,true);
             transfers.Children.Add(WorkspaceDetails(Localization.UiText.T("中断后如何续传"),Text(Localization.UiText.T("重试或重新发送同一文件，接收方选择原保存位置即可校验续传。临时数据保留 7 天；校验不一致会从头发送。"),13,Muted)));
             page.Children.Add(WorkspaceCard(transfers));
-            return LanScroll(page);
+            return WorkspaceScroll(page);
         }
         internal void SetLocalFilesRenderFixture()
         {

@@ -13,7 +13,7 @@ sealed partial class MainWindow : Window
 {
     UIElement BuildMeshPage()
     {
-        var outer = LanPage(UiText.T("虚拟局域网"), UiText.T("以舰队之名，把异地电脑连到同一个网络。无需先连接 VPN。"));
+        var outer = WorkspacePage(UiText.T("虚拟局域网"), UiText.T("以舰队之名，把异地电脑连到同一个网络。无需先连接 VPN。"));
         var mesh = _snapshot.Mesh;
         // An empty room name means the device belongs to no fleet, so the welcome and entry forms
         // are shown instead of fleet status.
@@ -38,7 +38,7 @@ sealed partial class MainWindow : Window
                 UiText.T("舰队是一组受邀请的设备组成的虚拟局域网。连接后，可通过虚拟 IP 互访或向成员发送文件。游戏房间发现取决于游戏版本与兼容性。首次连接可能需要 Windows 授权。"),
                 13, Muted);
             outer.Children.Add(WorkspaceDetails(UiText.T("了解舰队与虚拟局域网"), note));
-            return LanScroll(outer);
+            return WorkspaceScroll(outer);
         }
         var connected = mesh.State == "已连接";
         // "Running" covers both connected and adapter-ready-but-waiting. In either case the main
@@ -52,8 +52,7 @@ sealed partial class MainWindow : Window
         action.MinWidth = 120; action.Margin = new Thickness(18, 0, 0, 0); action.VerticalAlignment = VerticalAlignment.Top;
         DockPanel.SetDock(action, Dock.Right); header.Children.Add(action);
         var status = new StackPanel();
-        var pill = StatusPill(connected ? UiText.T("●  已连接") : UiText.Message(mesh.State), connected);
-        status.Children.Add(pill);
+        status.Children.Add(StatusPill(connected ? UiText.T("●  已连接") : UiText.Message(mesh.State), connected));
         var room = Text(mesh.Name, 26, Ink, FontWeights.SemiBold); room.Margin = new Thickness(0, 10, 0, 4);
         status.Children.Add(room);
         status.Children.Add(Text(mesh.Owner ? UiText.T("你是舰长 · 可邀请和管理舰队成员") : UiText.T("你是舰队成员 · 邀请其他设备请联系舰长"), 13, Muted));
@@ -113,8 +112,7 @@ sealed partial class MainWindow : Window
             var alert = new DockPanel();
             var review = WorkspaceButton(UiText.T("查看请求"), () => transferCard.BringIntoView(), true, true);
             DockPanel.SetDock(review, Dock.Right); alert.Children.Add(review);
-            var alertMessage = Text(UiText.Format($"{incoming} 个文件等待你接收"), 15, Ink, FontWeights.SemiBold);
-            alert.Children.Add(alertMessage);
+            alert.Children.Add(Text(UiText.Format($"{incoming} 个文件等待你接收"), 15, Ink, FontWeights.SemiBold));
             var badge = WorkspaceCard(alert); badge.Background = SeaLight;
             outer.Children.Add(badge);
         }
@@ -165,7 +163,7 @@ sealed partial class MainWindow : Window
         management.Expanded += (_, _) => _meshManagementOpen = true;
         management.Collapsed += (_, _) => _meshManagementOpen = false;
         outer.Children.Add(management);
-        return LanScroll(outer);
+        return WorkspaceScroll(outer);
     }
 
     UIElement BuildFleetWelcome()

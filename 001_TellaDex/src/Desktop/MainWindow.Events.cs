@@ -168,7 +168,7 @@ sealed partial class MainWindow : System.Windows.Window
     }
     Expander WorkspaceDetails(string title, UIElement content, bool expanded = false)
     {
-        var details = new Expander
+        return new Expander
         {
             Header = Text(title, 14, Ink, FontWeights.SemiBold),
             Content = content,
@@ -177,7 +177,6 @@ sealed partial class MainWindow : System.Windows.Window
             Margin = new Thickness(0, 12, 0, 0),
             Padding = new Thickness(0, 4, 0, 0)
         };
-        return details;
     }
 
     UIElement ShopCards(bool traffic)
