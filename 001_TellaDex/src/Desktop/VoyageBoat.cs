@@ -5,7 +5,7 @@ using Avalonia;
 using Avalonia.Media;
 using TellaDex.Mac.Visuals;
 using Geometry = Avalonia.Media.PathGeometry;
-using StreamGeometry = TellaDex.Mac.Visuals.PortGeometry;
+using StreamGeometry = TellaDex.Mac.Visuals.SceneStreamGeometry;
 #else
 using System.Windows;
 using System.Windows.Media;

@@ -10,8 +10,8 @@ using FrameworkElement = Avalonia.Controls.Control;
 using Freezable = Avalonia.AvaloniaObject;
 using RotateTransform = TellaDex.Mac.Visuals.RotateTransform;
 using ScaleTransform = TellaDex.Mac.Visuals.ScaleTransform;
-using StreamGeometry = TellaDex.Mac.Visuals.PortGeometry;
-using StreamGeometryContext = TellaDex.Mac.Visuals.ShapeWriter;
+using StreamGeometry = TellaDex.Mac.Visuals.SceneStreamGeometry;
+using StreamGeometryContext = TellaDex.Mac.Visuals.SceneStreamGeometryContext;
 using TransformGroup = TellaDex.Mac.Visuals.SceneTransformGroup;
 using TranslateTransform = TellaDex.Mac.Visuals.TranslateTransform;
 #else

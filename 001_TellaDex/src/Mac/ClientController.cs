@@ -581,15 +581,15 @@ internal sealed class ClientController
    if(grant==""||grant!=(string?)data["Grant"]){await StopMeshAsync();mesh=await MacMesh.StartAsync(data,ct);}
    else await mesh!.RenewAsync(data,ct);
    // Counts as connected only when some member reports the path "本机".
-   var connected=data["Members"] is JsonArray direct&&direct.OfType<JsonObject>().Any(m=>(string?)m["Path"]=="本机");
+   var connected=data["Members"] is JsonArray leaseMembers&&leaseMembers.OfType<JsonObject>().Any(m=>(string?)m["Path"]=="本机");
    Mesh=ParseMesh(data,connected?"已连接":"网卡就绪，等待协调节点",Mesh);meshWanted=true;
    // File sessions are recreated when the mesh session changes. Members missing from the file-key
    // reply lose their pin.
    if(Mesh.FileKeysSupported)
    {if(FleetFiles==null||!FleetFiles.IsSession(Mesh))
     {FleetFiles?.Dispose();FleetFiles=new(Mesh);}
-    var local=await Api.MeshAsync("file-key",new{grant=mesh.Grant,filePin=FleetFiles.Fingerprint},ct);
-    var members=(local["Members"] as JsonArray??[]).OfType<JsonObject>()
+    var fileKeys=await Api.MeshAsync("file-key",new{grant=mesh.Grant,filePin=FleetFiles.Fingerprint},ct);
+    var members=(fileKeys["Members"] as JsonArray??[]).OfType<JsonObject>()
      .ToDictionary(m=>(string)m["Device"]!);
     Mesh=Mesh with{Members=Mesh.Members?.Select(m=>members.TryGetValue(m.Device,out var x)
      ?m with{FilePin=(string?)x["FilePin"]??"",FileUntil=(long?)x["FileUntil"]??0}

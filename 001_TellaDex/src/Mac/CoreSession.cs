@@ -154,7 +154,7 @@ internal sealed class CoreSession : IAsyncDisposable, IDisposable
     /// </summary>
     public async Task<string> ActualRouteAsync(IReadOnlyList<RouteInfo> routes, CancellationToken ct)
     {
-        string current = "TellaDex VPN";
+        string current = MacConfiguration.SelectionGroup;
         for (int i = 0; i < 16; i++)
         {
             var named = routes.FirstOrDefault(r => !r.IsAutomatic && r.Name == current);
@@ -169,7 +169,7 @@ internal sealed class CoreSession : IAsyncDisposable, IDisposable
     public async Task<int> DelayAsync(string route, CancellationToken ct)
     {
         // Automatic selection is probed through the TellaDex selector.
-        string name = route == "auto" ? "TellaDex VPN" : route;
+        string name = route == "auto" ? MacConfiguration.SelectionGroup : route;
         using var response = await Api.GetAsync("proxies/" + Uri.EscapeDataString(name) +
             "/delay?timeout=5000&url=" + Uri.EscapeDataString(ProbeUrl), ct);
         response.EnsureSuccessStatusCode();

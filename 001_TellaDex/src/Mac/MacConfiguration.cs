@@ -261,7 +261,7 @@ public static class MacConfiguration
 
     private static JsonArray BuildRules(JsonArray? rules, string routing, HashSet<string> nodes, IEnumerable<string> groups)
     {
-        var result = new JsonArray("DOMAIN,www.gstatic.com,TellaDex VPN");
+        var result = new JsonArray("DOMAIN,www.gstatic.com," + SelectionGroup);
         var targets = nodes.Concat(groups).Concat(["DIRECT", "REJECT"]).ToHashSet(StringComparer.Ordinal);
         if (rules is not null)
         {
@@ -289,7 +289,7 @@ public static class MacConfiguration
                 result.Add(string.Join(',', parts));
             }
         }
-        result.Add("MATCH,TellaDex VPN");
+        result.Add("MATCH," + SelectionGroup);
         return result;
     }
 

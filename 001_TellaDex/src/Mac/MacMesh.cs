@@ -48,19 +48,19 @@ internal sealed class MacMesh : IAsyncDisposable
         return lease;
     }
 
-    internal static void Validate(LeaseData d)
+    internal static void Validate(LeaseData lease)
     {
         bool credential;
-        try { credential = Convert.FromBase64String(d.Credential).Length == 32; }
+        try { credential = Convert.FromBase64String(lease.Credential).Length == 32; }
         catch (FormatException) { credential = false; }
-        bool invalid = !Regex.IsMatch(d.Room, "^[a-zA-Z0-9_-]{8,64}$") ||
-            !credential || !IPAddress.TryParse(d.Ip, out var ip) ||
+        bool invalid = !Regex.IsMatch(lease.Room, "^[a-zA-Z0-9_-]{8,64}$") ||
+            !credential || !IPAddress.TryParse(lease.Ip, out var ip) ||
             ip.GetAddressBytes() is not { Length: 4 } ip4 || ip4[0] != 10 || ip4[1] != 238 || ip4[2] is < 1 or > 254 || ip4[3] is < 1 or > 254 ||
-            !Uri.TryCreate(d.Endpoint, UriKind.Absolute, out var endpoint) || endpoint.Scheme != "tcp" || endpoint.Port is < 31001 or > 31254 ||
+            !Uri.TryCreate(lease.Endpoint, UriKind.Absolute, out var endpoint) || endpoint.Scheme != "tcp" || endpoint.Port is < 31001 or > 31254 ||
             endpoint.UserInfo != "" || endpoint.Query != "" || endpoint.Fragment != "" || endpoint.AbsolutePath is not ("" or "/") ||
-            !Regex.IsMatch(d.Device, "^[a-zA-Z0-9_-]{1,128}$") || d.Grant.Length is < 8 or > 256;
+            !Regex.IsMatch(lease.Device, "^[a-zA-Z0-9_-]{1,128}$") || lease.Grant.Length is < 8 or > 256;
         if (invalid) throw new IOException("舰队服务返回的配置无效。");
-        ValidExpiry(d.Expires);
+        ValidExpiry(lease.Expires);
     }
 
     private static void ValidExpiry(long expiry)
@@ -71,15 +71,15 @@ internal sealed class MacMesh : IAsyncDisposable
         if (expiry <= now || expiry > now + 360) throw new IOException("舰队授权已过期，请重新连接。");
     }
 
-    internal static string[] Arguments(LeaseData d, string device, int ingress, int rpc)
+    internal static string[] Arguments(LeaseData lease, string device, int ingress, int rpc)
     {
-        Validate(d);
+        Validate(lease);
         if (!Regex.IsMatch(device, "^utun[0-9]{1,4}$") || ingress is < 1024 or > 65535 || rpc is < 1024 or > 65535) throw new IOException("组网参数无效。");
         return [
             "--listeners", $"tcp://0.0.0.0:{ingress}", $"udp://0.0.0.0:{ingress}",
-            "--network-name", d.Room, "--secure-mode", "--private-mode", "true",
-            "--ipv4", d.Ip + "/24", "--peers", new Uri(d.Endpoint).GetLeftPart(UriPartial.Authority),
-            "--dev-name", device, "--hostname", d.Device, "--disable-upnp", "--enable-udp-broadcast-relay", "--disable-ipv6",
+            "--network-name", lease.Room, "--secure-mode", "--private-mode", "true",
+            "--ipv4", lease.Ip + "/24", "--peers", new Uri(lease.Endpoint).GetLeftPart(UriPartial.Authority),
+            "--dev-name", device, "--hostname", lease.Device, "--disable-upnp", "--enable-udp-broadcast-relay", "--disable-ipv6",
             "--rpc-portal", "127.0.0.1:" + rpc, "--rpc-portal-whitelist", "192.0.2.1/32"];
     }
 
@@ -142,7 +142,7 @@ internal sealed class MacMesh : IAsyncDisposable
             if (reply.State != "ready" || reply.Pid < 2) throw new IOException("舰队网卡未能启动。");
             result.core = Process.GetProcessById(reply.Pid);
             result.discovery = new GameDiscovery(IPAddress.Parse(lease.Ip));
-            result.Members(response);
+            result.UpdateMembers(response);
             return result;
         }
         catch
@@ -154,7 +154,7 @@ internal sealed class MacMesh : IAsyncDisposable
         }
     }
 
-    private void Members(JsonObject value)
+    private void UpdateMembers(JsonObject value)
     {
         if (discovery is null) return;
         // Unparseable addresses become IPAddress.None, which the 10.238 filter drops.
@@ -173,7 +173,7 @@ internal sealed class MacMesh : IAsyncDisposable
             throw new IOException("舰队会话已改变。");
         await MacTun.SendAsync(channel!, new Renewal(expiry), ct);
         if ((await MacTun.ReceiveAsync<Reply>(channel!, ct)).State != "renewed") throw new IOException("舰队授权续期失败。");
-        Members(value);
+        UpdateMembers(value);
     }
 
     public async ValueTask DisposeAsync()
@@ -226,7 +226,7 @@ internal sealed class MacMesh : IAsyncDisposable
         return ((IPEndPoint) listener.LocalEndpoint).Port;
     }
 
-    public static async Task<int> HelperAsync(string[] args)
+    public static async Task<int> RunHelperAsync(string[] args)
     {
         // Exit codes: 10 means not macOS or not root, 11 a bad watchdog directory, 12 bad
         // arguments, 13 a peer uid mismatch, and 14 an existing directory.
@@ -238,16 +238,16 @@ internal sealed class MacMesh : IAsyncDisposable
             string file = Path.Combine(watched, "journal.json");
             // No journal means there is no core to stop.
             if (!File.Exists(file)) return 0;
-            var j = JsonSerializer.Deserialize<Journal>(File.ReadAllText(file))!;
+            var journal = JsonSerializer.Deserialize<Journal>(File.ReadAllText(file))!;
             // The journal is re-read every 500 ms to pick up renewed expiries. The core is stopped
             // only while journal.json still exists.
-            while (File.Exists(file) && MacProxy.Alive(j.Helper, j.HelperStart) && MacProxy.Alive(j.Parent, j.ParentStart) &&
-                   DateTimeOffset.UtcNow.ToUnixTimeSeconds() < j.Expires)
+            while (File.Exists(file) && MacProxy.Alive(journal.Helper, journal.HelperStart) && MacProxy.Alive(journal.Parent, journal.ParentStart) &&
+                   DateTimeOffset.UtcNow.ToUnixTimeSeconds() < journal.Expires)
             {
                 await Task.Delay(500);
-                if (File.Exists(file)) j = JsonSerializer.Deserialize<Journal>(File.ReadAllText(file))!;
+                if (File.Exists(file)) journal = JsonSerializer.Deserialize<Journal>(File.ReadAllText(file))!;
             }
-            if (File.Exists(file)) { Stop(j.Core, j.CoreStart); Cleanup(watched); }
+            if (File.Exists(file)) { Stop(journal.Core, journal.CoreStart); Cleanup(watched); }
             return 0;
         }
         if (args.Length != 5 || args[0] != "--mesh-helper" || !int.TryParse(args[1], out int parent) || parent < 2 ||
@@ -387,8 +387,8 @@ internal sealed class MacMesh : IAsyncDisposable
         if (!ValidDirectory(path) || !Directory.Exists(path)) return;
         // Every entry is checked before the recursive delete.
         PrivateFiles.CheckPath(path);
-        foreach (string text in Directory.EnumerateFileSystemEntries(path, "*", SearchOption.AllDirectories))
-            PrivateFiles.CheckPath(text);
+        foreach (string entry in Directory.EnumerateFileSystemEntries(path, "*", SearchOption.AllDirectories))
+            PrivateFiles.CheckPath(entry);
         Directory.Delete(path, true);
     }
 

@@ -54,7 +54,7 @@ internal static class MacRoutePlanner
         if (result.Count is 0 or > 64) throw new ProfileException("region_unavailable", "所选地区暂没有可用线路");
         return result;
     }
-    public static async Task ConnectAsync(AccountApi? account, JsonObject cached, ConnectionOptions options,
+    public static async Task ConnectAsync(AccountApi? account, JsonObject profile, ConnectionOptions options,
         Action<string> progress, Action<RouteInfo, int> latency, Func<JsonObject, string, Task> connect, Func<Task> cleanup, CancellationToken ct)
     {
         // Kept across retries: the last decision, the candidate signature sent to the server,
@@ -63,7 +63,6 @@ internal static class MacRoutePlanner
         while (true)
         {
             ct.ThrowIfCancellationRequested();
-            var profile = cached;
             var candidates = decision is null ? LocalCandidates(profile, options) : ValidateCandidates(profile, options, decision["candidates"]?.AsArray()
                 ?? throw new ProfileException("invalid_route_assignment", "服务器线路信息不完整，请重新连接"));
             if (candidates.Count == 0) throw new ProfileException("region_unavailable", "所选地区暂没有可用线路");

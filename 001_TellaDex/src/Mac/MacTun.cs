@@ -274,18 +274,18 @@ internal static class MacTun
     /// </summary>
     internal static string RestoreDns(string current, MacProxy.Entry entry)
     {
-        var primary = XDocument.Parse(current);
+        var currentDocument = XDocument.Parse(current);
         var appliedDocument = XDocument.Parse(entry.Applied);
         var before = entry.Before is null ? null : XDocument.Parse(entry.Before);
         var appliedServers = ServerAddressesKey(appliedDocument)?.ElementsAfterSelf().FirstOrDefault();
-        var currentKey = ServerAddressesKey(primary);
+        var currentKey = ServerAddressesKey(currentDocument);
         if (currentKey is not null && XNode.DeepEquals(currentKey.ElementsAfterSelf().FirstOrDefault(), appliedServers))
         {
             currentKey.ElementsAfterSelf().First().Remove(); currentKey.Remove();
-            var oldKey = ServerAddressesKey(before)?.ElementsAfterSelf().FirstOrDefault();
-            if (oldKey is not null) primary.Root!.Element("dict")!.Add(new XElement("key", "ServerAddresses"), new XElement(oldKey));
+            var oldServers = ServerAddressesKey(before)?.ElementsAfterSelf().FirstOrDefault();
+            if (oldServers is not null) currentDocument.Root!.Element("dict")!.Add(new XElement("key", "ServerAddresses"), new XElement(oldServers));
         }
-        return primary.ToString(SaveOptions.DisableFormatting);
+        return currentDocument.ToString(SaveOptions.DisableFormatting);
     }
 
     static void DeleteRuntime(string directory)

@@ -186,8 +186,7 @@ public sealed partial class MainWindow : Window
         canvas.Children.Add(scene);
         var header = new StackPanel { Width = 380 };
         var badgeContent = new StackPanel { Orientation = Orientation.Horizontal };
-        var badgeDot = new Ellipse { Width = 16, Height = 16, Margin = new Thickness(0, 0, 9, 0), VerticalAlignment = VerticalAlignment.Center };
-        heroDot = badgeDot;
+        heroDot = new Ellipse { Width = 16, Height = 16, Margin = new Thickness(0, 0, 9, 0), VerticalAlignment = VerticalAlignment.Center };
         badgeContent.Children.Add(heroDot);
         heroStatus = Text("未连接", 15, VoyageScene.Ink, true);
         heroStatus.LineHeight = 20;
@@ -195,7 +194,7 @@ public sealed partial class MainWindow : Window
         header.Children.Add(new Border
         {
             Child = badgeContent,
-            Background = B(dark ? "#45ffffff" : "#45ffffff"),
+            Background = B("#45ffffff"),
             BorderBrush = B("#20031631"),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(18),
@@ -219,7 +218,7 @@ public sealed partial class MainWindow : Window
         heroButtonContent = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
         heroAction = Text("一键连接", 22, Brushes.White, true);
         heroAction.Margin = new Thickness(12, 0, 0, 0);
-        heroConnect = Button(heroButtonContent, async () => await DirectAction(), false, B("#fe7b68"), 34);
+        heroConnect = Button(heroButtonContent, async () => await HeroConnectAsync(), false, B("#fe7b68"), 34);
         heroConnect.Name = "connect";
         // 580 = 660 - 2 * 40, so the button keeps the same 40-unit inset on both sides; at top 620
         // its 68 height ends at 688, leaving 32 below.
@@ -228,14 +227,13 @@ public sealed partial class MainWindow : Window
         heroConnect.BorderBrush = VoyageScene.Ink;
         heroConnect.BorderThickness = new Thickness(1.8);
         Place(heroConnect, 40, 620);
-        var translatedLayout = new Viewbox
-        {
-            Child = canvas,
-            Stretch = Stretch.Uniform
-        };
         hero = new Border
         {
-            Child = translatedLayout,
+            Child = new Viewbox
+            {
+                Child = canvas,
+                Stretch = Stretch.Uniform
+            },
             Background = B(dark ? "#142941" : "#a7dff6"),
             BorderBrush = B(dark ? "#7796aa" : "#b3031631"),
             BorderThickness = new Thickness(1.5),

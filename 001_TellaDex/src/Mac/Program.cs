@@ -27,7 +27,7 @@ internal static class Program
             if (args!.FirstOrDefault() is "--tun-helper" or "--tun-watchdog" or "--recover-tun")
                 return MacTun.RunHelperAsync(args).GetAwaiter().GetResult();
             if (args.FirstOrDefault() is "--mesh-helper" or "--mesh-watchdog")
-                return MacMesh.HelperAsync(args).GetAwaiter().GetResult();
+                return MacMesh.RunHelperAsync(args).GetAwaiter().GetResult();
             if (args.FirstOrDefault() is "--proxy-helper" or "--recover-proxies")
                 return MacProxy.RunHelperAsync(args).GetAwaiter().GetResult();
             if (args.Length == 2 && args[0] == "--core-supervisor")

@@ -155,8 +155,7 @@ public sealed partial class MainWindow
     private Control MeshEntry(bool join)
     {
         var panel = Section(join ? "加入舰队" : "组建舰队", join ? "已有邀请？与伙伴汇合。" : "成为舰长，邀请伙伴一起启航。");
-        var field = Input(join ? joinDraft : roomDraft)
-        ;
+        var field = Input(join ? joinDraft : roomDraft);
         field.Name = join ? "fleet-invite" : "fleet-name";
         field.MaxLength = join ? 128 : 48;
         // Drafts are stored outside the control, so typed text survives when the page is rebuilt.

@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         canvas.Children.Add(child);
     }
 
-    private async Task DirectAction()
+    private async Task HeroConnectAsync()
     {
         await HandleConnectAsync();
     }

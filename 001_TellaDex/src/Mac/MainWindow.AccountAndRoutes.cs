@@ -148,18 +148,18 @@ public sealed partial class MainWindow : Window
         {
             var selected = route.Id == SelectedRoute;
             var content = new Grid { ColumnDefinitions = new("*,40"), RowDefinitions = new("*,*") };
-            var textStack = new Grid { ColumnDefinitions = new("*,Auto"), RowDefinitions = new("Auto,Auto") };
+            var textGrid = new Grid { ColumnDefinitions = new("*,Auto"), RowDefinitions = new("Auto,Auto") };
             var name = Text(route.Name, 13, null, true);
             name.TextWrapping = TextWrapping.NoWrap;
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             ToolTip.SetTip(name, route.Name);
             Grid.SetColumnSpan(name, 2);
-            textStack.Children.Add(name);
-            var blocked = Text(route.IsAutomatic ? "按服务端策略选择" : route.Protocol, 11, Muted);
-            blocked.TextWrapping = TextWrapping.NoWrap;
-            blocked.Margin = new(0, 2, 8, 0);
-            Grid.SetRow(blocked, 1);
-            textStack.Children.Add(blocked);
+            textGrid.Children.Add(name);
+            var protocolText = Text(route.IsAutomatic ? "按服务端策略选择" : route.Protocol, 11, Muted);
+            protocolText.TextWrapping = TextWrapping.NoWrap;
+            protocolText.Margin = new(0, 2, 8, 0);
+            Grid.SetRow(protocolText, 1);
+            textGrid.Children.Add(protocolText);
             var delay = renderSnapshot?.RouteLatencies.FirstOrDefault(r => r.RouteId == route.Id);
             // Precedence: unavailable routes show "不可用" and automatic ones "自动选择". Otherwise an
             // entry in client.Delays wins over the snapshot latency, and with neither the text is
@@ -173,8 +173,8 @@ public sealed partial class MainWindow : Window
             label.Margin = new(0, 2, 0, 0);
             Grid.SetRow(label, 1);
             Grid.SetColumn(label, 1);
-            textStack.Children.Add(label);
-            var main = Button(textStack, () => _ = SelectRouteAsync(route.Id), false, Brushes.Transparent);
+            textGrid.Children.Add(label);
+            var main = Button(textGrid, () => _ = SelectRouteAsync(route.Id), false, Brushes.Transparent);
             main.IsEnabled = !busy && route.Available;
             main.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             main.Padding = new(10, 6, 2, 6);

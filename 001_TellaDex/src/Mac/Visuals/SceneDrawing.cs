@@ -74,11 +74,11 @@ internal enum ToleranceType
     Relative,
 }
 
-internal sealed class PortGeometry
+internal sealed class SceneStreamGeometry
 {
     internal PathGeometry Native { get; } = new() { Figures = [] };
-    public ShapeWriter Open() => new(Native);
-    public static implicit operator Geometry(PortGeometry value) => value.Native;
+    public SceneStreamGeometryContext Open() => new(Native);
+    public static implicit operator Geometry(SceneStreamGeometry value) => value.Native;
 
     /// <summary>
     /// Tolerance and type have no effect. Each cubic always becomes 128 line segments, and only
@@ -135,7 +135,7 @@ internal sealed class PortGeometry
     }
 }
 
-internal sealed class ShapeWriter(PathGeometry geometry) : IDisposable
+internal sealed class SceneStreamGeometryContext(PathGeometry geometry) : IDisposable
 {
     private PathFigure? current;
     public void BeginFigure(Point point, bool filled, bool closed)
